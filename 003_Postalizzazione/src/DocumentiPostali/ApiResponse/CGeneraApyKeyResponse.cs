@@ -1,0 +1,19 @@
+#region using
+
+using System.Security;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+#endregion
+
+namespace Postalizzazione.DocumentiPostali.ApiResponse
+{
+	/// <summary>
+	/// Shape of the body returned when an API key is generated; the property name matches the JSON
+	/// field as is.
+	/// </summary>
+	internal class CGeneraApyKeyResponse
+	{
+		public string apiKey { get; set; }
+	}
+}
