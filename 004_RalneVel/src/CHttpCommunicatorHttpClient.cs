@@ -8,7 +8,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
-using DalriNixCommon;
+using TMaxCommon;
 
 namespace RalneVel
 {
@@ -70,7 +70,7 @@ namespace RalneVel
 
                 if (request.Parameters != null && request.Parameters.Count > 0)
                 {
-                    if (request.Metodo == MetodoHttpEnum.GET)
+                    if (request.Metodo == MetodoHttpEnum.Get)
                     {
                         var queryParams = new FormUrlEncodedContent(request.Parameters.ToDictionary(p => p.Key, p => p.Value.Valore.ToString()));
                         httpRequest.RequestUri = new Uri(request.FullEndPointUrl + "?" + await queryParams.ReadAsStringAsync());
@@ -104,11 +104,11 @@ namespace RalneVel
                 }
                 else if (request.RequestBody != null)
                 {
-                    if (request.ContentType == ContentTypeEnum.JSON)
+                    if (request.ContentType == ContentTypeEnum.Json)
                     {
                         httpRequest.Content = new StringContent(JsonSerializer.Serialize(request.RequestBody), Encoding.UTF8, request.HttpContentType.Valore);
                     }
-                    else if (request.ContentType == ContentTypeEnum.XML)
+                    else if (request.ContentType == ContentTypeEnum.Xml)
                     {
                         var xmlSerializer = new XmlSerializer(request.RequestBody.GetType());
                         using (var stringWriter = new StringWriter())
@@ -117,7 +117,7 @@ namespace RalneVel
                             httpRequest.Content = new StringContent(stringWriter.ToString(), Encoding.UTF8, request.HttpContentType.Valore);
                         }
                     }
-                    else if (request.ContentType == ContentTypeEnum.TEXT)
+                    else if (request.ContentType == ContentTypeEnum.Testo)
                     {
                         httpRequest.Content = new StringContent(request.RequestBody.ToString(), Encoding.UTF8, request.HttpContentType.Valore);
                     }
@@ -164,7 +164,7 @@ namespace RalneVel
                             response.Dati = JsonSerializer.Deserialize<T>(response.RawResponse);
                         }
 
-                        response.EsitoOperazione.esito = EsitoOperazioneEnum.Positivo;
+                        response.EsitoOperazione.esito = EsitoOperazioneEnum.OK;
                         response.EsitoOperazione.descrizione = "";
                     }
                     catch (JsonException ex)
@@ -175,7 +175,7 @@ namespace RalneVel
 
                         response.EsitoOperazione = new CEsitoOperazione
                         {
-                            esito = EsitoOperazioneEnum.Negativo,
+                            esito = EsitoOperazioneEnum.ERRORE,
                             descrizione = $"La richiesta HTTP ha avuto successo ({response.StatusCode}), " +
                                           $"ma il formato della risposta (JSON) non è valido: {ex.Message}"
                         };
@@ -187,7 +187,7 @@ namespace RalneVel
 
                     response.EsitoOperazione = new CEsitoOperazione
                     {
-                        esito = EsitoOperazioneEnum.Negativo,
+                        esito = EsitoOperazioneEnum.ERRORE,
                         descrizione = "Errore nella richiesta: " + response.RawResponse
                     };
                 }
@@ -201,7 +201,7 @@ namespace RalneVel
 
                 response.EsitoOperazione = new CEsitoOperazione
                 {
-                    esito = EsitoOperazioneEnum.Negativo,
+                    esito = EsitoOperazioneEnum.ERRORE,
                     descrizione = "Timeout durante l'invio della richiesta."
                 };
             }
@@ -214,7 +214,7 @@ namespace RalneVel
 
                 response.EsitoOperazione = new CEsitoOperazione
                 {
-                    esito = EsitoOperazioneEnum.Negativo,
+                    esito = EsitoOperazioneEnum.ERRORE,
                     descrizione = "Errore di rete durante la richiesta: " + ex.Message
                 };
             }
@@ -227,7 +227,7 @@ namespace RalneVel
 
                 response.EsitoOperazione = new CEsitoOperazione
                 {
-                    esito = EsitoOperazioneEnum.Negativo,
+                    esito = EsitoOperazioneEnum.ERRORE,
                     descrizione = "Eccezione non prevista durante la richiesta: " + ex.Message
                 };
             }

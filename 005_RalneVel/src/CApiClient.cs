@@ -1,5 +1,5 @@
 using System.Collections.Concurrent;
-using DalriNixCommon;
+using TMaxCommon;
 using Microsoft.Extensions.Logging;
 using System;
 using System.IO;
@@ -106,7 +106,7 @@ namespace RalneVel
         {
             await Task.CompletedTask;
             _logger?.LogInformation("Eseguo RefreshTokenHandler, per ottenere nuovi tokens");
-            return new CEsitoOperazione(EsitoOperazioneEnum.errore, "RefreshTokenHandler non implementato");
+            return new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, "RefreshTokenHandler non implementato");
         }
 
         /// <summary>
@@ -134,7 +134,7 @@ namespace RalneVel
         public virtual async Task<CEsitoOperazione> DoLogin()
         {
             await Task.CompletedTask;
-            return new CEsitoOperazione(EsitoOperazioneEnum.errore, "Non implementato");
+            return new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, "Non implementato");
         }
 
         public virtual void ResponseHandler<T>(CApiResponse<T> response)
@@ -145,7 +145,7 @@ namespace RalneVel
         public virtual CEsitoOperazione ValidateRequest(CApiRequest request)
         {
             _logger?.LogInformation("Eseguo ValidateRequest, per validare la request prima di inviarla all'api server");
-            return new CEsitoOperazione(EsitoOperazioneEnum.ok, "");
+            return new CEsitoOperazione(EsitoOperazioneEnum.OK, "");
         }
 
         /// <summary>
@@ -182,7 +182,7 @@ namespace RalneVel
                 _logger?.LogError("Numero massimo di tentativi di chiamata raggiunto per la request a " + request.FullEndPointUrl);
                 return new CApiResponse<T>
                 {
-                    EsitoOperazione = new CEsitoOperazione(EsitoOperazioneEnum.errore, "Numero massimo di tentativi di chiamata raggiunto"),
+                    EsitoOperazione = new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, "Numero massimo di tentativi di chiamata raggiunto"),
                     IsSuccessStatusCode = false
                 };
             }
@@ -238,7 +238,7 @@ namespace RalneVel
                         _logger?.LogInformation("Prima di chiamata a refresh token");
                         var esito = await RefreshTokenHandler(request);
                         _logger?.LogInformation($"Dopo chiamata a refresh token: {esito}");
-                        if (esito.esito == EsitoOperazioneEnum.ok)
+                        if (esito.esito == EsitoOperazioneEnum.OK)
                         {
                             OnTokensChanged();
                             return await RetrySend<T>(request);

@@ -133,7 +133,7 @@ namespace RalneVel
         /// <summary>
         /// Keys are unique: a repeated name replaces the earlier parameter, including its type.
         /// </summary>
-        public void AddParameter(string pChiave, string pValore, TipoParametroEnum pTipo)
+        public void AddParameter(string pChiave, string pValore, TipoParametroEnum pTipo = TipoParametroEnum.GetOrPost)
         {
             var param = new CApiParam() { Nome = pChiave, Valore = pValore, Tipo = pTipo };
             // Se la chiave esiste già, aggiorna il valore; altrimenti aggiungi.

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using DalriNixCommon;
+using TMaxCommon;
 
 namespace RalneVel
 {

@@ -1,0 +1,8 @@
+namespace PersonalizzazioneJson.Common;
+
+/// <summary>
+/// Opzioni di serializzazione Json passate a CBaseOld.Serializzabile.
+/// </summary>
+public class CJSonOpzioniDefault
+{
+}

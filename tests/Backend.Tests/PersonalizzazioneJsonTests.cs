@@ -1,0 +1,122 @@
+using System.Xml.Serialization;
+using PersonalizzazioneJson;
+using PersonalizzazioneJson.Common;
+using PersonalizzazioneJson.XmlProcessing;
+
+namespace Backend.Tests;
+
+public class Riga
+{
+    public string Codice { get; set; } = "";
+    public decimal Importo { get; set; }
+}
+
+public class Documento : IXmlImportExport
+{
+    [XmlIgnore]
+    public CXmlMetadata XmlAttributes { get; set; } = new();
+    [XmlAttribute("id")]
+    public int Id { get; set; }
+    public string Titolo { get; set; } = "";
+    public DateTime Data { get; set; }
+    public CDataSection? Note { get; set; }
+    [CXmlHideEnumerable, XmlElement("riga")]
+    public List<Riga> Righe { get; set; } = new();
+}
+
+public class PersonalizzazioneJsonTests
+{
+    [Fact]
+    public void GeneraXml_e_PopolaDaXml_fanno_il_giro_completo()
+    {
+        var doc = new Documento { Id = 7, Titolo = "Prova & co", Data = new DateTime(2026, 1, 2, 3, 4, 5), Note = "<b>testo</b>" };
+        doc.Righe.Add(new Riga { Codice = "A", Importo = 1.5m });
+        doc.Righe.Add(new Riga { Codice = "B", Importo = 2m });
+        doc.XmlAttributes.AggiungiNamespace("Documento", "urn:prova");
+
+        string xml = ((IXmlImportExport)doc).GeneraXml(doc, pOmettiDichiarazioneXml: true);
+
+        Assert.Contains("<Documento id=\"7\" xmlns=\"urn:prova\">", xml);
+        Assert.Contains("<![CDATA[<b>testo</b>]]>", xml);
+        Assert.Contains("<Titolo>Prova &amp; co</Titolo>", xml);
+        Assert.Contains("<Data>2026-01-02T03:04:05</Data>", xml);
+        Assert.Equal(2, xml.Split("<riga>").Length - 1);
+
+        var letto = new Documento();
+        ((IXmlImportExport)letto).PopolaDaXml(letto, xml);
+        Assert.Equal(7, letto.Id);
+        Assert.Equal("Prova & co", letto.Titolo);
+        Assert.Equal(doc.Data, letto.Data);
+        Assert.Equal(new[] { "A", "B" }, letto.Righe.Select(r => r.Codice));
+        Assert.Equal(1.5m, letto.Righe[0].Importo);
+    }
+
+    [Fact]
+    public void Xml_rifiuta_oggetti_estranei_testo_non_valido_e_coerenza_bassa()
+    {
+        IXmlImportExport doc = new Documento();
+        Assert.Throws<ArgumentException>(() => doc.GeneraXml(new Riga()));
+        Assert.Throws<InvalidOperationException>(() => doc.PopolaDaXml(doc, "<non chiuso"));
+        Assert.Throws<InvalidOperationException>(() => doc.PopolaDaXml(doc, "<Documento><X>1</X><Y>2</Y><Titolo>t</Titolo></Documento>"));
+    }
+
+    private class Opzionale : CBaseOld
+    {
+        public override bool Serializzabile(string pPropertyName, CJSonOpzioniDefault pOpzioni) => pPropertyName != "Segreto";
+    }
+
+    [Fact]
+    public void CBaseOld_serializza_tutto_salvo_dove_la_sottoclasse_decide()
+    {
+        var opzioni = new CJSonOpzioniDefault();
+        Assert.True(new CBaseOld().Serializzabile(opzioni));
+        Assert.True(new CBaseOld().Serializzabile("Qualsiasi", opzioni));
+        Assert.False(new Opzionale().Serializzabile("Segreto", opzioni));
+    }
+
+    [Fact]
+    public void ImportoToLettere_scrive_in_lettere_e_rifiuta_i_valori_fuori_regola()
+    {
+        Assert.Equal("MILLE DUECENTO TRENTAQUATTRO/5", CStringExtension.ImportoToLettere(1234.5m));
+        Assert.Equal("VENTUNO", CStringExtension.ImportoToLettere(21m));
+        Assert.Equal("DUEMILA", CStringExtension.ImportoToLettere(2000m));
+        Assert.Equal("ZERO", CStringExtension.ImportoToLettere(0m));
+        Assert.Throws<ArgumentOutOfRangeException>(() => CStringExtension.ImportoToLettere(-1m));
+        Assert.Throws<ArgumentOutOfRangeException>(() => CStringExtension.ImportoToLettere(1.234m));
+    }
+
+    [Fact]
+    public void Helper_di_stringa()
+    {
+        Assert.Equal("900150983cd24fb0d6963f7d28e17f72", CStringExtension.CalcolaMD5("abc"));
+
+        var sezioni = "ABCDEFGHIJ".SplittaInSezioni(4, 4);
+        Assert.Equal(new[] { "ABCD", "EFGH", "IJ", null }, sezioni);
+        Assert.Equal(new[] { "", "" }, ((string?)null).SplittaInSezioni(3, 2, true));
+        Assert.Throws<ArgumentException>(() => "ABCDEFGHIJ".SplittaInSezioni(2, 2));
+
+        Assert.True(" 0123 ".ContieneSoloNumeri());
+        Assert.False("12 3".ContieneSoloNumeri());
+        Assert.False("".ContieneSoloNumeri());
+    }
+
+    private class Base { public int Primo { get; set; } }
+    private class Derivata : Base { public string? Secondo { get; set; } public List<Base>? Figli { get; set; } }
+
+    [Fact]
+    public void Helper_di_riflessione()
+    {
+        Assert.Equal(new[] { "Primo", "Secondo", "Figli" }, typeof(Derivata).GetProprietà().Select(p => p.Name));
+        Assert.Equal(new[] { "Figli" }, typeof(Derivata).GetProprietà<Base>().Select(p => p.Name));
+        Assert.True(typeof(List<int>).IsGenericEnumerable());
+        Assert.False(typeof(int[]).IsGenericEnumerable());
+        Assert.True(CEstensioniType.IsDefaultInstance(new Derivata()));
+        Assert.False(CEstensioniType.IsDefaultInstance(new Derivata { Secondo = "x" }));
+        Assert.Equal("Primo", new Derivata().GetPropertyInfo("Primo").Name);
+
+        var dizionario = new Dictionary<string, int> { ["a"] = 1 };
+        dizionario.AddRange(new Dictionary<string, int> { ["a"] = 2, ["b"] = 3 });
+        Assert.Equal(2, dizionario["a"]);
+        Assert.Equal(3, dizionario["b"]);
+    }
+}
