@@ -7,7 +7,7 @@ using System.Collections.Concurrent;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
-using DalriNixCommon;
+using TMaxCommon;
 using DalriNixLauncher.NamedPipes;
 
 namespace NorriNo

@@ -15,7 +15,7 @@ using System.Linq;
 using DalriNixLauncher.NamedPipes;
 using NorriNo.ClassiEventi;
 using MessaggiTrayGeco;
-using DalriNixCommon;
+using TMaxCommon;
 using NorriNo.Estensioni;
 
 namespace NorriNo
@@ -212,18 +212,20 @@ namespace NorriNo
             // Flag per capire se l'apertura del server è riuscita
             bool success = false;
             // The generic outcome is returned as the success result of a completed start request.
-            var res = new CEsitoOperazione(EsitoOperazioneEnum.Generico, "Avvia server named pipes");
+            var res = new CEsitoOperazione(EsitoOperazioneEnum.OK, "Avvia server named pipes");
             try
             {
                 // Se il server è già presente non lo istanzio nuovamente
                 if (_server != null)
                 {
-                    return new CEsitoOperazione(EsitoOperazioneEnum.KO_ErroreGenerico, "Server già avviato");
+                    // Il server già avviato resta com'è: il finally non deve ripulirlo
+                    success = true;
+                    return new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, "Server già avviato");
                 }
                 // Se risulta che la named pipe era già in ascolto restituiamo un errore in quanto il server risulta già avviato.
                 if (IsNamedPipeOpen())
                 {
-                    return new CEsitoOperazione(EsitoOperazioneEnum.KO_ErroreGenerico, $"Il canale Named Pipes '{_nomePipe}' è già aperto.");
+                    return new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, $"Il canale Named Pipes '{_nomePipe}' è già aperto.");
                 }
 
                 Logga($"Instanzia server named pipes nomePipe:'{_nomePipe}'");
@@ -231,8 +233,8 @@ namespace NorriNo
                 // ACL is applied when the pipe instances are created.
                 _server = new PipeServer<CMessaggioNamedPipesBase>(_nomePipe, new CNewtonsoftCustomFormatter());
 
-                // Imposto permessi appropriati per i client server su pipe
-                ImpostaPermessiPipes();
+                // Imposto permessi appropriati per i client server su pipe (ACL solo su Windows)
+                if (OperatingSystem.IsWindows()) ImpostaPermessiPipes();
 
                 _server.ClientConnected += Server_ClientConnected;
                 _server.ClientDisconnected += Server_ClientDisconnected;
@@ -256,7 +258,7 @@ namespace NorriNo
             }
             catch (Exception ex)
             {
-                return new CEsitoOperazione(EsitoOperazioneEnum.KO_ErroreGenerico, $"Si è verificato un errore imprevisto {ex.ToString()}");
+                return new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, $"Si è verificato un errore imprevisto {ex.ToString()}");
             }
             finally
             {
@@ -317,8 +319,8 @@ namespace NorriNo
 
 
         /// <summary>
-        /// Only detaches handlers and drops the reference; the server is not stopped here, so its
-        /// pipe can keep accepting connections. Tracked clients are left in both dictionaries.
+        /// Stops the server, so its pipe stops accepting connections, then detaches handlers and
+        /// drops the reference.
         /// </summary>
         public void FermaServer()
         {
@@ -329,6 +331,7 @@ namespace NorriNo
                 {
                     try
                     {
+                        _server.StopAsync().GetAwaiter().GetResult();
                         _server.ClientConnected -= Server_ClientConnected;
                         _server.ClientDisconnected -= Server_ClientDisconnected;
                         _server.MessageReceived -= Server_MessageReceived;
@@ -510,7 +513,7 @@ namespace NorriNo
             Logga($"Client {clientName} ha mandato messaggio: {message}");
 
             // Il messaggio di presentazione viene gestito a parte per autenticare il client
-            if (message.Action == TipoMessaggioEnum.Hello)
+            if (message.Action == TipoMessaggioEnum.HELLO)
             {
                 GestioneMessaggioHello(args);
                 return;
