@@ -40,11 +40,12 @@ public class CEsitoOperazione
 
     public CEsitoOperazione(string titolo) => this.titolo = titolo;
 
-    public CEsitoOperazione(string titolo, EsitoOperazioneEnum esito) : this(titolo) => this.esito = esito;
-
-    public CEsitoOperazione(string titolo, EsitoOperazioneEnum esito, TipoErroreEnum codiceErrore) : this(titolo, esito) => this.codiceErrore = codiceErrore;
-
-    public CEsitoOperazione(string titolo, EsitoOperazioneEnum esito, TipoErroreEnum codiceErrore, string descrizione) : this(titolo, esito, codiceErrore) => this.descrizione = descrizione;
+    public CEsitoOperazione(string titolo, EsitoOperazioneEnum esito, TipoErroreEnum codiceErrore = TipoErroreEnum.Nessuno, string descrizione = "") : this(titolo)
+    {
+        this.esito = esito;
+        this.codiceErrore = codiceErrore;
+        this.descrizione = descrizione;
+    }
 
     public CEsitoOperazione(EsitoOperazioneEnum esito, string descrizione) : this(string.Empty, esito, TipoErroreEnum.Nessuno, descrizione) { }
 

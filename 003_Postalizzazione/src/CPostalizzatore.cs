@@ -147,7 +147,7 @@ namespace Postalizzazione
                 // check there tells "no notifier" apart from an unsupported notifier type.
                 switch (this.Notifier?.TipoNotifier)
                 {
-                    case eTipoNotifier.Email:
+                    case eTipoNotifier.Nativo:
                         risultato.AggiungiSottoEsito(CompletaOggettoPerInvio(pFlusso, oggettoPerInvio));
                         risultato.AggiungiSottoEsito(Notifier.PreparaNotifiche(pFlusso, oggettoPerInvio.DestinatariInvio));
                         break;

@@ -10,8 +10,7 @@ using Postalizzazione.OggettiPerFlusso.Entità;
 using Postalizzazione.OggettiPerFlusso.Invii;
 using Postalizzazione.ResponsesUnificate;
 using System.Web;
-using DalriNixCommon;
-using DalriNixCommon.Abstractions;
+using TMaxCommon;
 
 namespace Postalizzazione
 {
@@ -296,14 +295,14 @@ namespace Postalizzazione
 				// the list from CInvioDocumentale.
 				if (invioEmail.Bollettini.Count > 0)
 				{
-					eo.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ErroreFunzionale, CMessaggi.NoBollettini(GetType().Name)), true);
+					eo.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, CMessaggi.NoBollettini(GetType().Name)), true);
 				}
 			}
 			else
 			{
 				// Any dispatch type other than CInvioEmail is a functional error for this
 				// postalizzatore.
-				eo.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ErroreFunzionale, CMessaggi.InvioNonSupportato(GetType().Name, pInvio.GetType().Name)), true);
+				eo.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, CMessaggi.InvioNonSupportato(GetType().Name, pInvio.GetType().Name)), true);
 			}
 			return eo;
 		}

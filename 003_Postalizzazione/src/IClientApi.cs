@@ -1,9 +1,7 @@
 using PersonalizzazioneJson;
 using PersonalizzazioneJson.XmlProcessing;
 using RalneVel;
-using RalneVel.HttpClient;
 using TMaxCommon;
-using CJsonDocument = PersonalizzazioneJson.CJsonDocument;
 
 namespace Postalizzazione
 {

@@ -1,6 +1,6 @@
 using Postalizzazione.OggettiPerFlusso.Invii;
 using Postalizzazione.ResponsesUnificate;
-using DalriNixCommon;
+using TMaxCommon;
 
 namespace Postalizzazione
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DalriNixCommon;
+using TMaxCommon;
 using Postalizzazione.OggettiPerFlusso.Documenti;
 using Postalizzazione.OggettiPerFlusso.Destinatari;
 using Postalizzazione.OggettiPerFlusso.Invii;
@@ -22,13 +22,12 @@ namespace Postalizzazione
 		bool UsaLogo { get; }
 		
 		/// <summary>
-		/// The result starts as an error with no sub-results; each send whose print options differ
-		/// from the reference adds one failed sub-result, so callers must inspect the sub-results,
-		/// not only the starting state.
+		/// The result starts as OK with no sub-results; each send whose print options differ from
+		/// the reference adds one failed sub-result, which makes the whole result an error.
 		/// </summary>
 		CEsitoOperazione EnsureStesseOpzioniStampa(List<CInvioPostale> pInviiPostali)
 		{
-			CEsitoOperazione lEsito = new CEsitoOperazione("Validazione Opzioni Stampa", EsitoOperazioneEnum.Errore);
+			CEsitoOperazione lEsito = new CEsitoOperazione("Validazione Opzioni Stampa", EsitoOperazioneEnum.OK);
 
 			// An empty list returns the initial result straight away, with no sub-results.
 			if (pInviiPostali.Count == 0)
@@ -38,13 +37,13 @@ namespace Postalizzazione
 			// count as a mismatch through Equals.
 			COpzioniStampa? lOpzioniStampa = pInviiPostali.Select(x => x.OpzioniStampa).FirstOrDefault(opz => opz != null);
 			if (lOpzioniStampa == null)
-				return lEsito.AssegnaEsito(EsitoOperazioneEnum.Fallito, TipoErroreEnum.NonGestito, "Opzioni di Stampa non definite per gli Invii Postali.");
+				return lEsito.AssegnaEsito(EsitoOperazioneEnum.ERRORE, TipoErroreEnum.Generico, "Opzioni di Stampa non definite per gli Invii Postali.");
 
 			foreach (var lInvioPostale in pInviiPostali)
 			{
 				if (!lOpzioniStampa.Equals(lInvioPostale.OpzioniStampa))
 				{//Invii con Opzioni di Stampa differenti
-					lEsito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.Fallito, "Opzioni di Stampa diverse tra Invii Postali"));
+					lEsito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, "Opzioni di Stampa diverse tra Invii Postali"));
 				}
 			}
 			return lEsito;

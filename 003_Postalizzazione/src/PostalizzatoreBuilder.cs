@@ -7,7 +7,7 @@ using System;
 using Postalizzazione.ClassiStatiche;
 using Postalizzazione.MultiDialogo;
 using Postalizzazione.DocumentiPostali;
-using DalriNixCommon;
+using TMaxCommon;
 
 namespace Postalizzazione
 {
@@ -114,7 +114,7 @@ namespace Postalizzazione
 			// stops construction.
 			CEsitoOperazione lEsitoLicenza = pParametri.Licenza!.IsValido();
 			if (lEsitoLicenza != null && lEsitoLicenza.IsErrore)
-				throw new ArgumentException($"La licenza fornita non è valida: {lEsitoLicenza.ElaboraSottoEsiti()}", nameof(pParametri.Licenza));
+				throw new ArgumentException($"La licenza fornita non è valida: {lEsitoLicenza.ElaboraSottoEsiti(true)}", nameof(pParametri.Licenza));
 
 			LicenzaPostalizzatore = pParametri.Licenza!;
 			SessionData = pParametri.SessionData;

@@ -11,6 +11,10 @@ namespace Postalizzazione
     Sconosciuto = 0,
     Email = 1,
     Postale = 2,
-    Sms = 3
+    Sms = 3,
+    /// <summary>
+    /// Tutti i canali: nessun filtro per canale.
+    /// </summary>
+    Unico = 4
   }
 }

@@ -1,6 +1,6 @@
 #region using
 
-using DalriNixCommon;
+using TMaxCommon;
 using RalneVel;
 using System.Threading;
 using System;
@@ -22,7 +22,7 @@ namespace Postalizzazione.ClassiStatiche
         /// </summary>
         internal static async Task<CEsitoOperazione> GestisciConnessioneAsync(this CApiClient pClient, CancellationTokenSource pCancellationToken = null)
         {
-            CEsitoOperazione risultato = new CEsitoOperazione(EsitoOperazioneEnum.InformazioneUtente, CCostanti.NomePostalizzatoreDocumentiPostali) { titolo = CMessaggi.ConnessionePostalizzatore };
+            CEsitoOperazione risultato = new CEsitoOperazione(EsitoOperazioneEnum.OK, CCostanti.NomePostalizzatoreDocumentiPostali) { titolo = CMessaggi.ConnessionePostalizzatore };
 
             // An Expiration of DateTime.MaxValue is treated as no valid token, so it forces a
             // login instead of counting as never expiring.

@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Serialization;
-using DalriNixCommon;
+using TMaxCommon;
 
 #endregion
 

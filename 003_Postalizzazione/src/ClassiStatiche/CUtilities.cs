@@ -2,7 +2,7 @@
 
 using System.Threading;
 using System;
-using DalriNixCommon;
+using TMaxCommon;
 using RalneVel;
 using System.Collections.Generic;
 using System.Collections;
@@ -18,7 +18,7 @@ namespace Postalizzazione.ClassiStatiche
 		/// Valid only when the operation succeeded and data is present; a successful call with an
 		/// empty body counts as invalid.
 		/// </summary>
-		internal static bool IsResponseValida<T>(CApiResponse<T> pResponse)
+		internal static bool IsResponseValida<T>(this CApiResponse<T> pResponse)
 		{
 			return pResponse.EsitoOperazione.IsOk && pResponse.Dati != null;
 		}
@@ -27,7 +27,7 @@ namespace Postalizzazione.ClassiStatiche
 		/// On an invalid response the API outcome is attached as a sub-outcome; an empty recipient
 		/// list marks risultato as an error instead.
 		/// </summary>
-		internal static bool IsResponseValidaConDestinatari<T>(CApiResponse<T> pResponse, Func<T, ICollection> pGetRecipients, string pInvioId, CEsitoOperazione risultato)
+		internal static bool IsResponseValidaConDestinatari<T>(this CApiResponse<T> pResponse, Func<T, ICollection> pGetRecipients, string pInvioId, CEsitoOperazione risultato)
 		{
 			if (!IsResponseValida(pResponse))
 			{
@@ -38,7 +38,7 @@ namespace Postalizzazione.ClassiStatiche
 			ICollection listaDestinatari = pGetRecipients.Invoke(pResponse.Dati);
 			if (listaDestinatari == null || listaDestinatari.Count ==0)
 			{
-				risultato.esito = EsitoOperazioneEnum.Errore;
+				risultato.esito = EsitoOperazioneEnum.ERRORE;
 				risultato.descrizione = "Flusso " + pInvioId + " non trovato";
 				return false;
 			}
@@ -46,7 +46,7 @@ namespace Postalizzazione.ClassiStatiche
 			return true;
 		}
 
-		internal static CApiRequest PreparaRichiestaApi(string pEndpoint, MetodoHttpEnum pMetodo, object pRequestBody = null, bool pNecessitaOAuth = false, Dictionary<string, string> pHeaders = null)
+		internal static CApiRequest PreparaRichiestaApi(string pEndpoint, MetodoHttpEnum pMetodo, object pRequestBody = null, bool pNecessitaOAuth = true, Dictionary<string, string> authenticationHeader = null, bool multipartForm = false)
 		{
 			CApiRequest richiesta = new CApiRequest(pEndpoint, pMetodo);
 			if (pRequestBody != null)
@@ -54,9 +54,12 @@ namespace Postalizzazione.ClassiStatiche
 
 			richiesta.NecessitaOAuth=pNecessitaOAuth;
 
-			if(pHeaders !=null )
+			if (multipartForm)
+				richiesta.HttpContentType = new CApiRequestContentType(HttpContentTypeEnum.MultiPartFormData);
+
+			if(authenticationHeader !=null )
 			{
-				foreach(var singolaCoppia in pHeaders)
+				foreach(var singolaCoppia in authenticationHeader)
 					richiesta.AddHeader(singolaCoppia.Key, singolaCoppia.Value);
 			}
 
@@ -84,7 +87,7 @@ namespace Postalizzazione.ClassiStatiche
 			catch (Exception ex)
 			{
 				string contestoErrore = pContestoErrore != null ? " per " + pContestoErrore : string.Empty;
-				pRisultato.AggiungiSottoEsito(new CEsitoOperazione("Errore nella conversione del costo.", EsitoOperazioneEnum.Avviso, descrizione: $"Errore nella conversione del costo{contestoErrore} ({ex.Message}): il valore originale era '{pCosto}'"), true);
+				pRisultato.AggiungiSottoEsito(new CEsitoOperazione("Errore nella conversione del costo.", EsitoOperazioneEnum.AVVISO, descrizione: $"Errore nella conversione del costo{contestoErrore} ({ex.Message}): il valore originale era '{pCosto}'"), true);
 				return 0.0M;
 			}
 		}
@@ -107,12 +110,12 @@ namespace Postalizzazione.ClassiStatiche
 		{
 			if (pCanale?.SottoTipo == CCanale.SottotipoCanaleEnum.TipoSconosciuto)
 			{
-				pRisultato.esito = EsitoOperazioneEnum.Avviso;
+				pRisultato.esito = EsitoOperazioneEnum.AVVISO;
 				pRisultato.descrizione += $"\nAttenzione: non è stato possibile mappare correttamente l'affrancatura per {(pFlusso? "Invio":"Destinatario")} con {(pFlusso ? "IdInvio" : "Identificativo")} {pIdentificativo}.";
 			}
 		}
 
-		internal static string GetConteggioFlussi(CFlussiInviati? pFlussiInviati)
+		internal static string GetConteggioFlussi(this CFlussiInviati? pFlussiInviati)
 		{
 			// Null result or null list count as zero flows.
 			return (pFlussiInviati?.Flussi?.Count ?? 0) switch
@@ -124,10 +127,10 @@ namespace Postalizzazione.ClassiStatiche
 		}
 
 		/// <summary>
-		/// An exception takes priority; otherwise the status code is appended to the existing
-		/// description.
+		/// An exception takes priority; otherwise the message and the raw response become the
+		/// description (the status code is appended only when there is no result to describe).
 		/// </summary>
-		internal static void ValorizzaEsitoNonDeserializzato<T>(CApiResponse<T> pResponse, string pMessaggioEccezione)
+		internal static void ValorizzaEsitoNonDeserializzato<T>(this CApiResponse<T> pResponse, string pMessaggioEccezione)
 		{
 			if (pResponse.Exception != null)
 			{
@@ -135,7 +138,7 @@ namespace Postalizzazione.ClassiStatiche
 				return;
 			}
 
-			if (pResponse.EsitoOperazione != null)
+			if (pResponse.EsitoOperazione == null)
 			{
 				pResponse.EsitoOperazione.descrizione += $"Status Code: {(int)pResponse.StatusCode} ({pResponse.StatusCode})";
 				return;
@@ -144,7 +147,7 @@ namespace Postalizzazione.ClassiStatiche
 			pResponse.EsitoOperazione.descrizione = pMessaggioEccezione + "\n" + pResponse.RawResponse;
 		}
 
-		internal static CancellationToken GetCancellationToken(CancellationTokenSource pCancellationToken)
+		internal static CancellationToken GetCancellationToken(this CancellationTokenSource pCancellationToken)
 		{
 			return pCancellationToken == null ? CancellationToken.None : pCancellationToken.Token;
 		}

@@ -1,7 +1,7 @@
 #region using
 
 using System;
-using DalriNixCommon;
+using TMaxCommon;
 using Microsoft.Extensions.Logging;
 
 #endregion
@@ -31,7 +31,7 @@ namespace Postalizzazione.ClassiStatiche
 				// The lambda sets issuesFound, so the success check must come after the walk.
 				CEsitoOperazioneExtension.EseguiPerOgniEsito(pEsito, esito =>
 				{
-					if (esito.esito == EsitoOperazioneEnum.Errore || esito.esito == EsitoOperazioneEnum.Avviso)
+					if (esito.esito == EsitoOperazioneEnum.ERRORE || esito.esito == EsitoOperazioneEnum.AVVISO)
 					{
 						issuesFound = true;
 

@@ -5,10 +5,7 @@ using Postalizzazione.DocumentiPostali.ApiResponse;
 using Postalizzazione.Licenze;
 using Postalizzazione.OggettiPerFlusso.Destinatari;
 using Postalizzazione.OggettiPerFlusso.Invii;
-using Postalizzazione.Postalizzatori;
-using Postalizzazione.Prodotti;
 using Postalizzazione.ResponsesUnificate;
-using PostalizzatoreDocumentiPostali.Affrancature;
 using System.Text.Json;
 using RalneVel;
 using TMaxCommon;
@@ -97,10 +94,10 @@ namespace Postalizzazione.DocumentiPostali
             string vApiKey = await GetApiKeyAreaRiservataAsync(pCancellationToken);
             if (string.IsNullOrEmpty(vApiKey))
             {
-                return new CEsitoOperazione(EsitoOperazioneEnum.NumeroOCodiceErrato, "Non è stato possibile ottenere l'ApiKey per l'area riservata di Documenti Postali.");
+                return new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, "Non è stato possibile ottenere l'ApiKey per l'area riservata di Documenti Postali.");
             }
             // The login link is the reserved-area URL followed by "/" and the generated key.
-            return new CEsitoOperazione { esito = EsitoOperazioneEnum.Ok, datoAggiuntivo = UrlLogin + "/" + vApiKey };
+            return new CEsitoOperazione { esito = EsitoOperazioneEnum.OK, datoAggiuntivo = UrlLogin + "/" + vApiKey };
         }
 
         public async Task<CEsitoOperazione> ConnectClientAsync(CancellationTokenSource pCancellationToken = null)
@@ -113,7 +110,7 @@ namespace Postalizzazione.DocumentiPostali
             // Setting an empty value goes through the setter, which invalidates the OAuth state.
             SessionData = null;
             Logger.LogInformation("Invalidato accesso al servizio di postalizzazione.");
-            return new CEsitoOperazione(EsitoOperazioneEnum.Ok, "Invalidato accesso al servizio di postalizzazione.") { titolo = "Revoca Autorizzazione Postalizzatore" };
+            return new CEsitoOperazione(EsitoOperazioneEnum.OK, "Invalidato accesso al servizio di postalizzazione.") { titolo = "Revoca Autorizzazione Postalizzatore" };
         }
 
         public override async Task<CEsitoOperazione> DoLogin()
@@ -164,7 +161,7 @@ namespace Postalizzazione.DocumentiPostali
         {
             // The login body carries the licence username and password. pIsRefresh does not change
             // the request.
-            return CUtilities.PreparaRichiestaApi(pEndPoint, MetodoHttpEnum.POST, IstanziaLoginBody(), false);
+            return CUtilities.PreparaRichiestaApi(pEndPoint, MetodoHttpEnum.Post, IstanziaLoginBody(), false);
         }
 
         internal const string EMAIL = "Email";
@@ -185,7 +182,7 @@ namespace Postalizzazione.DocumentiPostali
                 // other type throws and becomes an error outcome.
                 string vDatiComplessivi = (string)pDaInviare;
 
-                CApiRequest richiesta = CUtilities.PreparaRichiestaApi(EndPointInviaDati, MetodoHttpEnum.POST, multipartForm:true);
+                CApiRequest richiesta = CUtilities.PreparaRichiestaApi(EndPointInviaDati, MetodoHttpEnum.Post, multipartForm:true);
                 richiesta.AddFile(vDatiComplessivi, "file");
                 // A TimeoutInvioInSecondi of 0 gives a zero timeout.
                 richiesta.Timeout = TimeSpan.FromSeconds(TimeoutInvioInSecondi);
@@ -253,7 +250,7 @@ namespace Postalizzazione.DocumentiPostali
         {
             try
             {
-                CApiRequest richiesta = CUtilities.PreparaRichiestaApi(EndPointGetDettagliFlusso + "/" + pInvioId, MetodoHttpEnum.GET);
+                CApiRequest richiesta = CUtilities.PreparaRichiestaApi(EndPointGetDettagliFlusso + "/" + pInvioId, MetodoHttpEnum.Get);
 
                 Logger.LogDebug($"Richiesta per flusso {pInvioId} - {DateTime.Now}.");
                 var vResponse = await SendAsync<CDettagliDistintaResponse>(richiesta);
@@ -323,7 +320,7 @@ namespace Postalizzazione.DocumentiPostali
                 // One request object is reused for every window and page. Body, content type and
                 // page_number are overwritten on each pass, so values from an earlier page do not
                 // carry over.
-                CApiRequest getRequest = CUtilities.PreparaRichiestaApi(EndPointGetFlussi, MetodoHttpEnum.POST);
+                CApiRequest getRequest = CUtilities.PreparaRichiestaApi(EndPointGetFlussi, MetodoHttpEnum.Post);
                 getRequest.Timeout = TimeSpan.FromSeconds(60);
 
                 // Splits the requested period into windows of at most 30 days, one after the
@@ -363,7 +360,7 @@ namespace Postalizzazione.DocumentiPostali
                         // dictionary are rebuilt inside the outer loop.
                         requestParamsDict["page_number"] = pageNumber;
                         getRequest.RequestBody = requestParamsDict;
-                        getRequest.ContentType = ContentTypeEnum.json;
+                        getRequest.ContentType = ContentTypeEnum.Json;
 
                         Logger.LogDebug($"Richiesta pagina {pageNumber} dei flussi inviati dal {loopDal} al {loopAl} - {DateTime.Now}.");
                         CApiResponse<StatoInviiResponse> vResponse = await SendAsync<StatoInviiResponse>(getRequest);
@@ -462,7 +459,7 @@ namespace Postalizzazione.DocumentiPostali
             {
                 foreach (string error in pErrors)
                 {
-                    pEsito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.NumeroOCodiceErrato, error));
+                    pEsito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, error));
                 }
             }
         }

@@ -1,7 +1,5 @@
 #region External Aliases
-extern alias TMaxLab;
 
-using TMaxLab::Util;
 using Postalizzazione.OggettiPerFlusso.Entità;
 using Postalizzazione.OggettiPerFlusso.Destinatari;
 using Postalizzazione.OggettiPerFlusso.Documenti;
@@ -15,6 +13,7 @@ using PersonalizzazioneJson.XmlProcessing;
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Xml.Serialization;
 using TMaxCommon;
 
 namespace Postalizzazione.DocumentiPostali
@@ -24,11 +23,28 @@ namespace Postalizzazione.DocumentiPostali
   /// </summary>
   internal sealed class CInvioDocumentiPostali : COggettoPerInvio, IXmlImportExport
   {
+    #region Dati della distinta (elementi di Dati.xml)
+    public string fatturazione { get; set; }
+    public string EsercizioID { get; set; }
+    public string codiceinvio { get; set; }
+    public string vettore { get; set; }
+    public string? emailNotifiche { get; set; }
+    public Descrizioni descrizioni { get; set; } = new();
+    public Amministratore amministratore { get; set; }
+    public Condominio condominio { get; set; }
+    public List<destinatario> destinatari { get; set; } = new();
+
+    [XmlIgnore]
+    public CXmlMetadata XmlAttributes { get; set; } = new();
+    #endregion
+
+    internal CInvioDocumentiPostali(CPostalizzatore pPostalizzatore) : base(pPostalizzatore) { }
 
     #region Proprietà di COggettoPerInvio
     /// <summary>
     /// Exposes the recipients collected by ElaboraInvio, in processing order.
     /// </summary>
+    [XmlIgnore]
     internal override IEnumerable<object> DestinatariInvio { get { return destinatari; } }
     #endregion //Proprietà di COggettoPerInvio
 

@@ -2,16 +2,16 @@ using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Text;
 using Postalizzazione.ClassiStatiche;
+using Microsoft.Extensions.Logging;
 using Postalizzazione.Licenze;
+using Postalizzazione.Notifiers;
 using Postalizzazione.OggettiPerFlusso;
 using Postalizzazione.OggettiPerFlusso.Destinatari;
 using Postalizzazione.OggettiPerFlusso.Documenti;
 using Postalizzazione.OggettiPerFlusso.Entità;
 using Postalizzazione.OggettiPerFlusso.Invii;
-using Postalizzazione.OggettiPerFlusso.Stati;
 using PersonalizzazioneJson.XmlProcessing;
 using RalneVel;
-using RalneVel.HttpClient;
 using TMaxCommon;
 
 namespace Postalizzazione.DocumentiPostali;
@@ -39,6 +39,25 @@ public sealed class CPostalizzatoreDocumentiPostali : CPostalizzatore, IPostaliz
         TipoEmail.Certificata, Affrancatura.Raccomandata, Affrancatura.Raccomandata1, Affrancatura.RaccomandataSpid,
         Affrancatura.RaccomandataAR, Affrancatura.Raccomandata1AR, Affrancatura.RaccomandataSpidAR, Affrancatura.Prioritaria4, Affrancatura.Prioritaria1
     };
+
+    public CPostalizzatoreDocumentiPostali(CLicenzaServizioPostalizzazione pLicenza, string? pPrefissoXml = null, string? pSessionData = null, int? pTimeoutInvioInSecondi = null, bool pAmbienteTest = false, ILogger? pLogger = null) : base(pLicenza, pAmbienteTest, pLogger)
+    {
+        if (!string.IsNullOrEmpty(pPrefissoXml))
+            PrefissoXMLInvio = pPrefissoXml;
+
+        PostalizationClient = CreaClientPostalizzazione();
+        SetSessionData(pSessionData);
+        ((IClientApi)PostalizationClient).TimeoutInvioInSecondi = pTimeoutInvioInSecondi ?? IClientApi.SEND_FLUSSI_DEFAULT_TIMEOUT_SECONDS;
+
+        //notifiche: email e numero sms di notifica scritti nei destinatari della distinta.
+        Notifier = new CNotifierNative<CInvioDocumentiPostali>(this, nameof(destinatario.external_sh_id), new()
+        {
+            [eTipoNotifica.Email] = nameof(destinatario.email),
+            [eTipoNotifica.Sms] = nameof(destinatario.numerosms)
+        });
+        Notifier.AggiungiConfigurazione<CInvioPostale>([eTipoNotifica.Email, eTipoNotifica.Sms]);
+        Notifier.AggiungiConfigurazione<CInvioEmail>([eTipoNotifica.Email, eTipoNotifica.Sms]);
+    }
 
     #region Property interne
     private string? _CartellaLavoro { get; set; }
@@ -102,7 +121,7 @@ public sealed class CPostalizzatoreDocumentiPostali : CPostalizzatore, IPostaliz
             }
             catch (Exception e)
             {
-                esito.AssegnaEsito(TMaxCommon.EsitoOperazioneEnum.Fallita, TMaxCommon.TipoErroreEnum.Nessuno,
+                esito.AssegnaEsito(TMaxCommon.EsitoOperazioneEnum.ERRORE, TMaxCommon.TipoErroreEnum.Nessuno,
                     "Errore durante l'eliminazione della cartella di lavoro: " + e.Message);
             }
         }
@@ -205,12 +224,12 @@ public sealed class CPostalizzatoreDocumentiPostali : CPostalizzatore, IPostaliz
         int numeroDestinatari = pFlusso.Invii.Sum(i => i.Destinatari.Count());
         if (numeroDestinatari > 2000)
         {
-            esito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.R, $"Il numero di destinatari supera il limite massimo consentito di 2.000. Destinatari attuali: {numeroDestinatari}."), true);
+            esito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, $"Il numero di destinatari supera il limite massimo consentito di 2.000. Destinatari attuali: {numeroDestinatari}."), true);
         }
         //Maggiore o uguale a 1000
         else if (numeroDestinatari >= 1000)
         {
-            esito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.O, $"DocumentiPostali raccomanda di limitare ad un massimo di 1.000 destinatari per distinta. Destinatari attuali: {numeroDestinatari}."), true);
+            esito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.AVVISO, $"DocumentiPostali raccomanda di limitare ad un massimo di 1.000 destinatari per distinta. Destinatari attuali: {numeroDestinatari}."), true);
         }
 
         //Fatturazione
@@ -218,13 +237,13 @@ public sealed class CPostalizzatoreDocumentiPostali : CPostalizzatore, IPostaliz
         {
             if (string.IsNullOrEmpty(pFlusso.FatturareA.Indirizzo.Presso))
             {
-                esito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.R,
+                esito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE,
                     CMessaggi.DatoObbligatorioMancante("Condominio", "Presso", GetType().Name)), true);
             }
 
             if (string.IsNullOrEmpty(pFlusso.FatturareA.Indirizzo.Comune))
             {
-                esito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.R,
+                esito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE,
                     CMessaggi.DatoObbligatorioMancante("Condominio", "Comune", GetType().Name)), true);
             }
         }
@@ -246,7 +265,7 @@ public sealed class CPostalizzatoreDocumentiPostali : CPostalizzatore, IPostaliz
         //Un invio può avere al massimo tre campi personalizzabili per destinatario (libero1, libero2, libero3).
         if (pInvio.Destinatari.Any(d => d.DatiAggiuntivi.Count > 3))
         {
-            esito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.O, "Documenti Postali consente un massimo di 3 dati aggiuntivi per destinatario (libero1, libero2 e libero3)."), true);
+            esito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.AVVISO, "Documenti Postali consente un massimo di 3 dati aggiuntivi per destinatario (libero1, libero2 e libero3)."), true);
         }
 
         //Non supportato l'invio di Keywords negli invii SMS.
@@ -254,7 +273,7 @@ public sealed class CPostalizzatoreDocumentiPostali : CPostalizzatore, IPostaliz
         {
             if (invioSMS.Destinatari.Any(d => d.Keywords.Count > 0))
             {
-                esito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.O, "La valorizzazione delle keywords per i destinatari SMS non è supportata da Documenti Postali."), true);
+                esito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.AVVISO, "La valorizzazione delle keywords per i destinatari SMS non è supportata da Documenti Postali."), true);
             }
         }
 
@@ -459,7 +478,7 @@ public sealed class CPostalizzatoreDocumentiPostali : CPostalizzatore, IPostaliz
     internal string ZipFiles()
     {
         //Comprimo i file nella cartella.
-        string file = CartellaLavoro + "\\" + PrefissoXMLInvio + "-" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".zdp1";
+        string file = Path.Combine(CartellaLavoro, PrefissoXMLInvio + "-" + DateTime.Now.ToString("yyyyMMddHHmmss") + ".zdp1");
 
         string[] fileNamesForSruCollect = Directory.GetFiles(CartellaLavoro);
         using (FileStream zipFileStream = new FileStream(file, FileMode.Create))

@@ -1,19 +1,10 @@
-using Postalizzazione.OggettiPerFlusso.Configurazioni;
 using Postalizzazione.OggettiPerFlusso.Emails;
 using Postalizzazione.OggettiPerFlusso.Entità;
-using Postalizzazione.OggettiPerFlusso.Subappaltatori;
 using Postalizzazione.ClassiStatiche;
-using static Postalizzazione.MailSenders.CExchangeSender;
 
 using System;
 
-using Postalizzazione.OggettiPerFlusso.Logs;
-using DalriNixCommon;
-using DalriNixLabCommon;
-using Postalizzazione.OggettiPerFlusso.Timbri;
-using Postalizzazione.OggettiPerFlusso.Enums;
-using Postalizzazione.OggettiPerFlusso.Conversioni;
-using Postalizzazione.OggettiPerFlusso.Flusso;
+using TMaxCommon;
 
 using Postalizzazione.ResponsesUnificate;
 using EmailAddress = Postalizzazione.OggettiPerFlusso.Entità.CIndirizzoEmail;

@@ -1,18 +1,9 @@
-using Postalizzazione.OggettiPerFlusso.Configurazioni;
 using Postalizzazione.OggettiPerFlusso.Emails;
 using Postalizzazione.OggettiPerFlusso.Entità;
-using Postalizzazione.OggettiPerFlusso.Subappaltatori;
 using Postalizzazione.ClassiStatiche;
-using static Postalizzazione.MailSenders.CExchangeSender;
 
 
-using Postalizzazione.OggettiPerFlusso.Logs;
-using DalriNixCommon;
-using DalriNixLabCommon;
-using Postalizzazione.OggettiPerFlusso.Timbri;
-using Postalizzazione.OggettiPerFlusso.Enums;
-using Postalizzazione.OggettiPerFlusso.Conversioni;
-using Postalizzazione.OggettiPerFlusso.Flusso;
+using TMaxCommon;
 
 using Postalizzazione.ResponsesUnificate;
 using EmailAddress = Postalizzazione.OggettiPerFlusso.Entità.CIndirizzoEmail;
@@ -48,7 +39,7 @@ namespace Postalizzazione.Licenze
             // constructor does not.
             if (IndirizzoEmail == null)
             {
-                esito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ParametroMancante, CMessaggi.DatoObbligatorioMancante(GetType().Name, nameof(IndirizzoEmail))), true);
+                esito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, CMessaggi.DatoObbligatorioMancante(GetType().Name, nameof(IndirizzoEmail))), true);
             }
             else
             {
@@ -64,7 +55,7 @@ namespace Postalizzazione.Licenze
             // ND means no provider was chosen, so it is reported as missing required data.
             if(Provider== eOAuth2Provider.ND)
             {
-                esito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ParametroMancante, CMessaggi.DatoObbligatorioMancante(GetType().Name, nameof(Provider))), true);
+                esito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, CMessaggi.DatoObbligatorioMancante(GetType().Name, nameof(Provider))), true);
             }
 
             return esito;

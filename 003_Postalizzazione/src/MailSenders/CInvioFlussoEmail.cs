@@ -43,7 +43,7 @@ namespace Postalizzazione.MailSenders
             emailMessage.Allegati.AddRange(email.Documenti);
 
             // A recipient whose Tipo is not To, Cc or Bcc is skipped without notice.
-            foreach (var destinatario in email.Destinatari)
+            foreach (Postalizzazione.OggettiPerFlusso.Destinatari.CDestinatarioEmail destinatario in email.Destinatari)
             {
                 switch (destinatario.Tipo)
                 {

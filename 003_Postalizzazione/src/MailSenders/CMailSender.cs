@@ -65,7 +65,7 @@ namespace Postalizzazione.MailSenders
 
         public Task<CEsitoOperazione> GetUrlLoginAsync(CancellationTokenSource pCancellationToken = null)
         {
-            return Task.FromResult(new CEsitoOperazione(EsitoOperazioneEnum.Avviso, TipoErroreEnum.Nessuno, "URL di login non disponibile"));
+            return Task.FromResult(new CEsitoOperazione(EsitoOperazioneEnum.AVVISO, TipoErroreEnum.Nessuno, "URL di login non disponibile"));
         }
 
         /// <summary>
@@ -133,7 +133,7 @@ namespace Postalizzazione.MailSenders
 
             if (IsConnected)
             {
-                esito.esito = EsitoOperazioneEnum.Eseguita;
+                esito.esito = EsitoOperazioneEnum.OK;
                 esito.descrizione = "Connessione già effettuata.";
                 return esito;
             }
@@ -159,11 +159,11 @@ namespace Postalizzazione.MailSenders
                     // credentials of its own.
                     return await ConnectAsync(pCancellationToken);
                 }
-                return new CEsitoOperazione("Connessione già effettuata.", EsitoOperazioneEnum.Eseguita);
+                return new CEsitoOperazione("Connessione già effettuata.", EsitoOperazioneEnum.OK);
             }
             catch (Exception ex)
             {
-                return new CEsitoOperazione("Errore di connessione durante l'autenticazione", EsitoOperazioneEnum.Errore, TipoErroreEnum.Nessuno, ex.Message);
+                return new CEsitoOperazione("Errore di connessione durante l'autenticazione", EsitoOperazioneEnum.ERRORE, TipoErroreEnum.Nessuno, ex.Message);
             }
         }
 
@@ -210,7 +210,7 @@ namespace Postalizzazione.MailSenders
                             }
                             else
                             {
-                                esitoInvio.AggiungiSottoEsito(new CEsitoOperazione("Copia del messaggio non supportata dal Mail Sender", EsitoOperazioneEnum.Avviso));
+                                esitoInvio.AggiungiSottoEsito(new CEsitoOperazione("Copia del messaggio non supportata dal Mail Sender", EsitoOperazioneEnum.AVVISO));
                             }
                         }
                     }

@@ -126,7 +126,7 @@ namespace Postalizzazione.MailSenders {
                                                         .Build();
                 });
                 this.LastConnection = DateTime.Now;
-                risultato.esito = EsitoOperazioneEnum.COMPLETATO;
+                risultato.esito = EsitoOperazioneEnum.OK;
                 risultato.descrizione = "Connessione effettuata con successo.";
             } catch (Exception ex) {
                 risultato.AssegnaEsitoDaEccezione(ex);
@@ -171,7 +171,7 @@ namespace Postalizzazione.MailSenders {
                 } catch (MsalException ex) {
                     risultato.AssegnaEsitoDaEccezione(ex, "Errore nell'acquisizione interattiva del Token: ");
                 } catch (OperationCanceledException) {
-                    risultato.AssegnaEsito(EsitoOperazioneEnum.ANNULLATO, TipoErroreEnum.PROCEDURALE, "Operazione di autenticazione annullata per timeout o chiusura del browser.", "");
+                    risultato.AssegnaEsito(EsitoOperazioneEnum.ERRORE, TipoErroreEnum.Generico, "Operazione di autenticazione annullata per timeout o chiusura del browser.", "");
                 } catch (Exception ex) {
                     risultato.AssegnaEsitoDaEccezione(ex, "Errore nell'acquisizione interattiva del Token: ");
                 }
@@ -278,7 +278,7 @@ namespace Postalizzazione.MailSenders {
                 };
                 await Client.Users[Postalizzatore.Licenza.IndirizzoEmail.Indirizzo].SendMail.PostAsync(requestBody, cancellationToken: CUtilities.GetCancellationToken(pCancellationToken));
                 risultato.descrizione = "Email inviata con successo.";
-                risultato.esito = EsitoOperazioneEnum.COMPLETATO;
+                risultato.esito = EsitoOperazioneEnum.OK;
             } catch (Exception ex) {
                 risultato.AssegnaEsitoDaEccezione(ex);
             }
@@ -339,7 +339,7 @@ namespace Postalizzazione.MailSenders {
                 if (fetchedEmails?.Value is not null && fetchedEmails.Value.Count > 0) {
                     pRisultato.datoAggiuntivo = this.EmailConverter.ToResponseDettagliInvio(fetchedEmails.Value, pIdInvio);
                 } else {
-                    pRisultato.esito = EsitoOperazioneEnum.NON_TROVATO;
+                    pRisultato.esito = EsitoOperazioneEnum.ERRORE;
                     pRisultato.descrizione = ClassiStatiche.CMessaggi.NoMailFound(pIdInvio);
                 }
             } catch (Exception ex) {
@@ -391,7 +391,7 @@ namespace Postalizzazione.MailSenders {
             if ((pRisultato.datoAggiuntivo as CFlussiInviati).Flussi.Count > 0) {
                 pRisultato.descrizione = $"Trovate {fetchedEmails.Value.Count} email inviate.";
             } else {
-                pRisultato.esito = EsitoOperazioneEnum.NESSUN_DATO;
+                pRisultato.esito = EsitoOperazioneEnum.AVVISO;
                 pRisultato.descrizione = "Nessun invio mail trovato con i criteri specificati.";
             }
             return pRisultato;

@@ -10,9 +10,8 @@ using System.Web;
 using MailKit.Net.Imap;
 using MailKit.Net.Smtp;
 using MailKit.Security;
-using Postalizzatore.Licenza;
 using Postalizzazione.ClassiStatiche;
-using DalriNixCommon;
+using TMaxCommon;
 
 namespace Postalizzazione.MailSenders
 {
@@ -22,6 +21,7 @@ namespace Postalizzazione.MailSenders
     ///   Viene impostato quando occorrono delle richieste di refresh dell'access token.
     /// </summary>
     private bool RefreshTokenState = false;
+    private Postalizzazione.OggettiPerFlusso.Entità.CIndirizzoEmail IndirizzoEmail => Postalizzatore.Licenza.IndirizzoEmail;
     public string AppId { get; set; }
     public string AppSecret { get; set; }
     internal string Scope { get; set; }
@@ -174,7 +174,7 @@ namespace Postalizzazione.MailSenders
       catch (InvalidOperationException ex) when (ex.Message.Contains("already authenticated"))
       {
         esito.descrizione = "Autenticazione già effettuata.";
-        esito.esito = EsitoOperazioneEnum.ESEGUITO;
+        esito.esito = EsitoOperazioneEnum.OK;
       }
       catch (AuthenticationException authEx)
       {

@@ -6,20 +6,13 @@ using MailKit.Net.Smtp;
 using MailKit.Search;
 using MimeKit;
 using Postalizzazione.ClassiStatiche;
-using Postalizzazione.OggettiPerFlusso.Configurazioni;
 using Postalizzazione.OggettiPerFlusso.Emails;
-using Postalizzazione.OggettiPerFlusso.Flusso;
 using Postalizzazione.OggettiPerFlusso.Invii;
-using Postalizzazione.OggettiPerFlusso.Logs;
-using Postalizzazione.OggettiPerFlusso.Subappaltatori;
-using Postalizzazione.OggettiPerFlusso.Timbri;
 using Postalizzazione.ResponsesUnificate;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using DalriNixCommon;
-using DalriNixLabCommon;
-using DalriNixLabCommon.Log;
+using TMaxCommon;
 using Utilities = Postalizzazione.ClassiStatiche.CUtilities;
 using EmailAddress = Postalizzazione.OggettiPerFlusso.Entità.CIndirizzoEmail;
 
@@ -129,7 +122,7 @@ namespace Postalizzazione.MailSenders
             {
                 // A missing IMAP configuration gives NonEseguita, not an error, because IMAP is
                 // optional for sending.
-                esitoImap.esito = EsitoOperazioneEnum.NonEseguita;
+                esitoImap.esito = EsitoOperazioneEnum.AVVISO;
                 esitoImap.descrizione = "Impossibile connettere Imap: non sono stati definiti i parametri di connessione.";
             }
 
@@ -148,7 +141,7 @@ namespace Postalizzazione.MailSenders
             try
             {
                 await SmtpClient.ConnectAsync(Host, Port, ToMailKitSecureSocketOptions(Protocol), pCancellationToken.GetCancellationToken());
-                risultato.esito = EsitoOperazioneEnum.Ok;
+                risultato.esito = EsitoOperazioneEnum.OK;
             }
             catch (SocketException skEx)
             {
@@ -198,7 +191,7 @@ namespace Postalizzazione.MailSenders
                 await SmtpClient.SendAsync(pEmailMessage as MimeMessage, pCancellationToken.GetCancellationToken());
 
                 risultato.descrizione = "Email inviata con successo.";
-                risultato.esito = EsitoOperazioneEnum.Ok;
+                risultato.esito = EsitoOperazioneEnum.OK;
             }
             catch (Exception ex)
             {
@@ -351,7 +344,7 @@ namespace Postalizzazione.MailSenders
             // read back.
             if (!IsImapConfigured())
             {
-                pRisultato.esito = EsitoOperazioneEnum.NonEseguita;
+                pRisultato.esito = EsitoOperazioneEnum.AVVISO;
                 pRisultato.descrizione = "Impossibile connettere Imap: non sono stati definiti i parametri di connessione.";
                 return pRisultato;
             }
@@ -384,7 +377,7 @@ namespace Postalizzazione.MailSenders
             }
             catch (ArgumentException) // sollevata da sentFolder.GetMessageAsync se nessun messaggio trovato
             {
-                pRisultato.esito = EsitoOperazioneEnum.ParametroMancante;
+                pRisultato.esito = EsitoOperazioneEnum.ERRORE;
                 pRisultato.descrizione = CMessaggi.NoMailFound(pIdInvio);
             }
             catch (Exception ex)
@@ -417,7 +410,7 @@ namespace Postalizzazione.MailSenders
         {
             if (!IsImapConfigured())
             {
-                pRisultato.esito = EsitoOperazioneEnum.NonEseguita;
+                pRisultato.esito = EsitoOperazioneEnum.AVVISO;
                 pRisultato.descrizione = "Impossibile connettere Imap: non sono stati definiti i parametri di connessione.";
                 return pRisultato;
             }
@@ -452,7 +445,7 @@ namespace Postalizzazione.MailSenders
                 if (uids.Count == 0)
                 {
                     // An empty result gives NonEseguita, not Ok.
-                    pRisultato.esito = EsitoOperazioneEnum.NonEseguita;
+                    pRisultato.esito = EsitoOperazioneEnum.AVVISO;
                     pRisultato.descrizione = "Nessun invio mail trovato con i criteri specificati.";
 
                     return pRisultato;
@@ -469,7 +462,7 @@ namespace Postalizzazione.MailSenders
                     ((CFlussiInviati)pRisultato.datoAggiuntivo).Flussi.Add(EmailConverter.ToResponseStatoInvio(emailMessage, idInvio));
                 }
 
-                pRisultato.esito = EsitoOperazioneEnum.Ok;
+                pRisultato.esito = EsitoOperazioneEnum.OK;
                 pRisultato.descrizione = $"Trovate {uids.Count} email inviate.";
             }
             catch (FolderNotFoundException fntfex)

@@ -13,7 +13,6 @@ using Microsoft.Extensions.Logging;
 using RalneVel;
 using TMaxCommon;
 using Postalizzazione.ClassiStatiche;
-using Postalizzazione.DBTables;
 using Postalizzazione.Licenze;
 using Postalizzazione.OggettiPerFlusso.Destinatari;
 using Postalizzazione.OggettiPerFlusso.Invii;
@@ -161,7 +160,7 @@ namespace Postalizzazione.MultiDialogo
             string urlLogin = UrlLogin + "?frUsername=" + licenza!.Username + "&frPassword_md5=" + licenza!.Password.CalcolaMD5();
             return Task.FromResult(new CEsitoOperazione()
             {
-                esito = EsitoOperazioneEnum.Positivo,
+                esito = EsitoOperazioneEnum.OK,
                 datoAggiuntivo = urlLogin
             });
         }
@@ -179,7 +178,7 @@ namespace Postalizzazione.MultiDialogo
         {
             SessionData = null;
             Logger.LogInformation("Invalidato accesso al servizio di postalizzazione.");
-            return new CEsitoOperazione(EsitoOperazioneEnum.Positivo, "Invalidato accesso al servizio di postalizzazione.")
+            return new CEsitoOperazione(EsitoOperazioneEnum.OK, "Invalidato accesso al servizio di postalizzazione.")
             {
                 titolo = "Revoca Autorizzazione Postalizzatore"
             };
@@ -192,7 +191,7 @@ namespace Postalizzazione.MultiDialogo
         /// <returns>CEsitoOperazione</returns>
         private async Task<CEsitoOperazione> CaricaDatiSubUsersAsync(System.Threading.CancellationTokenSource? pCancellationToken = null)
         {
-            CEsitoOperazione risultato = new CEsitoOperazione("CaricaDatiSubUsers", EsitoOperazioneEnum.Positivo, TipoErroreEnum.Nessuno, "");
+            CEsitoOperazione risultato = new CEsitoOperazione("CaricaDatiSubUsers", EsitoOperazioneEnum.OK, TipoErroreEnum.Nessuno, "");
 
             // The sub-user list is loaded once per client instance and nothing here clears it, so
             // later changes on the server are not seen.
@@ -202,7 +201,7 @@ namespace Postalizzazione.MultiDialogo
                 return risultato;
             }
 
-            CApiRequest callRequest = CUtilities.PreparaRichiestaApi(EndPointGetSubUsers, MetodoHttpEnum.GET, authenticationHeader: AuthenticationHeader);
+            CApiRequest callRequest = CUtilities.PreparaRichiestaApi(EndPointGetSubUsers, MetodoHttpEnum.Get, authenticationHeader: AuthenticationHeader);
             CApiResponse<MultiDialogo.ApiResponse.CUsersInfoResponse> callResponse = await SendAsync<MultiDialogo.ApiResponse.CUsersInfoResponse>(callRequest);
 
             if (!callResponse.IsResponseValida())
@@ -218,11 +217,11 @@ namespace Postalizzazione.MultiDialogo
 
         internal async Task<CEsitoOperazione> SetUserIdUrlAsync(string? pClienteFatturazione, System.Threading.CancellationTokenSource? pCancellationToken = null)
         {
-            CEsitoOperazione risultato = new CEsitoOperazione("SetUserIdUrl", EsitoOperazioneEnum.Positivo, TipoErroreEnum.Nessuno, "");
+            CEsitoOperazione risultato = new CEsitoOperazione("SetUserIdUrl", EsitoOperazioneEnum.OK, TipoErroreEnum.Nessuno, "");
 
             if (string.IsNullOrEmpty(pClienteFatturazione))
             {
-                risultato.esito = EsitoOperazioneEnum.Errore;
+                risultato.esito = EsitoOperazioneEnum.ERRORE;
                 risultato.descrizione = "Cliente di fatturazione non specificato.";
                 return risultato;
             }
@@ -244,9 +243,9 @@ namespace Postalizzazione.MultiDialogo
             }
             else
             {
-                risultato.esito = EsitoOperazioneEnum.Errore;
+                risultato.esito = EsitoOperazioneEnum.ERRORE;
                 risultato.descrizione = "Nessuna corrispondenza trovata per codice fiscale condominio: " + pClienteFatturazione;
-                risultato.codiceErrore = TipoErroreEnum.Codice_errore_generico;
+                risultato.codiceErrore = TipoErroreEnum.Generico;
             }
 
             return risultato;
@@ -258,9 +257,9 @@ namespace Postalizzazione.MultiDialogo
         /// </summary>
         internal async Task<CEsitoOperazione> GetAuthorizationUuidAsync(System.Threading.CancellationTokenSource? pCancellationToken = null)
         {
-            CEsitoOperazione risultato = new CEsitoOperazione("GetAuthorizationUuid", EsitoOperazioneEnum.Positivo, TipoErroreEnum.Nessuno, "");
+            CEsitoOperazione risultato = new CEsitoOperazione("GetAuthorizationUuid", EsitoOperazioneEnum.OK, TipoErroreEnum.Nessuno, "");
 
-            CApiRequest callRequest = CUtilities.PreparaRichiestaApi(String.Format(EndPointGetAuthorizationUuid, UserIdUrl), MetodoHttpEnum.GET);
+            CApiRequest callRequest = CUtilities.PreparaRichiestaApi(String.Format(EndPointGetAuthorizationUuid, UserIdUrl), MetodoHttpEnum.Get);
             CApiResponse<MultiDialogo.ApiResponse.CAuthorizationUuidResponse> callResponse = await SendAsync<MultiDialogo.ApiResponse.CAuthorizationUuidResponse>(callRequest);
             if (callResponse.IsResponseValida())
             {
@@ -269,7 +268,7 @@ namespace Postalizzazione.MultiDialogo
                 risultato.identificativo = callResponse.Dati!.data.FirstOrDefault()?.uuid;
                 if (string.IsNullOrEmpty(risultato.identificativo))
                 {
-                    risultato.esito = EsitoOperazioneEnum.Errore;
+                    risultato.esito = EsitoOperazioneEnum.ERRORE;
                     risultato.descrizione = "Autorizzazione mancante";
                 }
                 else
@@ -289,9 +288,9 @@ namespace Postalizzazione.MultiDialogo
         /// </summary>
         internal async Task<CEsitoOperazione> GetLoghiApiAsync(System.Threading.CancellationTokenSource? pCancellationToken = null)
         {
-            CEsitoOperazione risultato = new CEsitoOperazione("GetLoghiApi", EsitoOperazioneEnum.Positivo, TipoErroreEnum.Nessuno, "");
+            CEsitoOperazione risultato = new CEsitoOperazione("GetLoghiApi", EsitoOperazioneEnum.OK, TipoErroreEnum.Nessuno, "");
 
-            CApiRequest callRequest = CUtilities.PreparaRichiestaApi(EndPointLoghi, MetodoHttpEnum.GET);
+            CApiRequest callRequest = CUtilities.PreparaRichiestaApi(EndPointLoghi, MetodoHttpEnum.Get);
             CApiResponse<MultiDialogo.ApiResponse.CLogoResponse> callResponse = await SendAsync<MultiDialogo.ApiResponse.CLogoResponse>(callRequest);
             if (callResponse.IsResponseValida())
             {
@@ -309,9 +308,9 @@ namespace Postalizzazione.MultiDialogo
         /// </summary>
         internal async Task<CEsitoOperazione> GetSmsAliasApiAsync(System.Threading.CancellationTokenSource? pCancellationToken = null)
         {
-            CEsitoOperazione risultato = new CEsitoOperazione("GetSmsAliasApi", EsitoOperazioneEnum.Positivo, TipoErroreEnum.Nessuno, "");
+            CEsitoOperazione risultato = new CEsitoOperazione("GetSmsAliasApi", EsitoOperazioneEnum.OK, TipoErroreEnum.Nessuno, "");
 
-            CApiRequest callRequest = CUtilities.PreparaRichiestaApi(EndPointSmsAliases, MetodoHttpEnum.GET);
+            CApiRequest callRequest = CUtilities.PreparaRichiestaApi(EndPointSmsAliases, MetodoHttpEnum.Get);
             CApiResponse<MultiDialogo.ApiResponse.CSmsAliasesResponse> callResponse = await SendAsync<MultiDialogo.ApiResponse.CSmsAliasesResponse>(callRequest);
             if (callResponse.IsResponseValida())
             {
@@ -329,9 +328,9 @@ namespace Postalizzazione.MultiDialogo
         /// </summary>
         internal async Task<CEsitoOperazione> GetPhoneNumbersApiAsync(System.Threading.CancellationTokenSource? pCancellationToken = null)
         {
-            CEsitoOperazione risultato = new CEsitoOperazione("GetPhoneNumbersApi", EsitoOperazioneEnum.Positivo, TipoErroreEnum.Nessuno, "");
+            CEsitoOperazione risultato = new CEsitoOperazione("GetPhoneNumbersApi", EsitoOperazioneEnum.OK, TipoErroreEnum.Nessuno, "");
 
-            CApiRequest callRequest = CUtilities.PreparaRichiestaApi(EndPointMobileNumbers, MetodoHttpEnum.GET);
+            CApiRequest callRequest = CUtilities.PreparaRichiestaApi(EndPointMobileNumbers, MetodoHttpEnum.Get);
             CApiResponse<MultiDialogo.ApiResponse.CPhoneNumbersResponse> callResponse = await SendAsync<MultiDialogo.ApiResponse.CPhoneNumbersResponse>(callRequest);
             if (callResponse.IsResponseValida())
             {
@@ -440,7 +439,7 @@ namespace Postalizzazione.MultiDialogo
 
             // Login and refresh requests are built with the false flag passed here, unlike the
             // other calls.
-            CApiRequest callRequest = CUtilities.PreparaRichiestaApi(pEndPoint, MetodoHttpEnum.POST, loginCredentials, false);
+            CApiRequest callRequest = CUtilities.PreparaRichiestaApi(pEndPoint, MetodoHttpEnum.Post, loginCredentials, false);
             return callRequest;
         }
         #endregion
@@ -450,9 +449,9 @@ namespace Postalizzazione.MultiDialogo
         /// </summary>
         internal async Task<CEsitoOperazione> CreaUploadSessionAsync(System.Threading.CancellationTokenSource? pCancellationToken = null)
         {
-            CEsitoOperazione risultato = new CEsitoOperazione("CreaUploadSession", EsitoOperazioneEnum.Positivo, TipoErroreEnum.Nessuno, "");
+            CEsitoOperazione risultato = new CEsitoOperazione("CreaUploadSession", EsitoOperazioneEnum.OK, TipoErroreEnum.Nessuno, "");
 
-            CApiRequest callRequest = CUtilities.PreparaRichiestaApi(String.Format(EndPointUploadSessions, UserIdUrl), MetodoHttpEnum.POST, new { data = new { } });
+            CApiRequest callRequest = CUtilities.PreparaRichiestaApi(String.Format(EndPointUploadSessions, UserIdUrl), MetodoHttpEnum.Post, new { data = new { } });
             CApiResponse<MultiDialogo.ApiResponse.CBaseResponse<MultiDialogo.ApiResponse.CBaseData>> callResponse = await SendAsync<MultiDialogo.ApiResponse.CBaseResponse<MultiDialogo.ApiResponse.CBaseData>>(callRequest);
             if (callResponse.IsResponseValida())
             {
@@ -467,7 +466,7 @@ namespace Postalizzazione.MultiDialogo
 
         internal async Task<CEsitoOperazione> UploadAllegatiAsync(List<string> pListaPercorsi, string pUploadSessionId, System.Threading.CancellationTokenSource? pCancellationToken = null)
         {
-            CEsitoOperazione risultato = new CEsitoOperazione("UploadAllegati", EsitoOperazioneEnum.Positivo, TipoErroreEnum.Nessuno, "");
+            CEsitoOperazione risultato = new CEsitoOperazione("UploadAllegati", EsitoOperazioneEnum.OK, TipoErroreEnum.Nessuno, "");
             Dictionary<string, string> idAllegati = new();
             // Files are uploaded one by one, and the first failure ends the loop. Ids of files
             // already uploaded are not returned in that case.
@@ -489,7 +488,7 @@ namespace Postalizzazione.MultiDialogo
 
         public async Task<CEsitoOperazione> SendDataAsync(object pDaInviare, System.Threading.CancellationTokenSource? pCancellationToken = null)
         {
-            CEsitoOperazione risultato = new CEsitoOperazione("Invio flusso", EsitoOperazioneEnum.Positivo, TipoErroreEnum.Nessuno, "");
+            CEsitoOperazione risultato = new CEsitoOperazione("Invio flusso", EsitoOperazioneEnum.OK, TipoErroreEnum.Nessuno, "");
 
             try
             {
@@ -506,7 +505,7 @@ namespace Postalizzazione.MultiDialogo
                     ? new { data = new { attributes = datiInvio.DatiSms!.data.attributes } }
                     : new { data = new { attributes = datiInvio.DatiEmailPostale!.data.attributes } };
 
-                CApiRequest callRequest = CUtilities.PreparaRichiestaApi(callUrl, MetodoHttpEnum.POST, body, authenticationHeader: AuthenticationHeader);
+                CApiRequest callRequest = CUtilities.PreparaRichiestaApi(callUrl, MetodoHttpEnum.Post, body, authenticationHeader: AuthenticationHeader);
 
                 // Submissions can carry large payloads, so they use the configurable
                 // TimeoutInvioInSecondi instead of the default timeout.
@@ -528,14 +527,14 @@ namespace Postalizzazione.MultiDialogo
                         if (string.IsNullOrEmpty(erroreDeserializzato.source.intents.First().subject.queueUuid))
                         {
                             // Errore grave con LockedQueue (Errore codice etichetta)
-                            risultato.esito = EsitoOperazioneEnum.Errore;
+                            risultato.esito = EsitoOperazioneEnum.ERRORE;
                             risultato.descrizione = erroreDeserializzato.source.intents.First().code; // TICKET MD C155_02159451 - Recuperare solo l'enumerato del solo errore (no etichetta e no descrizione)
                             risultato.AggiungiSottoEsito(callResponseFlussoInviato.EsitoOperazione, true);
                         }
                         else
                         {
                             // Esito != Positivo perché flusso è bloccato --> Settare id invio
-                            risultato.esito = EsitoOperazioneEnum.Warning;
+                            risultato.esito = EsitoOperazioneEnum.AVVISO;
                             risultato.identificativo = erroreDeserializzato.source.intents.First().subject.queueUuid;
                             risultato.titolo += SEPARATORE_LABEL + erroreDeserializzato.title;
                             risultato.descrizione = erroreDeserializzato.detail;
@@ -664,7 +663,7 @@ namespace Postalizzazione.MultiDialogo
         {
             var pRisultato = new CEsitoOperazione() { datoAggiuntivo = new CResponseDettagliInvio() };
 
-            CApiRequest callRequest = CUtilities.PreparaRichiestaApi(string.Format(EndPointGetDettagliFlusso, pInvioId), MetodoHttpEnum.GET, authenticationHeader: AuthenticationHeader);
+            CApiRequest callRequest = CUtilities.PreparaRichiestaApi(string.Format(EndPointGetDettagliFlusso, pInvioId), MetodoHttpEnum.Get, authenticationHeader: AuthenticationHeader);
 
             try
             {
@@ -717,7 +716,7 @@ namespace Postalizzazione.MultiDialogo
                     }
 
                     response.IdInvio = pInvioId;
-                    pRisultato.esito = EsitoOperazioneEnum.Positivo;
+                    pRisultato.esito = EsitoOperazioneEnum.OK;
                 }
             }
             catch (Exception exc)
@@ -731,7 +730,7 @@ namespace Postalizzazione.MultiDialogo
         {
             var pRisultato = new CEsitoOperazione { datoAggiuntivo = new CResponseDettagliInvio() };
 
-            var callRequest = CUtilities.PreparaRichiestaApi(string.Concat(string.Format(EndPointGetFlussiSms, UserIdUrl), "/", pInvioId), MetodoHttpEnum.GET, authenticationHeader: AuthenticationHeader);
+            var callRequest = CUtilities.PreparaRichiestaApi(string.Concat(string.Format(EndPointGetFlussiSms, UserIdUrl), "/", pInvioId), MetodoHttpEnum.Get, authenticationHeader: AuthenticationHeader);
             try
             {
                 Logger.LogDebug($"Richiesta per flusso Sms {pInvioId} - {DateTime.Now}.");
@@ -766,7 +765,7 @@ namespace Postalizzazione.MultiDialogo
                     }
 
                     response.IdInvio = pInvioId;
-                    pRisultato.esito = EsitoOperazioneEnum.Positivo;
+                    pRisultato.esito = EsitoOperazioneEnum.OK;
                 }
             }
             catch (Exception exc)
@@ -778,7 +777,7 @@ namespace Postalizzazione.MultiDialogo
 
         private async Task<CEsitoOperazione> GetFlussiInviatiGenericoAsync<TResponse, TItem>(ConcurrentBag<CResponseStatoInvio> pFlussiInviati, string pOperazione, string pEndpoint, Func<eStatoInvio?, string?> pDelegatoCodificaStatoInvio, Func<TResponse, IReadOnlyList<TItem>> pDelegatoGetItems, Func<TItem, CEsitoOperazione, CResponseStatoInvio?> pDelegatoProcessItem, DateTime? pDal = null, DateTime? pAl = null, eStatoInvio? pStato = null, string? pTipoCanale = null, System.Threading.CancellationTokenSource? pCancellationToken = null)
         {
-            CEsitoOperazione risultato = new CEsitoOperazione(pOperazione, EsitoOperazioneEnum.Positivo, TipoErroreEnum.Nessuno, "");
+            CEsitoOperazione risultato = new CEsitoOperazione(pOperazione, EsitoOperazioneEnum.OK, TipoErroreEnum.Nessuno, "");
             try
             {
                 // Mappa lo stato utilizzato dalla nostra API alla stringa corrispondente
@@ -786,7 +785,7 @@ namespace Postalizzazione.MultiDialogo
 
                 // Creiamo la richiesta per ottenere i flussi
                 var callOffset = 0;
-                CApiRequest callRequest = CUtilities.PreparaRichiestaApi(pEndpoint, MetodoHttpEnum.GET, authenticationHeader: AuthenticationHeader);
+                CApiRequest callRequest = CUtilities.PreparaRichiestaApi(pEndpoint, MetodoHttpEnum.Get, authenticationHeader: AuthenticationHeader);
                 // The list calls use a fixed 60-second timeout that does not depend on
                 // TimeoutInvioInSecondi, because paging can take several round trips.
                 callRequest.Timeout = TimeSpan.FromSeconds(60); // Timeout di 1 minuto
@@ -907,7 +906,7 @@ namespace Postalizzazione.MultiDialogo
             // Solo per il canale cartaceo non è stata selezionata alcuna tipologia di questo canale o selezionata E' filtrata solo in locale
             if (pTipoCanale is null || pTipoCanale is eTipoCanale.Sconosciuto || pTipoCanale is eTipoCanale.Email || pTipoCanale is eTipoCanale.Postale)
                 foreach (string? codCanaleApi in CodificaCanaleInvio(pTipoCanale) ?? [null])
-                    tasks.Add(GetFlussiInviatiGenericoAsync<MultiDialogo.ApiResponse.StatoInviiResponse, MultiDialogo.ApiResponse.StatoInvio>(flussiInviatiBag, "GetFlussiDocumentaliInviati" + (codCanaleApi != null ? " - per canale " + codCanaleApi : ""), string.Format(EndPointGetFlussi, UserIdUrl), (stato) => { return stato.HasValue ? _statoInvioDocumentaliMapper.CodificaEnum(stato.Value) : null; }, (response) => response.data, (item, res) =>
+                    tasks.Add(GetFlussiInviatiGenericoAsync<MultiDialogo.ApiResponse.StatoInviiResponse, MultiDialogo.ApiResponse.StatoInvio>(flussiInviatiBag, "GetFlussiDocumentaliInviati" + (codCanaleApi != null ? " - per canale " + codCanaleApi : ""), string.Format(EndPointGetFlussi, UserIdUrl), (stato) => { return stato.HasValue ? (string)_statoInvioDocumentaliMapper.CodificaEnum(stato.Value) : null; }, (response) => response.data, (item, res) =>
                     {
                         eStatoInvio state = _statoInvioDocumentaliMapper.DecodificaEnum(item.status, item.messagesStatusCount);
                         // The state filter is applied again on the client against the decoded
@@ -941,7 +940,7 @@ namespace Postalizzazione.MultiDialogo
 
             // Richiesta Sms potendo filtrare anche su questo tipo di canale 
             if (pTipoCanale is null || pTipoCanale is eTipoCanale.Sconosciuto || pTipoCanale is eTipoCanale.Sms)
-                tasks.Add(GetFlussiInviatiGenericoAsync<MultiDialogo.ApiResponses.StatoInviiSmsData, MultiDialogo.ApiResponses.StatoInviiSmsData.Data>(flussiInviatiBag, "GetFlussiSmsInviati", string.Format(EndPointGetFlussiSms, UserIdUrl), (stato) => { return stato.HasValue ? _statoInvioSmsMapper.CodificaEnum(stato.Value) : null; }, (response) => response.data, (item, res) =>
+                tasks.Add(GetFlussiInviatiGenericoAsync<MultiDialogo.ApiResponses.StatoInviiSmsData, MultiDialogo.ApiResponses.StatoInviiSmsData.Data>(flussiInviatiBag, "GetFlussiSmsInviati", string.Format(EndPointGetFlussiSms, UserIdUrl), (stato) => { return stato.HasValue ? (string)_statoInvioSmsMapper.CodificaEnum(stato.Value) : null; }, (response) => response.data, (item, res) =>
                 {
                     eStatoInvio state = _statoInvioSmsMapper.DecodificaEnum(item.attributes.report.status, item.attributes.recipients);
                     if (pStato is not null && pStato != eStatoInvio.ND && pStato != state)
@@ -1051,7 +1050,7 @@ namespace Postalizzazione.MultiDialogo
 
                 foreach (string sottoEsito in sottoEsiti)
                 {
-                    response.EsitoOperazione.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.Errore, sottoEsito), true);
+                    response.EsitoOperazione.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, sottoEsito), true);
                 }
             }
             catch (Exception ex)
@@ -1070,7 +1069,7 @@ namespace Postalizzazione.MultiDialogo
             string encodedFile = GetFileBase64(pPercorsoFile, "application/" + Path.GetExtension(pPercorsoFile).Replace(".", ""));
 
             CApiRequest callRequest = CUtilities.PreparaRichiestaApi(String.Format(EndPointUploadAllegato, UserIdUrl, pUploadSessionId),
-                MetodoHttpEnum.POST,
+                MetodoHttpEnum.Post,
                 new
                 {
                     data = new

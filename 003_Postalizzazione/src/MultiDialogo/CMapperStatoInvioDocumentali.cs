@@ -1,4 +1,4 @@
-using Postalizzazione.MultiDialogo.ApiResponse.StatoInvio;
+using static Postalizzazione.MultiDialogo.ApiResponse.StatoInvio;
 using Postalizzazione.OggettiPerFlusso;
 using System;
 using System.Collections.Generic;

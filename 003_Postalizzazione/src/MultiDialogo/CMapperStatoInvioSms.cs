@@ -1,4 +1,4 @@
-using Postalizzazione.MultiDialogo.ApiResponses.StatoInviiSmsData.Attributes;
+using static Postalizzazione.MultiDialogo.ApiResponses.StatoInviiSmsData.Attributes;
 using Postalizzazione.OggettiPerFlusso.Invii;
 using System;
 using System.Collections.Generic;

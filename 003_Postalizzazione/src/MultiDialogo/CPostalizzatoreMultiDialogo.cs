@@ -4,6 +4,7 @@ using Postalizzazione.ClassiStatiche;
 using Postalizzazione.Licenze;
 using Postalizzazione.MultiDialogo.ApiResponse;
 using Postalizzazione.Notifiers;
+using Postalizzazione.OggettiPerFlusso;
 using Postalizzazione.OggettiPerFlusso.Destinatari;
 using Postalizzazione.OggettiPerFlusso.Documenti;
 using Postalizzazione.OggettiPerFlusso.Entità;
@@ -27,7 +28,7 @@ namespace Postalizzazione.MultiDialogo
         public override List<string> EstensioniFileGestite => [".pdf"];
         public override List<eTipoNotifica> NotificheSupportate => [eTipoNotifica.Email];
         public override List<Enum> InviiConNotifiche => [TipoEmail.Certificata, Affrancatura.Raccomandata, Affrancatura.Raccomandata1, Affrancatura.RaccomandataAR, Affrancatura.Raccomandata1AR, Affrancatura.Prioritaria4, Affrancatura.MultiBox];
-        public override List<Invii.eStatoInvio> StatiNonDisponibili => [Invii.eStatoInvio.DaValidare];
+        public override List<eStatoInvio> StatiNonDisponibili => [eStatoInvio.DaValidare];
         public override bool PrevedeFatturazione { get; protected set; } = true;
 
         bool IPostalizzatoreCartaceo.EnsureSameSet => true;
@@ -205,7 +206,7 @@ namespace Postalizzazione.MultiDialogo
             // or email/postal data, never both. A mixed batch would silently lose one kind.
             if ((pFlusso.GetInvii<CInvioEmail>().Count + pFlusso.GetInvii<CInvioPostale>().Count > 0) && pFlusso.GetInvii<CInvioSMS>().Count > 0)
             {
-                result.AggiungiSottoEsito(new(EsitoOperazioneEnum.AttenzioneDatiMancanti, "Non è possibile avere nello stesso flusso invii sia email/postali che sms."), true);
+                result.AggiungiSottoEsito(new(EsitoOperazioneEnum.ERRORE, "Non è possibile avere nello stesso flusso invii sia email/postali che sms."), true);
             }
 
             return result;
@@ -221,7 +222,7 @@ namespace Postalizzazione.MultiDialogo
             if (invioSMS != null)
             {
                 if (string.IsNullOrEmpty(invioSMS.Flusso.Descrizione))
-                    result.AggiungiSottoEsito(new(EsitoOperazioneEnum.AttenzioneDatiMancanti, CMessaggi.DatoObbligatorioMancante(nameof(CInvioSMS), nameof(CFlusso.Descrizione), this.GetType().Name)), true);
+                    result.AggiungiSottoEsito(new(EsitoOperazioneEnum.ERRORE, CMessaggi.DatoObbligatorioMancante(nameof(CInvioSMS), nameof(CFlusso.Descrizione), this.GetType().Name)), true);
 
                 // Each recipient's text is measured after its keywords are substituted into it.
                 // For example, a 440-character template with a placeholder replaced by a
@@ -230,7 +231,7 @@ namespace Postalizzazione.MultiDialogo
                 // the previous one.
                 foreach (CDestinatario dest in invioSMS.Destinatari.Where(dest => dest.Keywords.Aggregate(new StringBuilder(invioSMS.Testo), (sb, kw) => sb.Replace(kw.Key, kw.Value)).Length > LIMITE_TESTO_SMS))
                 {
-                    result.AggiungiSottoEsito(new(EsitoOperazioneEnum.AttenzioneDatiMancanti, $"Il testo dell'SMS per il destinatario {dest.Identificativo} supera i {LIMITE_TESTO_SMS} caratteri, limite massimo previsto da MultiDialogo per messaggi SMS."), true);
+                    result.AggiungiSottoEsito(new(EsitoOperazioneEnum.ERRORE, $"Il testo dell'SMS per il destinatario {dest.Identificativo} supera i {LIMITE_TESTO_SMS} caratteri, limite massimo previsto da MultiDialogo per messaggi SMS."), true);
                 }
 
                 // Without an alias, the sender number is matched as-is against the numbers
@@ -238,7 +239,7 @@ namespace Postalizzazione.MultiDialogo
                 // present. A number with an alias bypasses this check.
                 if (string.IsNullOrEmpty(licenza.Telefono.Alias) && !licenza.Telefono.Numero.StartsWith('+'))
                 {
-                    result.AggiungiSottoEsito(new(EsitoOperazioneEnum.AttenzioneDatiMancanti, "Per MultiDialogo, se non si prevede di effettuare l'invio con un Alias Sms, è obbligatorio passare il numero di telefono del mittente col prefisso (\"+39\")."), true);
+                    result.AggiungiSottoEsito(new(EsitoOperazioneEnum.ERRORE, "Per MultiDialogo, se non si prevede di effettuare l'invio con un Alias Sms, è obbligatorio passare il numero di telefono del mittente col prefisso (\"+39\")."), true);
                 }
             }
 
@@ -249,13 +250,13 @@ namespace Postalizzazione.MultiDialogo
                 {
                     // This is only a warning. Print options are ignored rather than blocking the
                     // send.
-                    result.AggiungiSottoEsito(new(EsitoOperazioneEnum.AttenzioneControllare, "Sono presenti documenti che contengono opzioni di stampa, che non sono utilizzate per l'invio via MultiDialogo."), true);
+                    result.AggiungiSottoEsito(new(EsitoOperazioneEnum.AVVISO, "Sono presenti documenti che contengono opzioni di stampa, che non sono utilizzate per l'invio via MultiDialogo."), true);
                 }
                 // Payment slips are accepted only on postal sends. Slips on an email send are
                 // reported, not dropped.
                 if (invioDoc.Bollettini.Count > 0 && invioDoc is not CInvioPostale)
                 {
-                    result.AggiungiSottoEsito(new(EsitoOperazioneEnum.AttenzioneDatiMancanti, "Per MultiDialogo, l'invio dei bollettini è possibile solo mediante Invio Postale."), true);
+                    result.AggiungiSottoEsito(new(EsitoOperazioneEnum.ERRORE, "Per MultiDialogo, l'invio dei bollettini è possibile solo mediante Invio Postale."), true);
                 }
                 if (invioDoc is CInvioEmail invioMail)
                 {
@@ -267,7 +268,7 @@ namespace Postalizzazione.MultiDialogo
                         // the main address is ordinary email.
                         if (invioMail.Destinatari.Any(dest => ((CDestinatarioEmail)dest).Email.Tipo == TipoEmail.Certificata || dest.Notifiche.Email.Tipo == TipoEmail.Certificata))
                         {
-                            result.AggiungiSottoEsito(new(EsitoOperazioneEnum.AttenzioneDatiMancanti, "Per MultiDialogo è richiesto che, se vi sono destinatari con Pec, sia valido l'indirizzo Pec del Mittente."), true);
+                            result.AggiungiSottoEsito(new(EsitoOperazioneEnum.ERRORE, "Per MultiDialogo è richiesto che, se vi sono destinatari con Pec, sia valido l'indirizzo Pec del Mittente."), true);
                         }
                     }
                 }
@@ -279,7 +280,7 @@ namespace Postalizzazione.MultiDialogo
 
         internal async Task<CEsitoOperazione> PreparaInvioEmailPostale(CInvioMultiDialogoEmailPostale pOggettoPerInvio, CancellationTokenSource? pCancellationToken = null)
         {
-            var risultato = new CEsitoOperazione("Prepara invio Email/Postale", EsitoOperazioneEnum.Info, TipoErroreEnum.Nessuno);
+            var risultato = new CEsitoOperazione("Prepara invio Email/Postale", EsitoOperazioneEnum.OK, TipoErroreEnum.Nessuno);
             var apiClient = ((CApiClientMultiDialogo)PostalizationClient);
 
             //assegna logo
@@ -299,7 +300,7 @@ namespace Postalizzazione.MultiDialogo
                     var logo = ((List<CLogo>)logoResponse.datoAggiuntivo).Where(x => x.Nome == pOggettoPerInvio.data.attributes.options.postal.envelope.NomeLogo).FirstOrDefault();
                     if (logo == null)
                     {
-                        risultato.AggiungiSottoEsito(new(EsitoOperazioneEnum.AttenzioneDatiMancanti, CMessaggi.EntitàNonTrovataMultiDialogo("Logo", pOggettoPerInvio.data.attributes.options.postal.envelope.NomeLogo)), true);
+                        risultato.AggiungiSottoEsito(new(EsitoOperazioneEnum.ERRORE, CMessaggi.EntitàNonTrovataMultiDialogo("Logo", pOggettoPerInvio.data.attributes.options.postal.envelope.NomeLogo)), true);
                         return risultato;
                     }
                     else
@@ -362,7 +363,7 @@ namespace Postalizzazione.MultiDialogo
 
         internal async Task<CEsitoOperazione> PreparaInvioSms(CInvioMultiDialogoSms pOggettoPerInvio, CancellationTokenSource? pCancellationToken = null)
         {
-            CEsitoOperazione risultato = new CEsitoOperazione("Prepara invio Sms", EsitoOperazioneEnum.Info, TipoErroreEnum.Nessuno);
+            CEsitoOperazione risultato = new CEsitoOperazione("Prepara invio Sms", EsitoOperazioneEnum.OK, TipoErroreEnum.Nessuno);
 
             try
             {
@@ -382,7 +383,7 @@ namespace Postalizzazione.MultiDialogo
                         var alias = ((List<CAliasSms>)smsAliasResponse.datoAggiuntivo).FirstOrDefault(x => x.Alias == pOggettoPerInvio.data.attributes.sender.aliasSender);
                         if (alias == null)
                         {
-                            risultato.AggiungiSottoEsito(new(EsitoOperazioneEnum.AttenzioneDatiMancanti, CMessaggi.EntitàNonTrovataMultiDialogo("Alias Sms", pOggettoPerInvio.data.attributes.sender.aliasSender)), true);
+                            risultato.AggiungiSottoEsito(new(EsitoOperazioneEnum.ERRORE, CMessaggi.EntitàNonTrovataMultiDialogo("Alias Sms", pOggettoPerInvio.data.attributes.sender.aliasSender)), true);
                             return risultato;
                         }
                         else
@@ -407,7 +408,7 @@ namespace Postalizzazione.MultiDialogo
                         var phoneNumber = ((List<CPhoneNumber>)phoneNumberResponse.datoAggiuntivo).FirstOrDefault(x => x.Numero == pOggettoPerInvio.data.attributes.sender.phoneNumber);
                         if (phoneNumber == null)
                         {
-                            risultato.AggiungiSottoEsito(new(EsitoOperazioneEnum.AttenzioneDatiMancanti, CMessaggi.EntitàNonTrovataMultiDialogo("Numero di telefono", pOggettoPerInvio.data.attributes.sender.phoneNumber)), true);
+                            risultato.AggiungiSottoEsito(new(EsitoOperazioneEnum.ERRORE, CMessaggi.EntitàNonTrovataMultiDialogo("Numero di telefono", pOggettoPerInvio.data.attributes.sender.phoneNumber)), true);
                             return risultato;
                         }
                         else
@@ -432,7 +433,7 @@ namespace Postalizzazione.MultiDialogo
             if (oggettoPerInvio.TipoFatturazione == Postalizzazione.OggettiPerFlusso.TipoFatturareA.Condominio)
             {
                 var esito = await ((CApiClientMultiDialogo)PostalizationClient).SetUserIdUrlAsync(((CInvioMultiDialogo)pOggettoPerInvio).ClienteFatturazione, pCancellationToken);
-                if (esito.codiceErrore == TipoErroreEnum.TestoNegoziale) esito.esito = EsitoOperazioneEnum.AttenzioneDatiMancanti;
+                if (esito.codiceErrore == TipoErroreEnum.Generico) esito.esito = EsitoOperazioneEnum.AVVISO;
                 if (esito.IsErrore)
                     throw new Exception($"Errore impostazione userIdUrl per fatturazione a condominio {oggettoPerInvio.ClienteFatturazione}: {esito.descrizione}");
             }

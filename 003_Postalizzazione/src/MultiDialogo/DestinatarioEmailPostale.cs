@@ -1,4 +1,3 @@
-using GeoUtils;
 using MimeKit;
 using Postalizzazione.MultiDialogo.ApiResponse;
 using Postalizzazione.OggettiPerFlusso.Destinatari;

@@ -93,11 +93,11 @@ internal abstract class CNotifier
     /// </summary>
     internal CEsitoOperazione ValidaDatiNotifiche(CInvio pInvio)
     {
-        CEsitoOperazione lEsitoOp = new CEsitoOperazione("Validazione dati notifiche", EsitoOperazioneEnum.Ok, TipoErroreEnum.None, "");
+        CEsitoOperazione lEsitoOp = new CEsitoOperazione("Validazione dati notifiche", EsitoOperazioneEnum.OK, TipoErroreEnum.Nessuno, "");
 
         if (!pInvio.Notifica)
         {
-            lEsitoOp.AssegnaEsito(EsitoOperazioneEnum.Ok, TipoErroreEnum.None, $"Invio non configurato per notifiche, non verrà pertanto preparato alcun dato per le notifiche.", "");
+            lEsitoOp.AssegnaEsito(EsitoOperazioneEnum.OK, TipoErroreEnum.Nessuno, $"Invio non configurato per notifiche, non verrà pertanto preparato alcun dato per le notifiche.", "");
             return lEsitoOp;
         }
         
@@ -109,7 +109,7 @@ internal abstract class CNotifier
             {
                 if (lDest.Notifiche.Email.Tipo == TipoEmail.Certificata)
                 {
-                    lEsitoOp.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.Warning, "Invio Email: l'email di notifica del destinatario è una pec.")
+                    lEsitoOp.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.AVVISO, "Invio Email: l'email di notifica del destinatario è una pec.")
                     {
                         datoAggiuntivo = lDest.Identificativo
                     }, true);
@@ -118,7 +118,7 @@ internal abstract class CNotifier
                 // which skips null notification data.
                 if (lDest.Email.Equals(lDest.Notifiche.Email))
                 {
-                    lEsitoOp.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.Warning, "Invio Email: l'email di notifica del destinatario è uguale all'email di invio.")
+                    lEsitoOp.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.AVVISO, "Invio Email: l'email di notifica del destinatario è uguale all'email di invio.")
                     {
                         datoAggiuntivo = lDest.Identificativo
                     }, true);
@@ -139,12 +139,12 @@ internal abstract class CNotifier
     /// </summary>
     internal CEsitoOperazione PreparaNotifiche(CFlusso pFlusso, IEnumerable<object> pDestinatari)
     {
-        CEsitoOperazione lEsitoOp = new CEsitoOperazione("Preparazione notifiche invio", EsitoOperazioneEnum.Ok, TipoErroreEnum.None, "");
+        CEsitoOperazione lEsitoOp = new CEsitoOperazione("Preparazione notifiche invio", EsitoOperazioneEnum.OK, TipoErroreEnum.Nessuno, "");
 
         // Without any configuration nothing is prepared and the result is only a warning.
         if (Configurazioni.Count == 0)
         {
-            lEsitoOp.AssegnaEsito(EsitoOperazioneEnum.Warning, TipoErroreEnum.None, $"Nessuna configurazione di notifica definita", "");
+            lEsitoOp.AssegnaEsito(EsitoOperazioneEnum.AVVISO, TipoErroreEnum.Nessuno, $"Nessuna configurazione di notifica definita", "");
             return lEsitoOp;
         }
 
@@ -167,11 +167,11 @@ internal abstract class CNotifier
 
     protected CEsitoOperazione PreparaInvioNotifica<TDestinatario>(CInvio pInvio, CFlusso pFlusso, IEnumerable<object> pDestinatari) where TDestinatario : CDestinatario
     {
-        CEsitoOperazione lEsitoOp = new CEsitoOperazione($"Preparazione notifiche per invii di tipo {pInvio.GetType().Name}", EsitoOperazioneEnum.Ok, TipoErroreEnum.None, "");
+        CEsitoOperazione lEsitoOp = new CEsitoOperazione($"Preparazione notifiche per invii di tipo {pInvio.GetType().Name}", EsitoOperazioneEnum.OK, TipoErroreEnum.Nessuno, "");
 
         if (!pInvio.Notifica)
         {
-            lEsitoOp.AssegnaEsito(EsitoOperazioneEnum.Ok, TipoErroreEnum.None, $"Invio non configurato per notifiche", "");
+            lEsitoOp.AssegnaEsito(EsitoOperazioneEnum.OK, TipoErroreEnum.Nessuno, $"Invio non configurato per notifiche", "");
             return lEsitoOp;
         }
 
@@ -179,14 +179,14 @@ internal abstract class CNotifier
         // Null and empty both mean no configured notification for this dispatch type.
         if (lConfig == null || lConfig.Count == 0)
         {
-            lEsitoOp.AssegnaEsito(EsitoOperazioneEnum.Warning, TipoErroreEnum.None, $"Nessuna notifica configurata per il tipo di invio {pInvio.GetType().Name}", "");
+            lEsitoOp.AssegnaEsito(EsitoOperazioneEnum.AVVISO, TipoErroreEnum.Nessuno, $"Nessuna notifica configurata per il tipo di invio {pInvio.GetType().Name}", "");
             return lEsitoOp;
         }
 
         Dictionary<string, TDestinatario> lDestinatariNotifiche = CreaDizionarioDestinatari<TDestinatario>(pInvio);
         if (lDestinatariNotifiche.Count == 0)
         {
-            lEsitoOp.AssegnaEsito(EsitoOperazioneEnum.Ok, TipoErroreEnum.None, $"Nessun destinatario qualificato per le notifiche", "");
+            lEsitoOp.AssegnaEsito(EsitoOperazioneEnum.OK, TipoErroreEnum.Nessuno, $"Nessun destinatario qualificato per le notifiche", "");
             
             return lEsitoOp;
         }

@@ -32,7 +32,7 @@ internal sealed class CNotifierIntegration : CNotifier
 
         if(lMancanoTestiSms || lMancanoTestiEmail)
         {
-            pRisultato.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.Errore, "Questo postalizzatore non supporta le notifiche: devono pertanto essere specificati i testi per le notifiche."), true);
+            pRisultato.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, "Questo postalizzatore non supporta le notifiche: devono pertanto essere specificati i testi per le notifiche."), true);
         }
     }
 
@@ -42,7 +42,7 @@ internal sealed class CNotifierIntegration : CNotifier
     /// </summary>
     protected override CEsitoOperazione ProcessaDestinatariNotifiche<TDestinatario>(Dictionary<string, TDestinatario> pDestinatariNotifiche, IReadOnlyList<eTipoNotifica> pConfig, CInvio pInvio, CFlusso pFlusso, IEnumerable<object> pDestinatari)
     {
-        CEsitoOperazione lEsitoOp = new CEsitoOperazione("Preparazione invii aggiuntivi per notifiche", EsitoOperazioneEnum.Ok, TipoErroreEnum.None, "");
+        CEsitoOperazione lEsitoOp = new CEsitoOperazione("Preparazione invii aggiuntivi per notifiche", EsitoOperazioneEnum.OK, TipoErroreEnum.Nessuno, "");
 
         try
         {
@@ -79,11 +79,11 @@ internal sealed class CNotifierIntegration : CNotifier
                 if (lEmailNotifica.Destinatari.Count > 0)
                 {
                     pFlusso.AggiungiInvio(lEmailNotifica);
-                    lEsitoOp.AggiungiSottoEsito(new CEsitoOperazione("Preparazione invio email per notifiche", EsitoOperazioneEnum.Ok, TipoErroreEnum.None, ""), true);
+                    lEsitoOp.AggiungiSottoEsito(new CEsitoOperazione("Preparazione invio email per notifiche", EsitoOperazioneEnum.OK, TipoErroreEnum.Nessuno, ""), true);
                 }
                 else
                 {
-                    lEsitoOp.AggiungiSottoEsito(new CEsitoOperazione($"L'invio email per notifiche non è stato predisposto per mancanza di destinatari validi", EsitoOperazioneEnum.Warning, TipoErroreEnum.None, ""), true);
+                    lEsitoOp.AggiungiSottoEsito(new CEsitoOperazione($"L'invio email per notifiche non è stato predisposto per mancanza di destinatari validi", EsitoOperazioneEnum.AVVISO, TipoErroreEnum.Nessuno, ""), true);
                 }
             }
 
@@ -111,11 +111,11 @@ internal sealed class CNotifierIntegration : CNotifier
                 if (lSmsNotifica.Destinatari.Count > 0)
                 {
                     pFlusso.AggiungiInvio(lSmsNotifica);
-                    lEsitoOp.AggiungiSottoEsito(new CEsitoOperazione("Preparazione invio sms per notifiche", EsitoOperazioneEnum.Ok, TipoErroreEnum.None, ""), true);
+                    lEsitoOp.AggiungiSottoEsito(new CEsitoOperazione("Preparazione invio sms per notifiche", EsitoOperazioneEnum.OK, TipoErroreEnum.Nessuno, ""), true);
                 }
                 else
                 {
-                    lEsitoOp.AggiungiSottoEsito(new CEsitoOperazione($"L'invio sms per notifiche non è stato predisposto per mancanza di destinatari validi", EsitoOperazioneEnum.Warning, TipoErroreEnum.None, ""), true);
+                    lEsitoOp.AggiungiSottoEsito(new CEsitoOperazione($"L'invio sms per notifiche non è stato predisposto per mancanza di destinatari validi", EsitoOperazioneEnum.AVVISO, TipoErroreEnum.Nessuno, ""), true);
                 }
             }
 
@@ -123,7 +123,7 @@ internal sealed class CNotifierIntegration : CNotifier
             // SMS.
             if (lEsitoOp.listaSottoEsiti.Count == 0)
             {
-                lEsitoOp.AssegnaEsito(EsitoOperazioneEnum.Warning, TipoErroreEnum.None, $"Nessun invio di notifica preparato", "");
+                lEsitoOp.AssegnaEsito(EsitoOperazioneEnum.AVVISO, TipoErroreEnum.Nessuno, $"Nessun invio di notifica preparato", "");
             }
         }
         catch (Exception lEccezione)

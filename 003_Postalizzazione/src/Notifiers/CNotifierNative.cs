@@ -38,7 +38,7 @@ internal sealed class CNotifierNative<T> : CNotifier where T : COggettoPerInvio
 
         if (lMancanoTestiSms || lMancanoTestiEmail)
         {
-            pRisultato.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.Warning, "Questo postalizzatore utilizza testi predefiniti per le notifiche, eventuali testi specificati verranno ignorati."), true);
+            pRisultato.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.AVVISO, "Questo postalizzatore utilizza testi predefiniti per le notifiche, eventuali testi specificati verranno ignorati."), true);
         }
     }
 
@@ -57,7 +57,7 @@ internal sealed class CNotifierNative<T> : CNotifier where T : COggettoPerInvio
 
     protected override CEsitoOperazione ProcessaDestinatariNotifiche<TDestinatario>(Dictionary<string, TDestinatario> pDestinatariNotifiche, IReadOnlyList<eTipoNotifica> pConfig, CInvio pInvio, CFlusso pFlusso, IEnumerable<object> pDestinatari)
     {
-        CEsitoOperazione lEsitoOp = new CEsitoOperazione("Completamento Oggetto per Invio con dati notifiche", EsitoOperazioneEnum.Ok, TipoErroreEnum.None, "");
+        CEsitoOperazione lEsitoOp = new CEsitoOperazione("Completamento Oggetto per Invio con dati notifiche", EsitoOperazioneEnum.OK, TipoErroreEnum.Nessuno, "");
 
         try
         {

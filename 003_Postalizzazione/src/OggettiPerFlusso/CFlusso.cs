@@ -1,10 +1,7 @@
-using DalriNixCommon;
-using DalriNixCommon.Extensions;
-using static Postalizzazione.OggettiPerFlusso.Entità.CIndirizzo;
+using TMaxCommon;
 using Postalizzazione.ClassiStatiche;
 using Postalizzazione.OggettiPerFlusso.Invii;
 using Postalizzazione.OggettiPerFlusso.Destinatari;
-using DalriNixCommon.ReportExport;
 using Postalizzazione.OggettiPerFlusso.Entità;
 using Postalizzazione.OggettiPerFlusso.Documenti;
 using System.Net.Http;
@@ -93,12 +90,12 @@ namespace Postalizzazione.OggettiPerFlusso
 		/// </summary>
 		public CEsitoOperazione IsValido()
 		{
-			CEsitoOperazione eo = new CEsitoOperazione("Validazione Flusso", EsitoOperazioneEnum.Ok, TipoErroreEnum.NonDefinito, "");
+			CEsitoOperazione eo = new CEsitoOperazione("Validazione Flusso", EsitoOperazioneEnum.OK, TipoErroreEnum.Nessuno, "");
 			// An empty flusso is a functional error; this method does not validate the individual
 			// dispatches.
 			if (Invii.Count == 0)
 			{
-				eo.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ErroreFunzionale, "Il flusso non contiene invii."), true);
+				eo.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, "Il flusso non contiene invii."), true);
 			}
 			return eo;
 		}
@@ -131,12 +128,12 @@ namespace Postalizzazione.OggettiPerFlusso
 		/// </summary>
 		public CEsitoOperazione IsValido()
 		{
-			CEsitoOperazione eo = new CEsitoOperazione("Validazione FatturareA", EsitoOperazioneEnum.Ok, TipoErroreEnum.NonDefinito, "");
+			CEsitoOperazione eo = new CEsitoOperazione("Validazione FatturareA", EsitoOperazioneEnum.OK, TipoErroreEnum.Nessuno, "");
 			// The properties start non-null but have public setters, so a caller can still set
 			// them to null; each null is reported as missing data instead of throwing.
 			if (Nominativo == null)
 			{
-				eo.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ErroreFunzionale, CMessaggi.DatoObbligatorioMancante(GetType().Name, nameof(Nominativo), null)), true);
+				eo.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, CMessaggi.DatoObbligatorioMancante(GetType().Name, nameof(Nominativo), null)), true);
 			}
 			else
 			{
@@ -144,7 +141,7 @@ namespace Postalizzazione.OggettiPerFlusso
 			}
 			if (Indirizzo == null)
 			{
-				eo.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ErroreFunzionale, CMessaggi.DatoObbligatorioMancante(GetType().Name, nameof(Indirizzo), null)), true);
+				eo.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, CMessaggi.DatoObbligatorioMancante(GetType().Name, nameof(Indirizzo), null)), true);
 			}
 			else
 			{
@@ -152,7 +149,7 @@ namespace Postalizzazione.OggettiPerFlusso
 			}
 			if (InfoContoCorrente == null)
 			{
-				eo.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ErroreFunzionale, CMessaggi.DatoObbligatorioMancante(GetType().Name, nameof(InfoContoCorrente), null)), true);
+				eo.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, CMessaggi.DatoObbligatorioMancante(GetType().Name, nameof(InfoContoCorrente), null)), true);
 			}
 			else
 			{

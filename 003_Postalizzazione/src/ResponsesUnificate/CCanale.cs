@@ -13,5 +13,16 @@ namespace Postalizzazione.ResponsesUnificate
 		/// Eventuale sotto-tipo del canale.
 		/// </summary>
 		public int? SottoTipo { get; set; }
+
+		/// <summary>
+		/// Valori particolari del sotto-tipo.
+		/// </summary>
+		public static class SottotipoCanaleEnum
+		{
+			/// <summary>
+			/// Affrancatura non mappata (Affrancatura.Sconosciuta).
+			/// </summary>
+			public const int TipoSconosciuto = (int)OggettiPerFlusso.Destinatari.Affrancatura.Sconosciuta;
+		}
 	}
 }

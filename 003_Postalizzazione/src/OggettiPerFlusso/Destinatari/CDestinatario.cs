@@ -57,15 +57,15 @@ namespace Postalizzazione.OggettiPerFlusso.Destinatari
         {
             // The order of checks does not matter: each one adds a blocking sub-result and they
             // are all gathered into a single result.
-            CEsitoOperazione lResult = new("Validazione Destinatario", EsitoOperazioneEnum.Generico);
+            CEsitoOperazione lResult = new("Validazione Destinatario", EsitoOperazioneEnum.OK);
             // Invio is required for validation, so a recipient checked before being attached to a
             // send fails here.
             if (Invio == null)
-                lResult.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ErroreBloccante, DatoObbligatorioMancante(GetType().Name, nameof(Invio))), true);
+                lResult.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, DatoObbligatorioMancante(GetType().Name, nameof(Invio))), true);
             if (string.IsNullOrEmpty(Identificativo))
-                lResult.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ErroreBloccante, DatoObbligatorioMancante(GetType().Name, nameof(Identificativo))), true);
+                lResult.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, DatoObbligatorioMancante(GetType().Name, nameof(Identificativo))), true);
             if (Nominativo == null)
-                lResult.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ErroreBloccante, DatoObbligatorioMancante(GetType().Name, nameof(Nominativo))), true);
+                lResult.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, DatoObbligatorioMancante(GetType().Name, nameof(Nominativo))), true);
             else
                 lResult.AggiungiSottoEsito(Nominativo.IsValido(), true);
             // Keys and values are checked one by one; an entry with both empty gives two separate
@@ -75,11 +75,11 @@ namespace Postalizzazione.OggettiPerFlusso.Destinatari
                 foreach (KeyValuePair<string, string> lKeyWord in Keywords)
                 {
                     if (string.IsNullOrEmpty(lKeyWord.Key))
-                        lResult.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ErroreBloccante, "La keyword non è valorizzata correttamente."), true);
+                        lResult.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, "La keyword non è valorizzata correttamente."), true);
                     // The message for an empty value names its key so the faulty keyword can be
                     // found.
                     if (string.IsNullOrEmpty(lKeyWord.Value))
-                        lResult.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ErroreBloccante, ValoreKeywordInvalido(lKeyWord.Key)), true);
+                        lResult.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, ValoreKeywordInvalido(lKeyWord.Key)), true);
                 }
             }
 

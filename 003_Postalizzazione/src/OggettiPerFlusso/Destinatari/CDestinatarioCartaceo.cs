@@ -37,7 +37,7 @@ namespace Postalizzazione.OggettiPerFlusso.Destinatari
             CEsitoOperazione lResult = base.IsValido();
             // Affrancatura and Vettore are not validated; only the address is required.
             if (Indirizzo == null)
-                lResult.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ErroreBloccante, DatoObbligatorioMancante(GetType().Name, nameof(Indirizzo))), true);
+                lResult.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, DatoObbligatorioMancante(GetType().Name, nameof(Indirizzo))), true);
             else
                 lResult.AggiungiSottoEsito(Indirizzo.IsValido(), true);
             return lResult;

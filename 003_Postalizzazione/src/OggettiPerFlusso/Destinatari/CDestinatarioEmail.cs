@@ -25,7 +25,7 @@ namespace Postalizzazione.OggettiPerFlusso.Destinatari
             // Email starts as a new instance, so it is null only if set to null explicitly; in
             // that case the error is blocking.
             if (Email == null)
-                lResult.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ErroreBloccante, DatoObbligatorioMancante(GetType().Name, nameof(Email))), true);
+                lResult.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, DatoObbligatorioMancante(GetType().Name, nameof(Email))), true);
             else
                 lResult.AggiungiSottoEsito(Email.IsValido(), true);
             return lResult;

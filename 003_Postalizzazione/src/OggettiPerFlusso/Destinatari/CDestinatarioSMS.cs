@@ -22,7 +22,7 @@ namespace Postalizzazione.OggettiPerFlusso.Destinatari
             // attached.
             CEsitoOperazione lResult = base.IsValido();
             if (NumeroTelefono == null)
-                lResult.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ErroreBloccante, DatoObbligatorioMancante(GetType().Name, nameof(NumeroTelefono))), true);
+                lResult.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, DatoObbligatorioMancante(GetType().Name, nameof(NumeroTelefono))), true);
             else
                 lResult.AggiungiSottoEsito(NumeroTelefono.IsValido(), true);
             return lResult;

@@ -89,27 +89,27 @@ namespace Postalizzazione.OggettiPerFlusso.Documenti
         {
             // Every check runs and adds its own blocking sub-result, so one call reports all
             // missing fields together rather than stopping at the first.
-            CEsitoOperazione lResult = new("Validazione Bollettino", EsitoOperazioneEnum.Generico);
+            CEsitoOperazione lResult = new("Validazione Bollettino", EsitoOperazioneEnum.OK);
             if (string.IsNullOrEmpty(DenominazioneEsecutore))
-                lResult.AggiungiSottoEsito(new CEsitoOperazione("Validazione DenominazioneEsecutore", EsitoOperazioneEnum.ErroreBloccante, TipoErroreEnum.Generico, DatoObbligatorioMancante(GetType().Name, nameof(DenominazioneEsecutore))), true);
+                lResult.AggiungiSottoEsito(new CEsitoOperazione("Validazione DenominazioneEsecutore", EsitoOperazioneEnum.ERRORE, TipoErroreEnum.Generico, DatoObbligatorioMancante(GetType().Name, nameof(DenominazioneEsecutore))), true);
             // A null address is a blocking error; a non-null one is checked in depth and its own
             // result is attached.
             if (IndirizzoEsecutore == null)
-                lResult.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ErroreBloccante, DatoObbligatorioMancante(GetType().Name, nameof(IndirizzoEsecutore))), true);
+                lResult.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, DatoObbligatorioMancante(GetType().Name, nameof(IndirizzoEsecutore))), true);
             else
                 lResult.AggiungiSottoEsito(IndirizzoEsecutore.IsValido(), true);
             // Zero counts as invalid as well, so the amount must be strictly positive, for example
             // 0.01 or more.
             if (Importo <= 0.0m)
-                lResult.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ErroreBloccante, ImportoMinoreUgualeZero(nameof(Importo))), true);
+                lResult.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, ImportoMinoreUgualeZero(nameof(Importo))), true);
             // Causale is not set by the constructor, so a slip built only through the constructor
             // fails here until Causale is assigned.
             if (string.IsNullOrEmpty(Causale))
-                lResult.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ErroreBloccante, DatoObbligatorioMancante(GetType().Name, nameof(Causale))), true);
+                lResult.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, DatoObbligatorioMancante(GetType().Name, nameof(Causale))), true);
             // Same rule as the address: null is blocking, otherwise the account details are
             // checked in depth.
             if (InfoContoCorrente == null)
-                lResult.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ErroreBloccante, DatoObbligatorioMancante(GetType().Name, nameof(InfoContoCorrente))), true);
+                lResult.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, DatoObbligatorioMancante(GetType().Name, nameof(InfoContoCorrente))), true);
             else
                 lResult.AggiungiSottoEsito(InfoContoCorrente.IsValido(), true);
             return lResult;

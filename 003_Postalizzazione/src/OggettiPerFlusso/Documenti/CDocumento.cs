@@ -1,4 +1,3 @@
-using static TMaxCommon.CommonFunzioni;
 using TMaxCommon;
 
 namespace Postalizzazione.OggettiPerFlusso.Documenti
@@ -95,11 +94,11 @@ namespace Postalizzazione.OggettiPerFlusso.Documenti
         /// <inheritdoc/>
         public CEsitoOperazione IsValido()
         {
-            CEsitoOperazione lResult = new("Validazione Documento", EsitoOperazioneEnum.Generico);
+            CEsitoOperazione lResult = new("Validazione Documento", EsitoOperazioneEnum.OK);
             // Only the file's existence is checked; a null path makes File.Exists false, so a
             // document built in memory without a path always fails validation.
             return !File.Exists(Percorso)
-                ? lResult.AssegnaEsito(EsitoOperazioneEnum.ErroreBloccante, esito: $"Il file '{Percorso}' non esiste.")
+                ? lResult.AssegnaEsito(EsitoOperazioneEnum.ERRORE, descrizione: $"Il file '{Percorso}' non esiste.")
                 : lResult;
         }
 

@@ -17,6 +17,8 @@ namespace Postalizzazione.OggettiPerFlusso.Emails
     {
         #region Creazione dell'oggetto da restituire
 
+        internal new MimeMessage ConvertedMessage { get => (MimeMessage)base.ConvertedMessage!; set => base.ConvertedMessage = value; }
+
         protected override MimeMessage IstanziaMessaggio()
         {
             return new MimeMessage();

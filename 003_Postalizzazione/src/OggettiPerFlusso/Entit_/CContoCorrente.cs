@@ -1,5 +1,5 @@
 using Postalizzazione.ClassiStatiche;
-using DalriNixCommon;
+using TMaxCommon;
 
 namespace Postalizzazione.OggettiPerFlusso.Entità
 {
@@ -19,14 +19,14 @@ namespace Postalizzazione.OggettiPerFlusso.Entità
     /// </summary>
     public CEsitoOperazione IsValido()
     {
-      CEsitoOperazione vEsito = new CEsitoOperazione("Validazione Conto Corrente", EsitoOperazioneEnum.Sconosciuto);
+      CEsitoOperazione vEsito = new CEsitoOperazione("Validazione Conto Corrente", EsitoOperazioneEnum.OK);
 
       if (string.IsNullOrEmpty(Numero))
-        vEsito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.NonRiuscita, CMessaggi.DatoObbligatorioMancante(GetType().Name, nameof(Numero))), true);
+        vEsito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, CMessaggi.DatoObbligatorioMancante(GetType().Name, nameof(Numero))), true);
       if (string.IsNullOrEmpty(Intestatario))
-        vEsito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.NonRiuscita, CMessaggi.DatoObbligatorioMancante(GetType().Name, nameof(Intestatario))), true);
+        vEsito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, CMessaggi.DatoObbligatorioMancante(GetType().Name, nameof(Intestatario))), true);
       if (string.IsNullOrEmpty(Iban))
-        vEsito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.NonRiuscita, CMessaggi.DatoObbligatorioMancante(GetType().Name, nameof(Iban))), true);
+        vEsito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, CMessaggi.DatoObbligatorioMancante(GetType().Name, nameof(Iban))), true);
 
       return vEsito;
     }

@@ -1,7 +1,7 @@
 using Microsoft.Graph.Models;
 using MimeKit;
 using Postalizzazione.ClassiStatiche;
-using DalriNixCommon;
+using TMaxCommon;
 
 namespace Postalizzazione.OggettiPerFlusso.Entità
 {
@@ -106,11 +106,11 @@ namespace Postalizzazione.OggettiPerFlusso.Entità
 
     public CEsitoOperazione IsValido()
     {
-      CEsitoOperazione vEsito = new CEsitoOperazione($"Validazione Indirizzo Email", EsitoOperazioneEnum.Sconosciuto);
+      CEsitoOperazione vEsito = new CEsitoOperazione($"Validazione Indirizzo Email", EsitoOperazioneEnum.OK);
 
       // Validazione del campo Indirizzo
       if (string.IsNullOrEmpty(Indirizzo))
-        return vEsito.AssegnaEsito(EsitoOperazioneEnum.NonRiuscita, TipoErroreEnum.NessunErrore, CMessaggi.DatoObbligatorioMancante(GetType().Name, nameof(Indirizzo)));
+        return vEsito.AssegnaEsito(EsitoOperazioneEnum.ERRORE, TipoErroreEnum.Nessuno, CMessaggi.DatoObbligatorioMancante(GetType().Name, nameof(Indirizzo)));
 
       // Validity is decided by MimeKit parsing; any parse exception becomes a failed result
       // instead of propagating.

@@ -1,5 +1,5 @@
 using Postalizzazione.ClassiStatiche;
-using DalriNixCommon;
+using TMaxCommon;
 
 namespace Postalizzazione.OggettiPerFlusso.Entità
 {
@@ -32,16 +32,16 @@ namespace Postalizzazione.OggettiPerFlusso.Entità
     /// </summary>
     public CEsitoOperazione IsValido()
     {
-      CEsitoOperazione vEsito = new CEsitoOperazione("Validazione Indirizzo Postale", EsitoOperazioneEnum.Sconosciuto);
+      CEsitoOperazione vEsito = new CEsitoOperazione("Validazione Indirizzo Postale", EsitoOperazioneEnum.OK);
 
       if (string.IsNullOrEmpty(Indirizzo))
-        vEsito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.NonRiuscita, CMessaggi.DatoObbligatorioMancante(GetType().Name, nameof(Indirizzo))), true);
+        vEsito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, CMessaggi.DatoObbligatorioMancante(GetType().Name, nameof(Indirizzo))), true);
       if (string.IsNullOrEmpty(Civico))
-        vEsito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.NonRiuscita, CMessaggi.DatoObbligatorioMancante(GetType().Name, nameof(Civico))), true);
+        vEsito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, CMessaggi.DatoObbligatorioMancante(GetType().Name, nameof(Civico))), true);
       if (string.IsNullOrEmpty(CAP))
-        vEsito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.NonRiuscita, CMessaggi.DatoObbligatorioMancante(GetType().Name, nameof(CAP))), true);
+        vEsito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, CMessaggi.DatoObbligatorioMancante(GetType().Name, nameof(CAP))), true);
       if (string.IsNullOrEmpty(Provincia))
-        vEsito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.NonRiuscita, CMessaggi.DatoObbligatorioMancante(GetType().Name, nameof(Provincia))), true);
+        vEsito.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, CMessaggi.DatoObbligatorioMancante(GetType().Name, nameof(Provincia))), true);
 
       return vEsito;
     }

@@ -1,5 +1,5 @@
 using Postalizzazione.ClassiStatiche;
-using DalriNixCommon;
+using TMaxCommon;
 
 namespace Postalizzazione.OggettiPerFlusso.Entità
 {
@@ -68,11 +68,11 @@ namespace Postalizzazione.OggettiPerFlusso.Entità
     }
     public CEsitoOperazione IsValido()
     {
-      CEsitoOperazione vEsito = new CEsitoOperazione("Validazione Nominativo", EsitoOperazioneEnum.Sconosciuto);
+      CEsitoOperazione vEsito = new CEsitoOperazione("Validazione Nominativo", EsitoOperazioneEnum.OK);
 
       // Valid only as a complete natural or legal person; partial data of both kinds still fails.
       if (!IsGiuridica && !IsFisica)
-        vEsito.AssegnaEsito(EsitoOperazioneEnum.NonRiuscita, "Nominativo non valido: specificare i dati di una persona fisica (Nome, Cognome, CodiceFiscale) o giuridica (RagioneSociale, PartitaIva).");
+        vEsito.AssegnaEsito(EsitoOperazioneEnum.ERRORE, "Nominativo non valido: specificare i dati di una persona fisica (Nome, Cognome, CodiceFiscale) o giuridica (RagioneSociale, PartitaIva).");
 
       return vEsito;
     }

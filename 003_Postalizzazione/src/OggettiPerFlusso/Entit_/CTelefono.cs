@@ -1,6 +1,6 @@
 using Postalizzazione.ClassiStatiche;
 using System.Text.RegularExpressions;
-using DalriNixCommon;
+using TMaxCommon;
 
 namespace Postalizzazione.OggettiPerFlusso.Entità
 {
@@ -25,8 +25,8 @@ namespace Postalizzazione.OggettiPerFlusso.Entità
 
     public CEsitoOperazione IsValido()
     {
-      CEsitoOperazione vEsito = new CEsitoOperazione($"Validazione Numero Telefono", EsitoOperazioneEnum.Sconosciuto);
-      if (string.IsNullOrEmpty(_numero)) return vEsito.AssegnaEsito(EsitoOperazioneEnum.NonRiuscita, CMessaggi.DatoObbligatorioMancante(GetType().Name, nameof(Numero)));
+      CEsitoOperazione vEsito = new CEsitoOperazione($"Validazione Numero Telefono", EsitoOperazioneEnum.OK);
+      if (string.IsNullOrEmpty(_numero)) return vEsito.AssegnaEsito(EsitoOperazioneEnum.ERRORE, CMessaggi.DatoObbligatorioMancante(GetType().Name, nameof(Numero)));
 
       // Accepts an optional +39 or 39 prefix, three digits, then seven or eight digits, each
       // optionally followed by a space, hyphen or slash.
@@ -35,7 +35,7 @@ namespace Postalizzazione.OggettiPerFlusso.Entità
       // The "ultimi7" group includes separators, so the length check passes only for seven
       // characters in total, e.g. "3331234567".
       if (!vMatch.Success || vMatch.Groups["primi3"].Length != 3 || vMatch.Groups["ultimi7"].Length != 7)
-        return vEsito.AssegnaEsito(EsitoOperazioneEnum.NonRiuscita, $"Numero Telefono non valido.");
+        return vEsito.AssegnaEsito(EsitoOperazioneEnum.ERRORE, $"Numero Telefono non valido.");
 
       return vEsito;
     }

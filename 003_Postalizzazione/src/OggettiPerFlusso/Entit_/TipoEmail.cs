@@ -1,6 +1,4 @@
 #region External Aliases
-extern alias TMaxLab;
-using TMaxLab::Util;
 
 using CEsitoOperazione = TMaxCommon.CEsitoOperazione;
 #endregion

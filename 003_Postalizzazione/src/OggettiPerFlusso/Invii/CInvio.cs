@@ -1,5 +1,5 @@
 using System.Text.Json.Serialization;
-using DalriNixCommon;
+using TMaxCommon;
 using Postalizzazione.OggettiPerFlusso.Destinatari;
 using Postalizzazione.OggettiPerFlusso.Documenti;
 using Postalizzazione.ClassiStatiche;
@@ -75,12 +75,12 @@ namespace Postalizzazione.OggettiPerFlusso.Invii
 		/// </summary>
 		public virtual CEsitoOperazione IsValido()
         {
-            CEsitoOperazione eo = new CEsitoOperazione("Validazione Invio", EsitoOperazioneEnum.Ok, TipoErroreEnum.NonDefinito, "");
+            CEsitoOperazione eo = new CEsitoOperazione("Validazione Invio", EsitoOperazioneEnum.OK, TipoErroreEnum.Nessuno, "");
             // With no recipients the per-recipient checks are skipped and a single error is
             // reported.
             if (_destinatari.Count == 0)
             {
-                eo.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ErroreFunzionale, "Invio senza destinatari."), true);
+                eo.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, "Invio senza destinatari."), true);
             }
             else
             {
@@ -144,7 +144,7 @@ namespace Postalizzazione.OggettiPerFlusso.Invii
             // Having neither documents nor slips is only a warning, not an error.
             if (Documenti.Count == 0 && Bollettini.Count == 0)
             {
-                eo.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.Avviso, "Invio Documentale non contiene nè Documenti nè Bollettini"), true);
+                eo.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.AVVISO, "Invio Documentale non contiene nè Documenti nè Bollettini"), true);
             }
             foreach (CDocumento documento in _Documenti)
             {
@@ -213,16 +213,16 @@ namespace Postalizzazione.OggettiPerFlusso.Invii
             CEsitoOperazione eo = base.IsValido();
             if (String.IsNullOrEmpty(Oggetto))
             {
-                eo.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ErroreFunzionale, "Oggetto Email non valorizzato."), true);
+                eo.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, "Oggetto Email non valorizzato."), true);
             }
             if (string.IsNullOrEmpty(TestoPlain) && string.IsNullOrEmpty(TestoHTML))
             {
-                eo.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ErroreFunzionale, "Testo Email non valorizzato."), true);
+                eo.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, "Testo Email non valorizzato."), true);
             }
             // Print options do not block an email dispatch; they are only flagged as ignored.
             if (Documenti.Count(x => x.OpzioniStampa != null) > 0)
             {
-                eo.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.Avviso, "Sono presenti documenti che contengono opzioni di stampa, che non sono utilizzate per l'invio via Email."), true);
+                eo.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.AVVISO, "Sono presenti documenti che contengono opzioni di stampa, che non sono utilizzate per l'invio via Email."), true);
             }
             return eo;
         }
@@ -250,7 +250,7 @@ namespace Postalizzazione.OggettiPerFlusso.Invii
             {
                 // AssegnaEsito marks the whole outcome as failed, not as a sub-outcome, and
                 // returns at once.
-                return eo.AssegnaEsito(EsitoOperazioneEnum.ErroreFunzionale, TipoErroreEnum.NonDefinito, "Opzioni di Stampa non definite per l'Invio Postale.");
+                return eo.AssegnaEsito(EsitoOperazioneEnum.ERRORE, TipoErroreEnum.Nessuno, "Opzioni di Stampa non definite per l'Invio Postale.");
             }
 
             return eo;
@@ -285,20 +285,20 @@ namespace Postalizzazione.OggettiPerFlusso.Invii
             {
                 // An empty text ends validation early, so the length and notification checks do
                 // not run.
-                return eo.AssegnaEsito(EsitoOperazioneEnum.ErroreFunzionale, TipoErroreEnum.NonDefinito, "Il testo dell'SMS non è valorizzato.");
+                return eo.AssegnaEsito(EsitoOperazioneEnum.ERRORE, TipoErroreEnum.Nessuno, "Il testo dell'SMS non è valorizzato.");
             }
             else
             {
                 // Over 160 characters is only a warning; a 161-character text still passes.
                 if(Testo != null && Testo.Length > 160)
                 {
-					 eo.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.Avviso, "Il testo SMS supera i 160 caratteri e potrebbe essere troncato."), true);
+					 eo.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.AVVISO, "Il testo SMS supera i 160 caratteri e potrebbe essere troncato."), true);
 				}
                 // Notification fields set on an SMS dispatch give a warning and are ignored rather
                 // than rejected.
                 if (!string.IsNullOrEmpty(OggettoNotificaEmail) || !string.IsNullOrEmpty(TestoNotificaEmail) || !string.IsNullOrEmpty(TestoNotificaSms))
                 {
-                    eo.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.Avviso, "Gli Invii Sms non prevedono invii di notifiche, le informazioni specificate per le notifiche verranno ignorate."), true);
+                    eo.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.AVVISO, "Gli Invii Sms non prevedono invii di notifiche, le informazioni specificate per le notifiche verranno ignorate."), true);
                 }
             }
             return eo;

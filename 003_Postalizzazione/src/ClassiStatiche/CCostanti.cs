@@ -1,0 +1,7 @@
+namespace Postalizzazione.ClassiStatiche
+{
+	internal static class CCostanti
+	{
+		internal const string NomePostalizzatoreDocumentiPostali = "Documenti Postali";
+	}
+}
