@@ -33,7 +33,7 @@ namespace Postalizzazione
 		public string? Host { get; set; }
 		public int Port { get; set; }
 		public SecureSocketOptions SmtpProtocol { get; set; }
-		public int TimeoutMailerInSecondi { get; set; }
+		public int? TimeoutMailerInSecondi { get; set; }
 		public int IntervalloInviiInSecondi { get; set; } = 0;
 
 		public string? AppId { get; set; }
