@@ -84,6 +84,10 @@ public static class Flussi
         return invio;
     }
 
+    /// <summary>L'albero dell'esito, un sotto-esito a riga, per i messaggi delle asserzioni.</summary>
+    public static string Albero(this TMaxCommon.CEsitoOperazione pEsito, string pRientro = "")
+        => pRientro + pEsito + "\n" + string.Concat(pEsito.listaSottoEsiti.Select(e => e.Albero(pRientro + "  ")));
+
     public static CFlusso Con(this CFlusso pFlusso, params CInvio[] pInvii)
     {
         foreach (var invio in pInvii) pFlusso.AggiungiInvio(invio);

@@ -54,7 +54,9 @@ namespace Postalizzazione.MailSenders {
 
             try {
                 ApplyAuthenticationMechanismsPolicy(this.SmtpClient);
-                await this.SmtpClient.AuthenticateAsync(Postalizzatore.Licenza.IndirizzoEmail.Indirizzo, (Postalizzatore.Licenza as CLicenzaSmtpBasicAuth).Password, CUtilities.GetCancellationToken(pCancellationToken));
+                // A session already authenticated (connect first, then send) is kept as it is.
+                if (!this.SmtpClient.IsAuthenticated)
+                    await this.SmtpClient.AuthenticateAsync(Postalizzatore.Licenza.IndirizzoEmail.Indirizzo, (Postalizzatore.Licenza as CLicenzaSmtpBasicAuth).Password, CUtilities.GetCancellationToken(pCancellationToken));
                 //Login Corretto
                 risultato.descrizione = "Autenticazione effettuata con successo";
             } catch (SaslException ex) {
