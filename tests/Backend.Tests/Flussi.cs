@@ -76,6 +76,13 @@ public static class Flussi
         return invio;
     }
 
+    public static CBollettino Bollettino() => new("Condominio Aurora", eTipoBollettino.Postale896, "123456789012345678", new DateOnly(2027, 1, 31), 120.50m)
+    {
+        Causale = "Rata condominiale gennaio",
+        IndirizzoEsecutore = Indirizzo(),
+        InfoContoCorrente = new CContoCorrente { Numero = "123456", Intestatario = "Condominio Aurora", Iban = "IT60X0542811101000000123456" }
+    };
+
     public static CInvioSMS InvioSms(params string[] pNumeri)
     {
         var invio = new CInvioSMS { Testo = "Promemoria assemblea" };
