@@ -14,4 +14,5 @@ var app = builder.Build();
 string stato = args[2];
 
 DocumentiPostali.Mappa(app, app.Configuration.GetSection("DocumentiPostali"), Path.Combine(stato, "documentipostali"));
+MultiDialogo.Mappa(app, app.Configuration.GetSection("MultiDialogo"), Path.Combine(stato, "multidialogo"));
 app.Run();

@@ -97,9 +97,11 @@ namespace Postalizzazione.MultiDialogo
         const string EndPointGetFlussiSms = "users/{0}/sms-queues";
         public string EndPointGetDettagliFlusso { get { return "users/me/queues/{0}/messages"; } }
         /// <summary>
-        /// Defaults to "me", the logged-in account, until SetUserIdUrlAsync finds a sub-user.
+        /// Defaults to "me", the logged-in account, until SetUserIdUrlAsync finds a sub-user;
+        /// ReimpostaUserIdUrl sets it back to "me".
         /// </summary>
         private string UserIdUrl { get; set; } = "me";
+        internal void ReimpostaUserIdUrl() => UserIdUrl = "me";
         const string EndPointGetSubUsers = "/users/me/billing-profiles/~all";
         const string EndPointGetAuthorizationUuid = "users/{0}/preferences/sender/payments/postal-orders";
         const string EndPointLoghi = "users/me/preferences/sender/letter/watermarks";
@@ -125,6 +127,8 @@ namespace Postalizzazione.MultiDialogo
         internal CApiClientMultiDialogo(CPostalizzatoreMultiDialogo pPostalizzatore, IHttpCommunicator pHttpCommunicator, Microsoft.Extensions.Logging.ILogger? pLogger = null) : base(pHttpCommunicator, null, pLogger)
         {
             Postalizzatore = pPostalizzatore;
+            _statoInvioDocumentaliMapper = new CMapperStatoInvioDocumentali();
+            _statoInvioSmsMapper = new CMapperStatoInvioSms();
 
             // BaseUrl is fixed here from AmbienteTest as it is at construction. Changing
             // AmbienteTest later does not move the base URL, although UrlLogin still follows the
@@ -890,6 +894,7 @@ namespace Postalizzazione.MultiDialogo
             }
             else
             {
+                ReimpostaUserIdUrl();
                 CEsitoOperazione caricaDatiEsito = await CaricaDatiSubUsersAsync(pCancellationToken);
                 pRisultato.AggiungiSottoEsito(caricaDatiEsito, true);
             }

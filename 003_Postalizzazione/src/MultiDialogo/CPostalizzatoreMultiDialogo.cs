@@ -58,7 +58,7 @@ namespace Postalizzazione.MultiDialogo
             ArgumentException.ThrowIfNullOrEmpty(pNomeApplicativo);
             // The API key and application header can be set only when the client is a
             // CApiClientMultiDialogo, which CreaClientPostalizzazione always returns here.
-            PostalizationClient = CreaClientPostalizzazione(); if (PostalizationClient is CApiClientMultiDialogo client)
+            PostalizationClient = CreaClientPostalizzazione(); SetSessionData(pSessionData); if (PostalizationClient is CApiClientMultiDialogo client)
             {
                 client.Config.ApiKey = pApiKey;
                 client.SetHeaderApplicationName(pNomeApplicativo);
@@ -427,9 +427,10 @@ namespace Postalizzazione.MultiDialogo
         {
             var oggettoPerInvio = (CInvioMultiDialogo)pOggettoPerInvio;
 
-            // Condominium billing first tells the service which customer to bill. The
-            // TestoNegoziale error code is downgraded to a warning so that it does not abort,
-            // while any other error throws and stops preparation.
+            // Condominium billing first tells the service which customer to bill; any other
+            // billing goes back to the studio's own user. The Generico error code (no sub-user
+            // with that fiscal code) is downgraded to a warning so that it does not abort, while
+            // any other error throws and stops preparation.
             if (oggettoPerInvio.TipoFatturazione == Postalizzazione.OggettiPerFlusso.TipoFatturareA.Condominio)
             {
                 var esito = await ((CApiClientMultiDialogo)PostalizationClient).SetUserIdUrlAsync(((CInvioMultiDialogo)pOggettoPerInvio).ClienteFatturazione, pCancellationToken);
@@ -437,6 +438,8 @@ namespace Postalizzazione.MultiDialogo
                 if (esito.IsErrore)
                     throw new Exception($"Errore impostazione userIdUrl per fatturazione a condominio {oggettoPerInvio.ClienteFatturazione}: {esito.descrizione}");
             }
+            else
+                ((CApiClientMultiDialogo)PostalizationClient).ReimpostaUserIdUrl();
 
 
             // Email/postal data takes priority. SMS data is prepared only when there is no
