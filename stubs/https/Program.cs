@@ -8,11 +8,18 @@ using ServizioHttps;
 
 var builder = WebApplication.CreateBuilder(args.Skip(3).ToArray());
 var certificato = X509Certificate2.CreateFromPemFile(args[0], args[1]);
-builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, 443, l => l.UseHttps(certificato)));
+builder.WebHost.ConfigureKestrel(k =>
+{
+    k.Listen(IPAddress.Loopback, 443, l => l.UseHttps(certificato));
+    k.Listen(IPAddress.Loopback, 80);
+});
 builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = null);
 var app = builder.Build();
 string stato = args[2];
+// The local CA's revocation list, where the server certificate points (plain HTTP, as CRLs are served).
+app.MapGet("/ca.crl", () => Results.File(Path.Combine(Path.GetDirectoryName(args[0])!, "ca.crl"), "application/pkix-crl"));
 
 DocumentiPostali.Mappa(app, app.Configuration.GetSection("DocumentiPostali"), Path.Combine(stato, "documentipostali"));
 MultiDialogo.Mappa(app, app.Configuration.GetSection("MultiDialogo"), Path.Combine(stato, "multidialogo"));
+Google.Mappa(app, app.Configuration.GetSection("Google"));
 app.Run();

@@ -98,14 +98,13 @@ namespace Postalizzazione.MailSenders
       RefreshToken = string.Empty;
     }
 
-    static readonly HttpClient HttpClient = new HttpClient();
+    readonly HttpClient HttpClient = new HttpClient();
     internal CSmtpOAuth2Sender(string pAppId, string pAppSecret, int? pTimeoutMailerInSecondi = null, int? pIntervalloInviiInSecondi = null) : base(pTimeoutMailerInSecondi, pIntervalloInviiInSecondi)
     {
       ArgumentException.ThrowIfNullOrEmpty(pAppSecret);
       AppId = pAppId;
       AppSecret = pAppSecret;
-      // HttpClient is static and shared by every instance, so this timeout applies to all senders
-      // and is set by whichever instance is constructed last.
+      // Each sender has its own HttpClient, so this timeout applies to its token requests only.
       HttpClient.Timeout = TimeSpan.FromSeconds(TimeoutMailerInSecondi);
     }
 
