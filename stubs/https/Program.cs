@@ -22,4 +22,5 @@ app.MapGet("/ca.crl", () => Results.File(Path.Combine(Path.GetDirectoryName(args
 DocumentiPostali.Mappa(app, app.Configuration.GetSection("DocumentiPostali"), Path.Combine(stato, "documentipostali"));
 MultiDialogo.Mappa(app, app.Configuration.GetSection("MultiDialogo"), Path.Combine(stato, "multidialogo"));
 Google.Mappa(app, app.Configuration.GetSection("Google"));
+MicrosoftGraph.Mappa(app, app.Configuration.GetSection("Microsoft"));
 app.Run();

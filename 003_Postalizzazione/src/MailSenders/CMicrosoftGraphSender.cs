@@ -290,6 +290,8 @@ namespace Postalizzazione.MailSenders {
         #region Revoca Autorizzazione
         public override async Task<CEsitoOperazione> RevokeAuthorizationAsync(CancellationTokenSource pCancellationToken = null) {
             this.InvalidateSessionData();
+            // The next connection builds a new MSAL app, so its in-memory cache is gone too.
+            this.LastConnection = default;
             return new CEsitoOperazione("Autorizzazione revocata localmente");
         }
         #endregion
