@@ -6,12 +6,12 @@
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
+using static ServizioHttps.OAuth2;
 
 namespace ServizioHttps;
 
 public static class Google
 {
-    private sealed record Codice(string client, string redirect, string challenge, string utente, string scope);
     private sealed record Token(string utente, string scope, string client, DateTime scadenza, string? refresh);
 
     public static void Mappa(WebApplication app, IConfigurationSection config)
@@ -19,12 +19,10 @@ public static class Google
         var client = config.GetSection("Client").Get<Dictionary<string, string>>()!;
         var utenti = config.GetSection("Utenti").Get<Dictionary<string, string>>()!;
         int durata = config.GetValue<int>("DurataTokenSecondi");
-        var codici = new ConcurrentDictionary<string, Codice>();
+        var codici = new ConcurrentDictionary<string, CodiceOAuth2>();
         var accessi = new ConcurrentDictionary<string, Token>();
         var refresh = new ConcurrentDictionary<string, Token>();
 
-        static IResult Errore(string errore, string descrizione) => Results.Json(new { error = errore, error_description = descrizione }, statusCode: 400);
-        static string Base64Url(byte[] b) => Convert.ToBase64String(b).Replace('+', '-').Replace('/', '_').TrimEnd('=');
 
         app.MapGet("/o/oauth2/v2/auth", (HttpRequest r) =>
         {
@@ -38,7 +36,7 @@ public static class Google
             if (utenti.GetValueOrDefault(utente) != "consenso")
                 return Results.Redirect(Ritorno("error=access_denied"));
             string codice = Base64Url(RandomNumberGenerator.GetBytes(24));
-            codici[codice] = new Codice(q["client_id"]!, redirect, q["code_challenge"]!, utente, q["scope"]!);
+            codici[codice] = new CodiceOAuth2(q["client_id"]!, redirect, q["code_challenge"]!, utente, q["scope"]!);
             return Results.Redirect(Ritorno("code=" + codice + "&scope=" + Uri.EscapeDataString(q["scope"]!)));
         }).RequireHost("accounts.google.com");
 
@@ -63,11 +61,7 @@ public static class Google
             switch (f["grant_type"].ToString())
             {
                 case "authorization_code":
-                    if (!codici.TryRemove(f["code"].ToString(), out var c) || c.client != id || c.redirect != f["redirect_uri"])
-                        return Errore("invalid_grant", "Codice non valido, già usato o emesso per un altro redirect_uri.");
-                    if (Base64Url(SHA256.HashData(Encoding.ASCII.GetBytes(f["code_verifier"].ToString()))) != c.challenge)
-                        return Errore("invalid_grant", "code_verifier non corrisponde al code_challenge.");
-                    return Emetti(new Token(c.utente, c.scope, id, default, null), true);
+                    return OAuth2.VerificaCodice(codici, f, out var c) ?? Emetti(new Token(c!.utente, c.scope, id, default, null), true);
                 case "refresh_token":
                     return refresh.TryGetValue(f["refresh_token"].ToString(), out var t) && t.client == id
                         ? Emetti(t, false) : Errore("invalid_grant", "Refresh token non valido o revocato.");

@@ -10,16 +10,16 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using static ServizioHttps.OAuth2;
 
 namespace ServizioHttps;
 
 public static class MicrosoftGraph
 {
-    private sealed record Codice(string client, string redirect, string challenge, string utente, string scope);
     private sealed record Token(string utente, string client, string scope, DateTime scadenza);
 
-    private static string Base64Url(byte[] b) => Convert.ToBase64String(b).Replace('+', '-').Replace('/', '_').TrimEnd('=');
-    private static string Base64Url(object o) => Base64Url(JsonSerializer.SerializeToUtf8Bytes(o));
+    private static string Base64Url(byte[] b) => OAuth2.Base64Url(b);
+    private static string Base64Url(object o) => OAuth2.Base64Url(JsonSerializer.SerializeToUtf8Bytes(o));
 
     public static void Mappa(WebApplication app, IConfigurationSection config)
     {
@@ -27,12 +27,11 @@ public static class MicrosoftGraph
         var utenti = config.GetSection("Utenti").Get<Dictionary<string, string>>()!;
         string tenant = config["Tenant"]!;
         int durata = config.GetValue<int>("DurataTokenSecondi"), perPagina = config.GetValue<int>("MessaggiPerPagina");
-        var codici = new ConcurrentDictionary<string, Codice>();
+        var codici = new ConcurrentDictionary<string, CodiceOAuth2>();
         var accessi = new ConcurrentDictionary<string, Token>();
         var refresh = new ConcurrentDictionary<string, Token>();
         var posta = new ConcurrentDictionary<string, ConcurrentQueue<JsonObject>>(StringComparer.OrdinalIgnoreCase);
         static string Uid(string utente) => new Guid(MD5.HashData(Encoding.UTF8.GetBytes(utente))).ToString();
-        static IResult Errore(string errore, string descrizione) => Results.Json(new { error = errore, error_description = descrizione }, statusCode: 400);
 
         var login = app.MapGroup("").RequireHost("login.microsoftonline.com");
         login.MapGet("/{tenant}/discovery/instance", () => Results.Json(new Dictionary<string, object>
@@ -70,7 +69,7 @@ public static class MicrosoftGraph
             if (utenti.GetValueOrDefault(utente) != "consenso")
                 return Ritorno(("error", "access_denied"), ("error_description", "consenso negato"));
             string codice = Base64Url(RandomNumberGenerator.GetBytes(24));
-            codici[codice] = new Codice(q["client_id"]!, redirect, q["code_challenge"]!, utente, q["scope"]!);
+            codici[codice] = new CodiceOAuth2(q["client_id"]!, redirect, q["code_challenge"]!, utente, q["scope"]!);
             return Ritorno(("code", codice), ("client_info", Base64Url(new { uid = Uid(utente), utid = tenant })));
         });
 
@@ -102,11 +101,7 @@ public static class MicrosoftGraph
             switch (f["grant_type"].ToString())
             {
                 case "authorization_code":
-                    if (!codici.TryRemove(f["code"].ToString(), out var c) || c.client != id || c.redirect != f["redirect_uri"])
-                        return Errore("invalid_grant", "Codice non valido, già usato o emesso per un altro redirect_uri.");
-                    if (Base64Url(SHA256.HashData(Encoding.ASCII.GetBytes(f["code_verifier"].ToString()))) != c.challenge)
-                        return Errore("invalid_grant", "code_verifier non corrisponde al code_challenge.");
-                    return Emetti(c.utente, id, c.scope);
+                    return OAuth2.VerificaCodice(codici, f, out var c) ?? Emetti(c!.utente, id, c.scope);
                 case "refresh_token":
                     return refresh.TryRemove(f["refresh_token"].ToString(), out var t) && t.client == id
                         ? Emetti(t.utente, id, f["scope"].ToString()) : Errore("invalid_grant", "Refresh token non valido.");
