@@ -23,10 +23,11 @@ grep -q "# backend-stubs" /etc/hosts || echo "127.0.0.1 $HOSTS # backend-stubs" 
 
 # A local CA, trusted by the machine, with its (empty) revocation list, and a server certificate for
 # those hosts (made once). The HTTPS stand-in serves the list at http://127.0.0.1/ca.crl, where the
-# certificate points, for clients that check revocation (MailKit does).
+# certificate points, for clients that check revocation (MailKit does). Each CA gets its own name, so a
+# revocation list cached for an earlier one is never taken for its own.
 if [ ! -f "$TLS/ca.crl" ]; then
   rm -rf "$TLS" && mkdir -p "$TLS"
-  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Backend stand-in CA" \
+  openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=Backend stand-in CA $(date +%s)" \
     -keyout "$TLS/ca.key" -out "$TLS/ca.pem" 2>/dev/null
   openssl req -newkey rsa:2048 -nodes -subj "/CN=backend-stubs" -keyout "$TLS/server.key" -out "$TLS/server.csr" 2>/dev/null
   printf 'subjectAltName=%s\nextendedKeyUsage=serverAuth\ncrlDistributionPoints=URI:http://127.0.0.1/ca.crl\n' \
