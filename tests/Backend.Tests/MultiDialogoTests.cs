@@ -122,6 +122,15 @@ public class MultiDialogoTests
     }
 
     [Fact]
+    public void Una_risposta_di_errore_non_leggibile_riporta_il_testo_ricevuto()
+    {
+        var risposta = new RalneVel.CApiResponse<object> { RawResponse = "<html>502 Bad Gateway</html>", StatusCode = System.Net.HttpStatusCode.BadGateway };
+        risposta.EsitoOperazione.esito = TMaxCommon.EsitoOperazioneEnum.ERRORE;
+        Postalizzazione.ClassiStatiche.CUtilities.ValorizzaEsitoNonDeserializzato(risposta, "JSON non valido");
+        Assert.Equal("JSON non valido\n<html>502 Bad Gateway</html>", risposta.EsitoOperazione.descrizione);
+    }
+
+    [Fact]
     public async Task Loghi_alias_e_numeri_solo_quelli_utilizzabili()
     {
         var postalizzatore = Nuovo();
