@@ -8,9 +8,9 @@ namespace Backend.Tests;
 
 /// <summary>
 /// Posta con Google OAuth2: accesso dal browser (stubs/bin/xdg-open), SMTP XOAUTH2 e IMAP contro gli stand-in.
-/// I test che aprono il browser stanno in una sola collezione: BACKEND_BROWSER_STATE vale per tutto il processo.
+/// I test di posta stanno in una sola collezione: BACKEND_BROWSER_STATE vale per tutto il processo e la cartella Sent è comune.
 /// </summary>
-[Collection("Browser")]
+[Collection("Posta")]
 public class PostaGoogleTests
 {
     private static CPostalizzatore Gmail(string pAccount = "studio@esempio.it", string? pSessione = null)

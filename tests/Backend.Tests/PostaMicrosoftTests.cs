@@ -5,7 +5,7 @@ using Postalizzazione.ResponsesUnificate;
 namespace Backend.Tests;
 
 /// <summary>Posta con Microsoft Graph: accesso MSAL dal browser (stubs/bin/xdg-open) e Graph, contro gli stand-in.</summary>
-[Collection("Browser")]
+[Collection("Posta")]
 public class PostaMicrosoftTests
 {
     private static CPostalizzatore Outlook(string? pSessione = null)

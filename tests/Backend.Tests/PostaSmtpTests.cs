@@ -9,6 +9,7 @@ using Postalizzazione.ResponsesUnificate;
 namespace Backend.Tests;
 
 /// <summary>Posta con SMTP (basic auth) e IMAP, contro gli stand-in avviati da stubs/avvia.sh.</summary>
+[Collection("Posta")]
 public class PostaSmtpTests
 {
     public const string Stato = "/tmp/backend-stubs";
