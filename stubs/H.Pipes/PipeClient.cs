@@ -5,7 +5,7 @@ using H.Pipes.Args;
 
 namespace H.Pipes;
 
-public sealed class PipeClient<T> : IAsyncDisposable
+public sealed class PipeClient<T>
 {
     private readonly string _pipeName;
     private readonly string _serverName;
@@ -48,6 +48,4 @@ public sealed class PipeClient<T> : IAsyncDisposable
             await _connessione.DisposeAsync();
         _connessione = null;
     }
-
-    public ValueTask DisposeAsync() => new(DisconnectAsync());
 }

@@ -7,7 +7,7 @@ using H.Pipes.Args;
 
 namespace H.Pipes;
 
-public sealed class PipeServer<T> : IAsyncDisposable
+public sealed class PipeServer<T>
 {
     private readonly IFormatter _formatter;
     private readonly ConcurrentDictionary<PipeConnection<T>, byte> _connessioni = new();
@@ -91,6 +91,4 @@ public sealed class PipeServer<T> : IAsyncDisposable
             await connessione.Lettura;
         }
     }
-
-    public async ValueTask DisposeAsync() => await StopAsync();
 }

@@ -34,19 +34,6 @@ public static class MicrosoftGraph
         static string Uid(string utente) => new Guid(MD5.HashData(Encoding.UTF8.GetBytes(utente))).ToString();
 
         var login = app.MapGroup("").RequireHost("login.microsoftonline.com");
-        login.MapGet("/{tenant}/discovery/instance", () => Results.Json(new Dictionary<string, object>
-        {
-            ["tenant_discovery_endpoint"] = "https://login.microsoftonline.com/common/v2.0/.well-known/openid-configuration",
-            ["api-version"] = "1.1",
-            ["metadata"] = new[] { new { preferred_network = "login.microsoftonline.com", preferred_cache = "login.windows.net", aliases = new[] { "login.microsoftonline.com", "login.windows.net", "login.microsoft.com", "sts.windows.net" } } }
-        }));
-        login.MapGet("/{tenant}/v2.0/.well-known/openid-configuration", (string tenant) => Results.Json(new
-        {
-            authorization_endpoint = $"https://login.microsoftonline.com/{tenant}/oauth2/v2.0/authorize",
-            token_endpoint = $"https://login.microsoftonline.com/{tenant}/oauth2/v2.0/token",
-            issuer = "https://login.microsoftonline.com/{tenantid}/v2.0"
-        }));
-
         login.MapGet("/{tenant}/oauth2/v2.0/authorize", (HttpRequest r) =>
         {
             var q = r.Query;
