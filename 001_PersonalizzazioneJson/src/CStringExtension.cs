@@ -47,8 +47,8 @@ public static class CStringExtension
 
         if (decimali > 0)
         {
-            // Substring(2) strips the leading "0." of the fraction, so 12.5 gives "DODICI/5".
-            lettere += "/" + decimali.ToString().Substring(2);
+            // The cents always take two digits, so 12.5 gives "DODICI/50".
+            lettere += "/" + (decimali * 100).ToString("00");
         }
 
         return lettere;

@@ -24,6 +24,14 @@ public class Documento : IXmlImportExport
     public List<Riga> Righe { get; set; } = new();
 }
 
+public class Fascicolo : IXmlImportExport
+{
+    [XmlIgnore]
+    public CXmlMetadata XmlAttributes { get; set; } = new();
+    public string Nome { get; set; } = "";
+    public List<Riga> Righe { get; set; } = new();
+}
+
 public class PersonalizzazioneJsonTests
 {
     [Fact]
@@ -52,6 +60,43 @@ public class PersonalizzazioneJsonTests
     }
 
     [Fact]
+    public void PopolaDaXml_riempie_il_target_dato_e_non_l_istanza_chiamata()
+    {
+        IXmlImportExport chiamata = new Documento();
+        var target = new Documento();
+        chiamata.PopolaDaXml(target, "<Documento id=\"3\"><Titolo>t</Titolo></Documento>");
+        Assert.Equal(3, target.Id);
+        Assert.Equal("t", target.Titolo);
+    }
+
+    [Fact]
+    public void Una_lista_nel_suo_elemento_torna_con_tutti_gli_elementi()
+    {
+        var fascicolo = new Fascicolo { Nome = "F1" };
+        fascicolo.Righe.Add(new Riga { Codice = "A", Importo = 1.5m });
+        fascicolo.Righe.Add(new Riga { Codice = "B", Importo = 2m });
+        string xml = ((IXmlImportExport)fascicolo).GeneraXml(fascicolo);
+        Assert.Contains("<Righe>", xml);
+
+        var letto = new Fascicolo();
+        ((IXmlImportExport)letto).PopolaDaXml(letto, xml);
+        Assert.Equal(new[] { "A", "B" }, letto.Righe.Select(r => r.Codice));
+        Assert.Equal(new[] { 1.5m, 2m }, letto.Righe.Select(r => r.Importo));
+    }
+
+    [Fact]
+    public void Il_namespace_forzato_mette_l_elemento_nel_namespace_dichiarato()
+    {
+        var doc = new Documento { Id = 7, Titolo = "t" };
+        doc.XmlAttributes.AggiungiNamespace("Documento", "urn:forzato", pForzaNamespace: true);
+
+        string xml = ((IXmlImportExport)doc).GeneraXml(doc, pOmettiDichiarazioneXml: true);
+
+        Assert.Contains("<Documento xmlns=\"urn:forzato\" id=\"7\">", xml);
+        Assert.Contains("<Titolo>t</Titolo>", xml);
+    }
+
+    [Fact]
     public void Xml_rifiuta_oggetti_estranei_testo_non_valido_e_coerenza_bassa()
     {
         IXmlImportExport doc = new Documento();
@@ -77,7 +122,10 @@ public class PersonalizzazioneJsonTests
     [Fact]
     public void ImportoToLettere_scrive_in_lettere_e_rifiuta_i_valori_fuori_regola()
     {
-        Assert.Equal("MILLE DUECENTO TRENTAQUATTRO/5", CStringExtension.ImportoToLettere(1234.5m));
+        Assert.Equal("MILLE DUECENTO TRENTAQUATTRO/50", CStringExtension.ImportoToLettere(1234.5m));
+        Assert.Equal("DODICI/05", CStringExtension.ImportoToLettere(12.05m));
+        Assert.Equal("DODICI/50", Postalizzazione.ClassiStatiche.CStringExtension.ImportoToLettere(12.5m));
+        Assert.Equal("DODICI/05", Postalizzazione.ClassiStatiche.CStringExtension.ImportoToLettere(12.05m));
         Assert.Equal("VENTUNO", CStringExtension.ImportoToLettere(21m));
         Assert.Equal("DUEMILA", CStringExtension.ImportoToLettere(2000m));
         Assert.Equal("ZERO", CStringExtension.ImportoToLettere(0m));

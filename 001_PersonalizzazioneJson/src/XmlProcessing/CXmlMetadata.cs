@@ -70,8 +70,8 @@ public sealed class CXmlMetadata
             return;
         }
 
-        // Stored as a plain xmlns attribute, so the element name itself stays in its parent's
-        // namespace.
+        // Stored as a plain xmlns attribute: the element goes into this namespace and the
+        // declaration is written on it.
         this.Namespaces[pElementName] = new XAttribute("xmlns", pNamespace);
     }
 

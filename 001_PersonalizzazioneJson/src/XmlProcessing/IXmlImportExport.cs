@@ -33,10 +33,11 @@ public interface IXmlImportExport
         if (XmlAttributes.TryGetNamespace(pElementName, out var pNs)
             && pNs is XNamespace ns)
         {
-            // A registered XNamespace wins; otherwise the element inherits the parent's namespace,
-            // or none at the root.
+            // A registered XNamespace wins, as does a forced xmlns declaration; otherwise the
+            // element inherits the parent's namespace, or none at the root.
             vQualifiedName = ns + pElementName;
         }
+        else if (pNs is XAttribute vXmlns && vXmlns.Name == "xmlns") vQualifiedName = XNamespace.Get(vXmlns.Value) + pElementName;
         else vQualifiedName = (pParent?.Name.Namespace ?? XNamespace.None) + pElementName;
 
         vXElement = new XElement(vQualifiedName, pElementValue);
@@ -248,8 +249,7 @@ public interface IXmlImportExport
         int nodiMappabili = 0;
         int nodiMappati = 0;
 
-        // Populates this instance, not pTarget, which is only type-checked.
-        PopolaOggettoDaXElement(pTarget: this, pXmlElement: xml, ref nodiMappabili, ref nodiMappati);
+        PopolaOggettoDaXElement(pTarget: pTarget, pXmlElement: xml, ref nodiMappabili, ref nodiMappati);
 
         // Calcola la percentuale di nodi mappati rispetto ai nodi mappabili
         double coerenza = (nodiMappabili == 0) ? 0 : (double)nodiMappati / nodiMappabili;
@@ -338,9 +338,10 @@ public interface IXmlImportExport
                         // nome XML elementi figli di prop preso da XmlElement oppure dal nome del tipo
                         string itemElementName = (elemAttr != null && !string.IsNullOrEmpty(elemAttr.ElementName)) ? elemAttr.ElementName : itemType.Name;
 
-                        // tutti i figli nell'XML corrispondenti alla proprietà o ai nomi dei figli
+                        // tutti i figli nell'XML con il nome dei figli, direttamente o dentro l'elemento della proprietà
                         var xChildren = pXmlElement.Elements()
-                            .Where(e => e.Name.LocalName == prop.Name || e.Name.LocalName == itemElementName)
+                            .SelectMany(e => e.Name.LocalName == prop.Name && e.Name.LocalName != itemElementName ? e.Elements() : new[] { e })
+                            .Where(e => e.Name.LocalName == itemElementName)
                             .ToList();
 
                         if (!xChildren.Any()) continue;

@@ -45,7 +45,7 @@ namespace Postalizzazione.ClassiStatiche
 
 			string risultato = IntToLettere(pParteIntera);
 			if (pParteDecimale > 0)
-				risultato += "/" + pParteDecimale.ToString().Substring(2);
+				risultato += "/" + (pParteDecimale * 100).ToString("00");
 
 			return risultato;
 
