@@ -68,17 +68,29 @@ namespace RalneVel
 
                 _logger?.LogInformation("Prima di gestire i parametri");
 
-                if (request.Parameters != null && request.Parameters.Count > 0)
+                // Each parameter goes where its Tipo says; GetOrPost and RequestBody go in the query of a
+                // GET, otherwise in the form body or the multipart fields.
+                var parametriCorpo = request.Parameters.Where(p => p.Value.Tipo == TipoParametroEnum.GetOrPost || p.Value.Tipo == TipoParametroEnum.RequestBody).ToDictionary(p => p.Key, p => p.Value.Valore.ToString());
+                var parametriQuery = request.Parameters.Where(p => p.Value.Tipo == TipoParametroEnum.QueryString || (request.Metodo == MetodoHttpEnum.Get && parametriCorpo.ContainsKey(p.Key))).ToDictionary(p => p.Key, p => p.Value.Valore.ToString());
+                var url = request.FullEndPointUrl;
+                foreach (var param in request.Parameters.Values)
                 {
-                    if (request.Metodo == MetodoHttpEnum.Get)
-                    {
-                        var queryParams = new FormUrlEncodedContent(request.Parameters.ToDictionary(p => p.Key, p => p.Value.Valore.ToString()));
-                        httpRequest.RequestUri = new Uri(request.FullEndPointUrl + "?" + await queryParams.ReadAsStringAsync());
-                    }
-                    else if (request.Files == null || request.Files.Count == 0)
-                    {
-                        httpRequest.Content = new FormUrlEncodedContent(request.Parameters.ToDictionary(p => p.Key, p => p.Value.Valore.ToString()));
-                    }
+                    if (param.Tipo == TipoParametroEnum.UrlSegment)
+                        url = url.Replace("{" + param.Nome + "}", Uri.EscapeDataString(param.Valore.ToString()));
+                    else if (param.Tipo == TipoParametroEnum.HttpHeader)
+                        httpRequest.Headers.Add(param.Nome, param.Valore.ToString());
+                }
+
+                if (parametriQuery.Count > 0)
+                {
+                    var queryParams = new FormUrlEncodedContent(parametriQuery);
+                    url += "?" + await queryParams.ReadAsStringAsync();
+                }
+                httpRequest.RequestUri = new Uri(url);
+
+                if (request.Metodo != MetodoHttpEnum.Get && parametriCorpo.Count > 0 && (request.Files == null || request.Files.Count == 0))
+                {
+                    httpRequest.Content = new FormUrlEncodedContent(parametriCorpo);
                 }
 
                 _logger?.LogInformation("Prima di gestire il corpo della request");
@@ -95,9 +107,9 @@ namespace RalneVel
                         multipartContent.Add(fileContent, file.FieldName, file.FileName);
                     }
 
-                    foreach (var param in request.Parameters)
+                    foreach (var param in parametriCorpo)
                     {
-                        multipartContent.Add(new StringContent(param.Value.Valore.ToString()), param.Key);
+                        multipartContent.Add(new StringContent(param.Value), param.Key);
                     }
 
                     httpRequest.Content = multipartContent;

@@ -299,6 +299,9 @@ namespace RalneVel
             }
             request.SetFullEndPointUrl(UrlComposing(request));
             _logger?.LogInformation("Url completo dell'endpoint: " + request.FullEndPointUrl);
+            var validazione = ValidateRequest(request);
+            if (!validazione.IsOk)
+                return new CApiResponse<T> { EsitoOperazione = validazione, IsSuccessStatusCode = false };
             var response = await InternalSendAsync<T>(request);
             ResponseHandler(response);
             return response;

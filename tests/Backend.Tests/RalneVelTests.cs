@@ -42,10 +42,10 @@ public sealed class ServerHttpProva : IDisposable
 
 public class RalneVelTests
 {
-    public class Eco { public string? metodo { get; set; } public string? query { get; set; } public string? chiave { get; set; } public string? intestazione { get; set; } public string? corpo { get; set; } }
+    public class Eco { public string? metodo { get; set; } public string? percorso { get; set; } public string? query { get; set; } public string? chiave { get; set; } public string? intestazione { get; set; } public string? corpo { get; set; } }
 
     private static (int, string) RispondiEco(HttpListenerRequest r, string corpo)
-        => (200, System.Text.Json.JsonSerializer.Serialize(new Eco { metodo = r.HttpMethod, query = r.Url!.Query, chiave = r.Headers["X-Api-Key"], intestazione = r.Headers["X-Prova"], corpo = corpo }));
+        => (200, System.Text.Json.JsonSerializer.Serialize(new Eco { metodo = r.HttpMethod, percorso = r.Url!.AbsolutePath, query = r.Url!.Query, chiave = r.Headers["X-Api-Key"], intestazione = r.Headers["X-Prova"], corpo = corpo }));
 
     private static CApiClient Client(string pUrl, string? pApiKey = null)
         => new(new CHttpCommunicatorHttpClient(), new CApiClientConfig { BaseUrl = pUrl, ApiVersion = "v1", ApiKey = pApiKey, ApiKeyHeaderName = "X-Api-Key" }) { RetryDelay = 10 };
@@ -90,6 +90,44 @@ public class RalneVelTests
         Assert.Contains("name=descrizione", rispostaUpload.Dati.corpo);
         Assert.Throws<FileNotFoundException>(() => upload.AddFile(file + ".manca", "file"));
         File.Delete(file);
+    }
+
+    [Fact]
+    public async Task Ogni_parametro_va_dove_dice_il_suo_tipo()
+    {
+        using var server = new ServerHttpProva(RispondiEco);
+        var post = new CApiRequest("ordini/{id}/righe", MetodoHttpEnum.Post) { ContentType = ContentTypeEnum.Json, RequestBody = new { nome = "Rossi" } };
+        post.AddParameter("pagina", "2", TipoParametroEnum.QueryString);
+        post.AddParameter("X-Prova", "in testa", TipoParametroEnum.HttpHeader);
+        post.AddParameter("id", "A 7", TipoParametroEnum.UrlSegment);
+
+        var risposta = await Client(server.Url).SendAsync<Eco>(post);
+
+        Assert.True(risposta.EsitoOperazione.IsOk, risposta.ToString());
+        Assert.Equal("/v1/ordini/A%207/righe", risposta.Dati.percorso);
+        Assert.Equal("?pagina=2", risposta.Dati.query);
+        Assert.Equal("in testa", risposta.Dati.intestazione);
+        Assert.Equal("{\"nome\":\"Rossi\"}", risposta.Dati.corpo);
+    }
+
+    private class ClientCheValida : CApiClient
+    {
+        public ClientCheValida(string pUrl) : base(new CHttpCommunicatorHttpClient(), new CApiClientConfig { BaseUrl = pUrl }) { }
+        public override CEsitoOperazione ValidateRequest(CApiRequest request)
+            => new(EsitoOperazioneEnum.ERRORE, "Cliente mancante");
+    }
+
+    [Fact]
+    public async Task Una_richiesta_rifiutata_da_ValidateRequest_non_parte()
+    {
+        int ricevute = 0;
+        using var server = new ServerHttpProva((r, c) => { ricevute++; return (200, "{}"); });
+
+        var risposta = await new ClientCheValida(server.Url).SendAsync<Eco>(new CApiRequest("ordini", MetodoHttpEnum.Post) { RequestBody = new { cliente = "" } });
+
+        Assert.False(risposta.IsSuccessStatusCode);
+        Assert.Equal("Cliente mancante", risposta.EsitoOperazione.descrizione);
+        Assert.Equal(0, ricevute);
     }
 
     [Fact]
