@@ -75,6 +75,20 @@ public class DocumentiPostaliTests
     }
 
     [Fact]
+    public async Task Un_flusso_senza_dati_di_fatturazione_da_errore_da_Valida_e_da_InviaAsync()
+    {
+        var flusso = Flussi.NuovoFlusso().Con(Flussi.InvioPostale(Flussi.DestinatarioPostale("P1")));
+        flusso.FatturareA = null!;
+        var postalizzatore = Nuovo();
+
+        foreach (var esito in new[] { postalizzatore.Valida(flusso), await postalizzatore.InviaAsync(flusso) })
+        {
+            Assert.True(esito.IsErrore);
+            Assert.Contains("Il flusso non contiene informazioni a chi fatturare.", esito.Albero());
+        }
+    }
+
+    [Fact]
     public async Task Invio_email_e_sms_ed_elenco_su_piu_finestre_e_pagine()
     {
         var postalizzatore = Nuovo();

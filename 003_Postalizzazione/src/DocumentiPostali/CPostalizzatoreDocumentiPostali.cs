@@ -233,7 +233,7 @@ public sealed class CPostalizzatoreDocumentiPostali : CPostalizzatore, IPostaliz
         }
 
         //Fatturazione
-        if (pFlusso.FatturareA.Tipo == TipoFatturareA.Condominio)
+        if (pFlusso.FatturareA?.Tipo == TipoFatturareA.Condominio)
         {
             if (string.IsNullOrEmpty(pFlusso.FatturareA.Indirizzo.Presso))
             {
