@@ -65,6 +65,26 @@ public class PostaGoogleTests
     }
 
     [Fact]
+    public async Task Lettura_con_token_non_piu_valido_rinnova_senza_browser()
+    {
+        var postalizzatore = Gmail();
+        string id = (await Invia(postalizzatore)).Split('\n')[0];
+        var sessione = JsonNode.Parse(postalizzatore.GetSessionData())!;
+        sessione["access_token"] = "scaduto";
+
+        Environment.SetEnvironmentVariable("BACKEND_BROWSER_STATE", "non-usare-il-browser");
+        try
+        {
+            var flusso = await Gmail(pSessione: sessione.ToJsonString()).GetFlussoAsync(id);
+            Assert.True(flusso.IsOk, flusso.Albero());
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("BACKEND_BROWSER_STATE", null);
+        }
+    }
+
+    [Fact]
     public async Task Accesso_negato_o_state_errato_danno_errore()
     {
         var negato = await Gmail("rifiuta@esempio.it").EffettuaConnessioneAsync();

@@ -463,8 +463,8 @@ namespace Postalizzazione.MailSenders
           }
         }
 
-        // RefreshTokenState is set by the SMTP caller, so this assignment can keep the existing
-        // refresh token. The IMAP path does not set the flag.
+        // RefreshTokenState is set by the SMTP and IMAP callers, so this assignment can keep the
+        // existing refresh token.
         SessionData = responseContent;
       }
       catch (AuthenticationException)
@@ -539,6 +539,7 @@ namespace Postalizzazione.MailSenders
       {
         try
         {
+          this.RefreshTokenState = true;
           await RefreshAccessTokenAsync(pCancellationToken);
           await pImapClient.AuthenticateAsync(new SaslMechanismOAuth2(IndirizzoEmail.Indirizzo, AccessToken), CUtilities.GetCancellationToken(pCancellationToken));
         }
@@ -552,6 +553,10 @@ namespace Postalizzazione.MailSenders
           // falls back to browser authorization.
           this.InvalidateSessionData();
           throw new AuthenticationException("Errore nella connessione al server Smtp, possibilmente causato da informazioni utente errati (esempio: password invalida o scaduta).\n " + exco.Message + " Gestendo un AuthenticationException, la cache è stata invalidata: è possibile che i token ottenuti non siano validi o siano scaduti.\n", authEx);
+        }
+        finally
+        {
+          this.RefreshTokenState = false;
         }
       }
       catch (Exception)
