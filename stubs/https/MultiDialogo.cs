@@ -3,6 +3,8 @@
 // aliases and mobile numbers from the same file, upload sessions and files, email/postal and SMS queues
 // (accepted only when every file id they name was uploaded in their session), and every read answered
 // from what it keeps. Each queue is also written to <stato>/multidialogo/<id>.json for the tests.
+// Each host keeps its own state; rest-stage keeps email and PEC addresses as the stage service does,
+// "nome@dominio" as "nome_at_dev_dominio@dev.multidialogo.it".
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text.Json;
@@ -14,7 +16,7 @@ public static class MultiDialogo
 {
     private sealed record Coda(string uuid, string sendCode, bool sms, int owner, DateTime createdAt, JsonNode attributes);
 
-    public static void Mappa(WebApplication app, IConfigurationSection config, string cartella)
+    public static void Mappa(WebApplication app, IConfigurationSection config, string cartella, string host, bool stage = false)
     {
         Directory.CreateDirectory(cartella);
         string chiave = config["ApiKey"]!;
@@ -33,7 +35,7 @@ public static class MultiDialogo
             .Select(s => new { uuid = s["uuid"], id = s["uuid"], type = sezione, attributes = attributi(s) }).ToList();
         int Utente(string u) => u == "me" ? idUtente : int.Parse(u);
 
-        var api = app.MapGroup("/api/v0.0.1").RequireHost("rest.multidialogo.it", "rest-stage.multidialogo.it");
+        var api = app.MapGroup("/api/v0.0.1").RequireHost(host);
         api.AddEndpointFilter(async (ctx, next) =>
         {
             var r = ctx.HttpContext.Request;
@@ -106,6 +108,10 @@ public static class MultiDialogo
         IResult Registra(string u, JsonElement corpo, bool sms)
         {
             var attributi = JsonNode.Parse(corpo.GetProperty("data").GetProperty("attributes").GetRawText())!;
+            if (stage && !sms)
+                foreach (var r in attributi["recipients"]!.AsArray())
+                    foreach (var campo in new[] { "email", "pec" })
+                        if (r![campo]?.GetValue<string>() is string indirizzo) r[campo] = indirizzo.Replace("@", "_at_dev_") + "@dev.multidialogo.it";
             string uuid = Guid.NewGuid().ToString();
             var coda = new Coda(uuid, "MD" + Interlocked.Increment(ref progressivo).ToString("D6"), sms, Utente(u), DateTime.UtcNow, attributi);
             code[uuid] = coda;

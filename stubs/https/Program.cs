@@ -20,7 +20,8 @@ string stato = args[2];
 app.MapGet("/ca.crl", () => Results.File(Path.Combine(Path.GetDirectoryName(args[0])!, "ca.crl"), "application/pkix-crl"));
 
 DocumentiPostali.Mappa(app, app.Configuration.GetSection("DocumentiPostali"), Path.Combine(stato, "documentipostali"));
-MultiDialogo.Mappa(app, app.Configuration.GetSection("MultiDialogo"), Path.Combine(stato, "multidialogo"));
+MultiDialogo.Mappa(app, app.Configuration.GetSection("MultiDialogo"), Path.Combine(stato, "multidialogo"), "rest.multidialogo.it");
+MultiDialogo.Mappa(app, app.Configuration.GetSection("MultiDialogo"), Path.Combine(stato, "multidialogo"), "rest-stage.multidialogo.it", stage: true);
 Google.Mappa(app, app.Configuration.GetSection("Google"));
 MicrosoftGraph.Mappa(app, app.Configuration.GetSection("Microsoft"));
 app.Run();

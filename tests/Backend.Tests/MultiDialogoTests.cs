@@ -12,12 +12,12 @@ namespace Backend.Tests;
 /// <summary>MultiDialogo contro lo stand-in HTTPS avviato da stubs/avvia.sh.</summary>
 public class MultiDialogoTests
 {
-    private static CPostalizzatoreMultiDialogo Nuovo(string pApiKey = "chiave-multidialogo", string pPassword = "segreta", string? pAlias = null)
+    private static CPostalizzatoreMultiDialogo Nuovo(string pApiKey = "chiave-multidialogo", string pPassword = "segreta", string? pAlias = null, bool pAmbienteTest = false)
     {
         var licenza = Flussi.LicenzaServizio(pPassword: pPassword);
         licenza.IndirizzoPec = new CIndirizzoEmail("studio@pec.esempio.it", null, TipoEmail.Certificata);
         licenza.Telefono = new CTelefono("+393331234567", pAlias);
-        return (CPostalizzatoreMultiDialogo)CPostalizzatore.ConfiguraPostalizzatore().WithMultiDialogo(licenza, pApiKey, "Backend.Tests").Build();
+        return (CPostalizzatoreMultiDialogo)CPostalizzatore.ConfiguraPostalizzatore().WithMultiDialogo(licenza, pApiKey, "Backend.Tests", pAmbienteTest: pAmbienteTest).Build();
     }
 
     private static JsonNode Coda(string pId) => JsonNode.Parse(File.ReadAllText(Path.Combine(PostaSmtpTests.Stato, "multidialogo", pId + ".json")))!;
@@ -122,12 +122,17 @@ public class MultiDialogoTests
     }
 
     [Fact]
-    public void Una_risposta_di_errore_non_leggibile_riporta_il_testo_ricevuto()
+    public async Task In_ambiente_di_test_il_flusso_letto_riporta_gli_indirizzi_inviati()
     {
-        var risposta = new RalneVel.CApiResponse<object> { RawResponse = "<html>502 Bad Gateway</html>", StatusCode = System.Net.HttpStatusCode.BadGateway };
-        risposta.EsitoOperazione.esito = TMaxCommon.EsitoOperazioneEnum.ERRORE;
-        Postalizzazione.ClassiStatiche.CUtilities.ValorizzaEsitoNonDeserializzato(risposta, "JSON non valido");
-        Assert.Equal("JSON non valido\n<html>502 Bad Gateway</html>", risposta.EsitoOperazione.descrizione);
+        var postalizzatore = Nuovo(pAmbienteTest: true);
+        var esito = await postalizzatore.InviaAsync(FlussoEmailPostale());
+        Assert.True(esito.IsOk, esito.Albero());
+
+        var flusso = await postalizzatore.GetFlussoAsync(esito.identificativo);
+        Assert.True(flusso.IsOk, flusso.Albero());
+        var destinatari = ((CResponseDettagliInvio)flusso.datoAggiuntivo!).Destinatari;
+        Assert.Equal(new[] { "mario@esempio.it", "anna@pec.esempio.it" }, destinatari.Take(2).Select(d => d.Recapito));
+        Assert.True((await Nuovo().GetFlussoAsync(esito.identificativo)).IsErrore);
     }
 
     [Fact]

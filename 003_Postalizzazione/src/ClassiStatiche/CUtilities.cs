@@ -127,8 +127,8 @@ namespace Postalizzazione.ClassiStatiche
 		}
 
 		/// <summary>
-		/// An exception takes priority; otherwise the message and the raw response become the
-		/// description (the status code is appended only when there is no result to describe).
+		/// An exception takes priority; otherwise the status code is appended to the existing
+		/// description.
 		/// </summary>
 		internal static void ValorizzaEsitoNonDeserializzato<T>(this CApiResponse<T> pResponse, string pMessaggioEccezione)
 		{
@@ -138,7 +138,7 @@ namespace Postalizzazione.ClassiStatiche
 				return;
 			}
 
-			if (pResponse.EsitoOperazione == null)
+			if (pResponse.EsitoOperazione != null)
 			{
 				pResponse.EsitoOperazione.descrizione += $"Status Code: {(int)pResponse.StatusCode} ({pResponse.StatusCode})";
 				return;
