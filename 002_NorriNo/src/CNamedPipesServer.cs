@@ -211,7 +211,7 @@ namespace NorriNo
         {
             // Flag per capire se l'apertura del server è riuscita
             bool success = false;
-            // The generic outcome is returned as the success result of a completed start request.
+            // The OK outcome is returned as the success result of a completed start request.
             var res = new CEsitoOperazione(EsitoOperazioneEnum.OK, "Avvia server named pipes");
             try
             {

@@ -151,8 +151,8 @@ namespace Postalizzazione
                         risultato.AggiungiSottoEsito(CompletaOggettoPerInvio(pFlusso, oggettoPerInvio));
                         risultato.AggiungiSottoEsito(Notifier.PreparaNotifiche(pFlusso, oggettoPerInvio.DestinatariInvio));
                         break;
-                    // Order is reversed from the Email case: notifications are prepared from
-                    // DestinatariInvio before the sends are processed into the object, while Email
+                    // Order is reversed from the Nativo case: notifications are prepared from
+                    // DestinatariInvio before the sends are processed into the object, while Nativo
                     // processes the sends first.
                     case eTipoNotifier.AdIntegrazione:
                         risultato.AggiungiSottoEsito(Notifier.PreparaNotifiche(pFlusso, oggettoPerInvio.DestinatariInvio));

@@ -127,7 +127,7 @@ namespace Postalizzazione.MailSenders
         /// <returns>CEsitoOperazione che indica il successo o il fallimento della connessione</returns>
         protected virtual async Task<CEsitoOperazione> ConnectAsync(CancellationTokenSource pCancellationToken = null)
         {
-            // The outcome starts as the default enum value; the base class sets Eseguita only when
+            // The outcome starts as the default enum value; the base class sets OK only when
             // already connected, and derived senders set it otherwise.
             var esito = new CEsitoOperazione("Connessione", default(EsitoOperazioneEnum));
 

@@ -163,7 +163,7 @@ namespace Postalizzazione.MailSenders {
                     using CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromSeconds(TimeoutMailerInSecondi));
                     // The system browser is used, with the licence address as login hint; the
                     // timeout covers the whole user interaction, so a slow login ends as
-                    // ANNULLATO.
+                    // ERRORE.
                     authResult = await App.AcquireTokenInteractive(Scopes)
                                         .WithLoginHint(Postalizzatore.Licenza.IndirizzoEmail.Indirizzo)
                                         .WithUseEmbeddedWebView(false)

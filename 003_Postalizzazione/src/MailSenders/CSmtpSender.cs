@@ -120,7 +120,7 @@ namespace Postalizzazione.MailSenders
             }
             else
             {
-                // A missing IMAP configuration gives NonEseguita, not an error, because IMAP is
+                // A missing IMAP configuration gives AVVISO, not an error, because IMAP is
                 // optional for sending.
                 esitoImap.esito = EsitoOperazioneEnum.AVVISO;
                 esitoImap.descrizione = "Impossibile connettere Imap: non sono stati definiti i parametri di connessione.";
@@ -444,7 +444,7 @@ namespace Postalizzazione.MailSenders
 
                 if (uids.Count == 0)
                 {
-                    // An empty result gives NonEseguita, not Ok.
+                    // An empty result gives AVVISO, not OK.
                     pRisultato.esito = EsitoOperazioneEnum.AVVISO;
                     pRisultato.descrizione = "Nessun invio mail trovato con i criteri specificati.";
 

@@ -177,7 +177,7 @@ namespace Postalizzazione.MultiDialogo
         /// Invalida le credenziali di OAuth2 per l'applicativo corrente.
         /// </summary>
         /// <param name="pCancellationToken">Token di cancellazione.</param>
-        /// <returns>Esito dell'operazione settato a Positivo in ogni caso</returns>
+        /// <returns>Esito dell'operazione settato a OK in ogni caso</returns>
         public async Task<CEsitoOperazione> RevokeAuthorizationAsync(System.Threading.CancellationTokenSource? pCancellationToken = null)
         {
             SessionData = null;
@@ -537,7 +537,7 @@ namespace Postalizzazione.MultiDialogo
                         }
                         else
                         {
-                            // Esito != Positivo perché flusso è bloccato --> Settare id invio
+                            // Esito != OK perché flusso è bloccato --> Settare id invio
                             risultato.esito = EsitoOperazioneEnum.AVVISO;
                             risultato.identificativo = erroreDeserializzato.source.intents.First().subject.queueUuid;
                             risultato.titolo += SEPARATORE_LABEL + erroreDeserializzato.title;
