@@ -257,7 +257,8 @@ namespace RalneVel
             {
                 foreach (var value in header.Value)
                 {
-                    var shownValue = string.Equals(header.Key, "Authorization", StringComparison.OrdinalIgnoreCase) ? "***" : value;
+                    var shownValue = string.Equals(header.Key, "Authorization", StringComparison.OrdinalIgnoreCase)
+                        || string.Equals(header.Key, ParentClient?.Config?.ApiKeyHeaderName, StringComparison.OrdinalIgnoreCase) ? "***" : value;
                     curlCommand += $" -H \"{header.Key}: {shownValue}\"";
                 }
             }

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Microsoft.Extensions.Logging;
 using RalneVel;
 using TMaxCommon;
 
@@ -47,8 +48,17 @@ public class RalneVelTests
     private static (int, string) RispondiEco(HttpListenerRequest r, string corpo)
         => (200, System.Text.Json.JsonSerializer.Serialize(new Eco { metodo = r.HttpMethod, percorso = r.Url!.AbsolutePath, query = r.Url!.Query, chiave = r.Headers["X-Api-Key"], intestazione = r.Headers["X-Prova"], corpo = corpo }));
 
-    private static CApiClient Client(string pUrl, string? pApiKey = null)
-        => new(new CHttpCommunicatorHttpClient(), new CApiClientConfig { BaseUrl = pUrl, ApiVersion = "v1", ApiKey = pApiKey, ApiKeyHeaderName = "X-Api-Key" }) { RetryDelay = 10 };
+    private static CApiClient Client(string pUrl, string? pApiKey = null, ILogger? pLogger = null)
+        => new(new CHttpCommunicatorHttpClient(), new CApiClientConfig { BaseUrl = pUrl, ApiVersion = "v1", ApiKey = pApiKey, ApiKeyHeaderName = "X-Api-Key" }, pLogger) { RetryDelay = 10 };
+
+    /// <summary>Raccoglie le righe scritte nel log.</summary>
+    private class LogRaccolto : ILogger
+    {
+        public readonly List<string> Righe = new();
+        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+        public bool IsEnabled(LogLevel logLevel) => true;
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter) => Righe.Add(formatter(state, exception));
+    }
 
     [Fact]
     public async Task Get_con_parametri_intestazione_e_api_key()
@@ -59,7 +69,8 @@ public class RalneVelTests
         request.AddParameter("filtro", "a b");
         request.AddHeader("X-Prova", "valore");
 
-        var risposta = await Client(server.Url, "segreta").SendAsync<Eco>(request);
+        var log = new LogRaccolto();
+        var risposta = await Client(server.Url, "segreta", log).SendAsync<Eco>(request);
 
         Assert.True(risposta.EsitoOperazione.IsOk, risposta.ToString());
         Assert.Equal(HttpStatusCode.OK, risposta.StatusCode);
@@ -68,6 +79,8 @@ public class RalneVelTests
         Assert.Equal("segreta", risposta.Dati.chiave);
         Assert.Equal("valore", risposta.Dati.intestazione);
         Assert.Equal(server.Url + "v1/risorse/1", request.FullEndPointUrl);
+        Assert.Contains(log.Righe, r => r.Contains("X-Api-Key: ***"));
+        Assert.DoesNotContain(log.Righe, r => r.Contains("segreta"));
     }
 
     [Fact]
