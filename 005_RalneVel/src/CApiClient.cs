@@ -117,8 +117,7 @@ namespace RalneVel
         /// <returns></returns>
         private async Task<CEsitoOperazione> DoLoginInner()
         {
-            // A successful login raises TokensChanged here, and HandleLoginAndRetryAsync raises it
-            // a second time.
+            // A successful login raises TokensChanged here, once.
             CEsitoOperazione esito = await DoLogin();
             if (esito.IsOk)
             {
@@ -199,8 +198,7 @@ namespace RalneVel
             if (loginResult.IsOk)
             {
                 _logger?.LogInformation("Dopo chiamata a DoLogin (esito login ok)");
-                OnTokensChanged(); // Notifica i cambiamenti
-                                 // Retry della richiesta iniziale dopo il login
+                // Retry della richiesta iniziale dopo il login
                 return await RetrySend<T>(request);
             }
             _logger?.LogInformation("Dopo chiamata a DoLogin (esito login errore)");
