@@ -66,7 +66,7 @@ public static class CEstensioniType
     {
         // Requires the type itself to be generic, so a non-generic class implementing
         // IEnumerable<T>, or an array, returns false.
-        return pTipo.IsGenericType && pTipo.GetInterfaces().Any(i =>
+        return pTipo.IsGenericType && pTipo.GetInterfaces().Append(pTipo).Any(i =>
                                                                    i.IsGenericType &&
                                                                    i.GetGenericTypeDefinition() == typeof(IEnumerable<>));
     }
@@ -97,9 +97,11 @@ public static class CEstensioniType
                     return false;
             }
 
-            // For value types the comparison is against a fresh default instance; a non-null
-            // reference-type value needing constructor arguments would make CreateInstance throw.
-            if (value == null || value.Equals(Activator.CreateInstance(prop.PropertyType)))
+            // The comparison is against a fresh default instance; a non-null value of a type that
+            // cannot be created that way (interface, abstract, no parameterless constructor) is
+            // not a default.
+            if (value == null || (!prop.PropertyType.IsAbstract && (prop.PropertyType.IsValueType || prop.PropertyType.GetConstructor(Type.EmptyTypes) != null)
+                && value.Equals(Activator.CreateInstance(prop.PropertyType))))
             {
                 continue;
             }

@@ -32,6 +32,17 @@ public class Fascicolo : IXmlImportExport
     public List<Riga> Righe { get; set; } = new();
 }
 
+public enum Stato { Bozza, Inviato }
+
+public class Scheda : IXmlImportExport
+{
+    [XmlIgnore]
+    public CXmlMetadata XmlAttributes { get; set; } = new();
+    public Stato Stato { get; set; }
+    public int? Copie { get; set; }
+    public double Peso { get; set; }
+}
+
 public class PersonalizzazioneJsonTests
 {
     [Fact]
@@ -97,6 +108,27 @@ public class PersonalizzazioneJsonTests
     }
 
     [Fact]
+    public void Enum_nullable_e_double_tornano_dall_xml_anche_con_la_virgola_decimale()
+    {
+        var cultura = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("it-IT");
+        try
+        {
+            var scheda = new Scheda { Stato = Stato.Inviato, Copie = 2, Peso = 3.5 };
+            string xml = ((IXmlImportExport)scheda).GeneraXml(scheda, pOmettiDichiarazioneXml: true);
+            Assert.Contains("<Stato>Inviato</Stato>", xml);
+
+            var letta = new Scheda();
+            ((IXmlImportExport)letta).PopolaDaXml(letta, xml);
+            Assert.Equal((Stato.Inviato, (int?)2, 3.5), (letta.Stato, letta.Copie, letta.Peso));
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = cultura;
+        }
+    }
+
+    [Fact]
     public void Xml_rifiuta_oggetti_estranei_testo_non_valido_e_coerenza_bassa()
     {
         IXmlImportExport doc = new Documento();
@@ -150,6 +182,7 @@ public class PersonalizzazioneJsonTests
 
     private class Base { public int Primo { get; set; } }
     private class Derivata : Base { public string? Secondo { get; set; } public List<Base>? Figli { get; set; } }
+    private class ConInterfaccia { public IComparable? Valore { get; set; } }
 
     [Fact]
     public void Helper_di_riflessione()
@@ -158,8 +191,10 @@ public class PersonalizzazioneJsonTests
         Assert.Equal(new[] { "Figli" }, typeof(Derivata).GetProprietà<Base>().Select(p => p.Name));
         Assert.True(typeof(List<int>).IsGenericEnumerable());
         Assert.False(typeof(int[]).IsGenericEnumerable());
+        Assert.True(typeof(IEnumerable<int>).IsGenericEnumerable());
         Assert.True(CEstensioniType.IsDefaultInstance(new Derivata()));
         Assert.False(CEstensioniType.IsDefaultInstance(new Derivata { Secondo = "x" }));
+        Assert.False(CEstensioniType.IsDefaultInstance(new ConInterfaccia { Valore = 1 }));
         Assert.Equal("Primo", new Derivata().GetPropertyInfo("Primo").Name);
 
         var dizionario = new Dictionary<string, int> { ["a"] = 1 };

@@ -99,7 +99,7 @@ public interface IXmlImportExport
         var vType = pObject.GetType();
 
         // Tipi semplici
-        if (vType.IsPrimitive || vType == typeof(String) || vType == typeof(decimal))
+        if (vType.IsPrimitive || vType.IsEnum || vType == typeof(String) || vType == typeof(decimal))
         {
             return CreaXElement(pElementName, pObject, pParent);
         }
@@ -189,7 +189,7 @@ public interface IXmlImportExport
                 {
                     foreach (var item in collection)
                     {
-                        var child = GeneraXmlRicorsivo(item, !string.IsNullOrEmpty(propElementName?.ElementName) ? propElementName.ElementName : item.GetType().Name, xElement);
+                        var child = GeneraXmlRicorsivo(item, !string.IsNullOrEmpty(propElementName?.ElementName) ? propElementName.ElementName : item?.GetType().Name ?? "Item", xElement);
                         if (child != null) xElement.Add(child);
                     }
                     continue;
@@ -405,8 +405,8 @@ public interface IXmlImportExport
                     }
                     else
                     {
-                        // Reached for unsupported value types too, such as enums; CreateInstance
-                        // needs a parameterless constructor.
+                        // Reached for unsupported value types too; CreateInstance needs a
+                        // parameterless constructor.
                         object child = Activator.CreateInstance(propType);
                         PopolaOggettoDaXElement(child, xProp, ref pNodiMappabili, ref pNodiMappati);
                         prop.SetValue(pTarget, child);
@@ -425,11 +425,14 @@ public interface IXmlImportExport
         /// <returns>Il valore convertito, oppure null se il tipo non è gestito o il testo non è valido</returns>
         internal static object? ConvertValue(string pValue, Type pTipo)
         {
+            // A nullable value is converted as its underlying type.
+            pTipo = Nullable.GetUnderlyingType(pTipo) ?? pTipo;
             if (pTipo == typeof(string)) return pValue;
             // Invariant culture so '.' is the decimal separator; decimal.Parse and ChangeType
             // throw on bad text instead of returning null.
             if (pTipo == typeof(decimal)) return decimal.Parse(pValue, CultureInfo.InvariantCulture);
-            if (pTipo.IsPrimitive) return Convert.ChangeType(pValue, pTipo);
+            if (pTipo.IsPrimitive) return Convert.ChangeType(pValue, pTipo, CultureInfo.InvariantCulture);
+            if (pTipo.IsEnum) return Enum.Parse(pTipo, pValue);
 
             // raw stringa della data (senza offset)
             if (pTipo == typeof(DateOnly))
