@@ -75,15 +75,16 @@ namespace NorriNo
                     {
                         try
                         {
-                            // Dispose blocks synchronously on Disconnetti. Every failure here is
-                            // swallowed so that Dispose never throws.
+                            // Dispose blocks synchronously on Disconnetti, whose await does not
+                            // return to the caller's context. Every failure here is swallowed so
+                            // that Dispose never throws.
                             Disconnetti().GetAwaiter().GetResult();
                         }
                         catch { }
                         try
                         {
                             SganciaEventiClient();
-
+                            _client.DisposeAsync().AsTask().GetAwaiter().GetResult();
                         }
                         catch { }
                     }
@@ -113,8 +114,13 @@ namespace NorriNo
                     return CEsitoOperazione.CreaEsitoErrore(pstrDescrizione: "Client già connesso");
                 }
 
-                // A new PipeClient replaces any earlier one that is not connected. Handlers are
-                // attached to this new instance, and the earlier instance is not disposed here.
+                // A new PipeClient replaces any earlier one that is not connected; the earlier one
+                // is unhooked and disposed first. Handlers are attached to the new instance.
+                if (_client != null)
+                {
+                    SganciaEventiClient();
+                    await _client.DisposeAsync();
+                }
                 _client = new PipeClient<CMessaggioNamedPipesBase>(pipeName: _nomePipe, serverName: ".", formatter: new CNewtonsoftCustomFormatter());
 
                 // Aggancio eventi client
@@ -123,13 +129,15 @@ namespace NorriNo
                 // Connect to a named pipe
                 Task connectTask = _client!.ConnectAsync(cancellationToken: CancellationToken.None);
                 Task timeoutTask = CreaTimeOutTask(TimeoutConnectInSecondi);
-                // If the connect does not finish within TimeoutConnectInSecondi, the method
-                // returns an error while connectTask keeps running, because it was started with
-                // CancellationToken.None.
+                // If the connect does not finish within TimeoutConnectInSecondi, the client is
+                // disposed, which stops the connect still under way, and the method returns an error.
                 if (await Task.WhenAny(connectTask, timeoutTask) != connectTask)
                 {
+                    await _client.DisposeAsync();
                     return CEsitoOperazione.CreaEsitoErrore(pstrDescrizione: "Impossibile connettersi con la tray app, timeout scaduto.");
                 }
+                // A connect that failed before the timeout throws here and becomes the error result.
+                await connectTask;
 
                 // Invio messaggio di Hello per iscrivermi
                 CEsitoOperazione<CMessaggioRispostaHello> esitoHello = await InviaMessaggioEAttendiRisposta<CMessaggioRispostaHello>(pMessaggio: new CMessaggioNamedPipesBase { Action = TipoMessaggioEnum.HELLO, Dati = _id.ToString() });
@@ -224,6 +232,12 @@ namespace NorriNo
                     dictMessaggiRichiesteInSospeso.TryRemove(pMessaggio.Id, out _);
                     return CEsitoOperazione<T>.CreaEsitoErrore(pstrDescrizione: $"Timeout di {pTimeoutInSecondi} secondi. Messaggio: {pMessaggio.ToString()}");
                 }
+                // A write that failed is reported at once instead of waiting for a reply.
+                if (taskInvioMessaggio.IsFaulted)
+                {
+                    dictMessaggiRichiesteInSospeso.TryRemove(pMessaggio.Id, out _);
+                    return CEsitoOperazione<T>.CreaEsitoErrore(pstrDescrizione: $"Errore nell'invio del messaggio: {taskInvioMessaggio.Exception!.GetBaseException().Message}");
+                }
 
                 Task<CMessaggioNamedPipesBase> task = tcs.Task;
                 if (await Task.WhenAny(task, CreaTimeOutTask(pTimeoutInSecondi)).ConfigureAwait(continueOnCapturedContext: false) != task)
@@ -282,7 +296,9 @@ namespace NorriNo
                 // Disconnessione
                 if (_client != null && _client.IsConnected)
                 {
-                    await _client.DisconnectAsync(CancellationToken.None);
+                    // The continuation does not need the caller's context, so Dispose can block on
+                    // this method from a UI thread.
+                    await _client.DisconnectAsync(CancellationToken.None).ConfigureAwait(false);
                     SganciaEventiClient();
                     return CEsitoOperazione.CreaEsitoOK();
                 }

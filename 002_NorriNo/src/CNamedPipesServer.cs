@@ -73,6 +73,7 @@ namespace NorriNo
                         // Blocks on the asynchronous stop, so calling Dispose from a context that
                         // the stop continuation needs can deadlock.
                         _server?.StopAsync().GetAwaiter().GetResult();
+                        _serverStartedFlag = false;
                     }
                     catch
                     {
@@ -349,6 +350,7 @@ namespace NorriNo
                 try { _cancellationTokenSource?.Cancel(); } catch { /* ignore */ }
                 try { _cancellationTokenSource?.Dispose(); } catch { /* ignore */ }
                 _cancellationTokenSource = null;
+                _serverStartedFlag = false;
             }
         }
 
@@ -364,8 +366,8 @@ namespace NorriNo
 
                 await _server.StartAsync();
 
-                // Set only after StartAsync completes and cleared only when start or the wait
-                // fails, so stopping the server does not reset it.
+                // Set only after StartAsync completes; cleared when start or the wait fails, and
+                // when the server is stopped.
                 _serverStartedFlag = true;
                 await Task.Delay(Timeout.Infinite);
 
@@ -375,8 +377,9 @@ namespace NorriNo
             }
             catch (Exception ex)
             {
-                // Il server non è partito
+                // Il server non è partito: un nuovo AvviaServer lo può ricreare
                 _serverStartedFlag = false;
+                _server = null;
                 Logga($"Errore nel task server: {ex.ToString()}");
                 OnVerificataEccezione?.Invoke(new CDettagliEccezione { Contesto = "Server Named Pipes", Exception = ex, Messaggio = ex.Message, StackTrace = ex.StackTrace }, "Server");
 
@@ -398,8 +401,7 @@ namespace NorriNo
             var tempPipeConnection = args.Connection;
 
             // The pending entry is keyed by the client's process id. If two connections report the
-            // same pid, TryAdd fails silently and the second connection is not tracked until it
-            // says hello.
+            // same pid, TryAdd fails and the second connection is not tracked: its hello is refused.
             var tempCDatiClient = new CDatiClient((args.Connection.PipeStream as NamedPipeServerStream).GetClientPid(), tempPipeConnection);
 
             _clientConnessiNonAutenticati.TryAdd(tempCDatiClient.Pid, tempCDatiClient);
@@ -440,6 +442,11 @@ namespace NorriNo
                 if (clientNonAutyCDC.Value == null)
                 {
                     Logga($"Anomalia! non trovo il client che si è presentato tra i client non ancora autenticati !! {args.Message}");
+                    SendMessageToClient(args.Connection, new CMessaggioRispostaHello()
+                    {
+                        RispondeAId = args.Message.Id,
+                        Dati = Newtonsoft.Json.JsonConvert.SerializeObject(new CMessaggioRispostaHello() { Errore = true, MessaggioErrore = "Connessione non registrata tra quelle in attesa di autenticazione." })
+                    });
                     return;
                 }
 
@@ -575,11 +582,9 @@ namespace NorriNo
             {
                 Console.WriteLine($"RichiestaAggiornamentoConfigurazione");
             }
-            if (_clientConnessi.ContainsKey(pIdClient))
+            if (_clientConnessi.TryGetValue(pIdClient, out var datiClient))
             {
-                // Between ContainsKey and the indexer a concurrent disconnect can remove the
-                // entry, in which case the indexer throws KeyNotFoundException.
-                SendMessageToClient(_clientConnessi[pIdClient].PipeConnection, pMessaggio);
+                SendMessageToClient(datiClient.PipeConnection, pMessaggio);
                 return (true, "");
             }
 

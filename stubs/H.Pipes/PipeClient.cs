@@ -5,12 +5,13 @@ using H.Pipes.Args;
 
 namespace H.Pipes;
 
-public sealed class PipeClient<T>
+public sealed class PipeClient<T> : IAsyncDisposable
 {
     private readonly string _pipeName;
     private readonly string _serverName;
     private readonly IFormatter _formatter;
     private PipeConnection<T>? _connessione;
+    private readonly CancellationTokenSource _chiusura = new();
 
     public bool IsConnected => _connessione?.IsConnected ?? false;
 
@@ -26,11 +27,12 @@ public sealed class PipeClient<T>
         _formatter = formatter ?? throw new ArgumentNullException(nameof(formatter));
     }
 
-    /// <summary>Waits until the server is listening, then connects.</summary>
+    /// <summary>Waits until the server is listening, then connects; DisposeAsync stops the wait.</summary>
     public async Task ConnectAsync(CancellationToken cancellationToken = default)
     {
+        using var annullamento = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, _chiusura.Token);
         var stream = new NamedPipeClientStream(_serverName, _pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
-        await stream.ConnectAsync(cancellationToken);
+        await stream.ConnectAsync(annullamento.Token).ConfigureAwait(false);
         _connessione = new PipeConnection<T>(_pipeName, stream, _formatter);
         _connessione.MessageReceived += (s, e) => MessageReceived?.Invoke(this, e);
         _connessione.ExceptionOccurred += (s, e) => ExceptionOccurred?.Invoke(this, e);
@@ -42,10 +44,21 @@ public sealed class PipeClient<T>
     public Task WriteAsync(T value, CancellationToken cancellationToken = default)
         => _connessione?.WriteAsync(value, cancellationToken) ?? throw new InvalidOperationException("Client non connesso");
 
+    /// <summary>Closes the connection and waits until its reader has stopped.</summary>
     public async Task DisconnectAsync(CancellationToken cancellationToken = default)
     {
-        if (_connessione != null)
-            await _connessione.DisposeAsync();
+        var connessione = _connessione;
         _connessione = null;
+        if (connessione != null)
+        {
+            await connessione.DisposeAsync().ConfigureAwait(false);
+            await connessione.Lettura.ConfigureAwait(false);
+        }
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        _chiusura.Cancel();
+        await DisconnectAsync().ConfigureAwait(false);
     }
 }

@@ -118,4 +118,34 @@ public class NorriNoTests
         Assert.True(senzaRisposta.IsErrore);
         Assert.StartsWith("Timeout di 1 secondi", senzaRisposta.descrizione);
     }
+
+    /// <summary>Il thread della UI è fermo dentro Dispose: quello che gli si manda non gira mai.</summary>
+    private class ContestoUiBloccato : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) { }
+    }
+
+    [Fact]
+    public async Task Dispose_dal_thread_della_UI_e_riconnessione_dopo_un_timeout()
+    {
+        string pipe = NuovaPipe();
+        using var client = new CNamedPipesClient(pipe, Utils.TipoSoftwareClient.Gestionale) { TimeoutConnectInSecondi = 1 };
+        Assert.StartsWith("Impossibile connettersi con la tray app, timeout scaduto.", (await client.Connetti()).descrizione);
+
+        using var server = new CNamedPipesServer(pipe);
+        Assert.True(server.AvviaServer().IsOk);
+        await Attendi(server.IsServerRunning);
+        var esito = await client.Connetti();
+        Assert.True(esito.IsOk, esito.descrizione);
+        await Task.Delay(500);
+        Assert.Contains("Server.ConnectedClients: 1", server.GetDiagnosticStatus());
+
+        var ui = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new ContestoUiBloccato());
+            client.Dispose();
+        }) { IsBackground = true };
+        ui.Start();
+        Assert.True(ui.Join(TimeSpan.FromSeconds(10)));
+    }
 }
