@@ -10,10 +10,9 @@ namespace Postalizzazione
 	internal class CLogger : ILogger
 	{
 		/// <summary>
-		/// Nothing in this class assigns a path, so entries are formatted but written to no file
-		/// while it stays null.
+		/// The log file, in the temporary folder.
 		/// </summary>
-		private string? LogFileName = null;
+		private string? LogFileName = Path.Combine(Path.GetTempPath(), "Postalizzazione.log");
 
 		// Oggetto di lock statico per garantire l'accesso thread-safe al file di log.
 		private static readonly object _lock = new object();

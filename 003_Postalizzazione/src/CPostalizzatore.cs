@@ -251,13 +251,11 @@ namespace Postalizzazione
                 {
                     foreach (CDestinatarioCartaceo destinatario in invioPostale.Destinatari)
                     {
-                        // AssegnaEsito overwrites the overall outcome rather than adding a
-                        // sub-result, so with several bad recipients only the last message
-                        // assigned remains.
+                        // Each bad recipient adds its own failed sub-result, so every message is kept.
                         if (!postalizzatoreCartaceo.AffrancatureConsentite.Contains(destinatario.Affrancatura))
-                            validazione.AssegnaEsito(EsitoOperazioneEnum.ERRORE, TipoErroreEnum.Nessuno, CMessaggi.AffrancaturaNonSupportata(destinatario.Affrancatura.ToString(), this.GetType().Name));
+                            validazione.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, TipoErroreEnum.Nessuno, CMessaggi.AffrancaturaNonSupportata(destinatario.Affrancatura.ToString(), this.GetType().Name)));
                         if (!postalizzatoreCartaceo.VettoriPostaliConsentiti.Contains(destinatario.Vettore))
-                            validazione.AssegnaEsito(EsitoOperazioneEnum.ERRORE, TipoErroreEnum.Nessuno, CMessaggi.VettorePostaleNonSupportato(destinatario.Vettore.ToString(), this.GetType().Name));
+                            validazione.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, TipoErroreEnum.Nessuno, CMessaggi.VettorePostaleNonSupportato(destinatario.Vettore.ToString(), this.GetType().Name)));
                     }
                 }
                 else

@@ -252,13 +252,13 @@ namespace Postalizzazione
 			// Zero and negative ports are rejected; there is no upper bound.
 			if (pImapPort <= 0)
 			{
-				throw new ArgumentOutOfRangeException("La porta del server IMAP deve essere un numero significativo (solitamente 993).");
+				throw new ArgumentOutOfRangeException(nameof(pImapPort), "La porta del server IMAP deve essere un numero significativo (solitamente 993).");
 			}
 
 			if (pNomeCartellaPostaInviata != null)
 			{
-				// Only a single-space name is rejected; other blank strings pass.
-				if (pNomeCartellaPostaInviata == " ")
+				// An empty or blank name is rejected.
+				if (string.IsNullOrWhiteSpace(pNomeCartellaPostaInviata))
 				{
 					throw new ArgumentException(pNomeCartellaPostaInviata);
 				}

@@ -38,6 +38,8 @@ public static class MicrosoftGraph
         {
             var q = r.Query;
             string redirect = q["redirect_uri"].ToString(), utente = q["login_hint"].ToString();
+            // Like a directory, the account comes back spelled as it is registered.
+            utente = utenti.Keys.FirstOrDefault(k => string.Equals(k, utente, StringComparison.OrdinalIgnoreCase)) ?? utente;
             if (!client.Contains(q["client_id"].ToString()) || !Uri.TryCreate(redirect, UriKind.Absolute, out var uri) || !uri.IsLoopback)
                 return Results.BadRequest("client_id o redirect_uri non validi");
             // The answer goes back as a query string, or with response_mode=form_post as a page whose form

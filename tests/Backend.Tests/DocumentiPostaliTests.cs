@@ -4,6 +4,7 @@ using Postalizzazione;
 using Postalizzazione.DocumentiPostali;
 using Postalizzazione.OggettiPerFlusso;
 using Postalizzazione.OggettiPerFlusso.Destinatari;
+using Postalizzazione.OggettiPerFlusso.Documenti;
 using Postalizzazione.OggettiPerFlusso.Entità;
 using Postalizzazione.OggettiPerFlusso.Invii;
 using Postalizzazione.ResponsesUnificate;
@@ -75,6 +76,26 @@ public class DocumentiPostaliTests
     }
 
     [Fact]
+    public async Task Lo_stesso_documento_stampato_in_due_modi_arriva_in_due_copie()
+    {
+        string pdf = Flussi.NuovoPdf();
+        CInvioPostale Invio(string pId, Colore pColore)
+        {
+            var invio = new CInvioPostale { OpzioniStampa = new COpzioniStampa { Colore = pColore, Impaginazione = Impaginazione.Fronte } };
+            invio.AggiungiDocumento(new CDocumento(pdf));
+            invio.AggiungiDestinatario(Flussi.DestinatarioPostale(pId));
+            return invio;
+        }
+
+        var esito = await Nuovo().InviaAsync(Flussi.NuovoFlusso().Con(Invio("P1", Colore.BiancoNero), Invio("P2", Colore.Colore)));
+
+        Assert.True(esito.IsOk, esito.Albero());
+        var nomi = DatiRicevuti(esito.identificativo!).Descendants("nomeFile").Select(n => n.Value).ToList();
+        Assert.Equal(2, nomi.Distinct().Count());
+        Assert.Subset(File.ReadAllLines(Path.Combine(PostaSmtpTests.Stato, "documentipostali", esito.identificativo + ".files")).ToHashSet(), nomi.ToHashSet());
+    }
+
+    [Fact]
     public async Task Un_flusso_senza_dati_di_fatturazione_da_errore_da_Valida_e_da_InviaAsync()
     {
         var flusso = Flussi.NuovoFlusso().Con(Flussi.InvioPostale(Flussi.DestinatarioPostale("P1")));
@@ -86,6 +107,8 @@ public class DocumentiPostaliTests
             Assert.True(esito.IsErrore);
             Assert.Contains("Il flusso non contiene informazioni a chi fatturare.", esito.Albero());
         }
+        // Senza un logger del chiamante, l'esito va nel file di log del postalizzatore.
+        Assert.Contains("Il flusso non contiene informazioni a chi fatturare.", File.ReadAllText(Path.Combine(Path.GetTempPath(), "Postalizzazione.log")));
     }
 
     [Fact]

@@ -70,6 +70,7 @@ public class MultiDialogoTests
         Assert.Equal(new[] { "sendemail", "pec", "sendposta" }, attributi["recipients"]!.AsArray().Select(r => r!["carrier"]!["channel"]!.GetValue<string>()));
         var postale = attributi["recipients"]![2]!;
         Assert.Equal("autorizzazione-896", postale["attachments"]!["payments"]![0]!["payee"]!["coors"]!["authorizationUuid"]!.GetValue<string>());
+        Assert.Equal("123456789012345678", postale["attachments"]!["payments"]![0]!["customerCode"]!.GetValue<string>());
         Assert.Single(postale["attachments"]!["files"]!.AsArray());
 
         var flusso = await postalizzatore.GetFlussoAsync(esito.identificativo);
@@ -87,6 +88,26 @@ public class MultiDialogoTests
 
         var sconosciuto = await postalizzatore.GetFlussoAsync(Guid.NewGuid().ToString());
         Assert.True(sconosciuto.IsErrore);
+    }
+
+    [Fact]
+    public async Task Una_scatola_multibox_per_indirizzo_e_un_logo_sconosciuto_ferma_l_invio()
+    {
+        var postalizzatore = Nuovo();
+        var secondo = Flussi.DestinatarioPostale("M2", Affrancatura.MultiBox);
+        secondo.Indirizzo.Civico = "2";
+        var esito = await postalizzatore.InviaAsync(Flussi.NuovoFlusso().Con(Flussi.InvioPostale(Flussi.DestinatarioPostale("M1", Affrancatura.MultiBox), secondo)));
+        Assert.True(esito.IsOk, esito.Albero());
+        var attributi = Coda(esito.identificativo!)["attributes"]!;
+        var scatole = attributi["options"]!["multibox"]!["multiboxes"]!.AsArray().Select(m => m!["id"]!.GetValue<string>()).ToList();
+        Assert.Equal(2, scatole.Distinct().Count());
+        Assert.Equal(scatole, attributi["recipients"]!.AsArray().Select(r => r!["multiboxId"]!.GetValue<string>()));
+
+        var flusso = FlussoEmailPostale();
+        flusso.NomeLogoInviiPostali = "Logo inesistente";
+        var senzaLogo = await postalizzatore.InviaAsync(flusso);
+        Assert.True(senzaLogo.IsErrore);
+        Assert.Contains("Logo inesistente", senzaLogo.Albero());
     }
 
     [Fact]

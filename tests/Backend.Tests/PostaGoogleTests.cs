@@ -117,5 +117,11 @@ public class PostaGoogleTests
 
         await Invia(postalizzatore);
         Assert.NotEqual(sessione["refresh_token"]!.GetValue<string>(), JsonNode.Parse(postalizzatore.GetSessionData())!["refresh_token"]!.GetValue<string>());
+
+        // Una revoca rifiutata (token già revocato) è un errore e non apre il browser per un nuovo accesso.
+        var giàRevocato = Gmail(pSessione: sessione.ToJsonString());
+        var rifiutata = await giàRevocato.RevocaAutorizzazioneAsync();
+        Assert.True(rifiutata.IsErrore, rifiutata.Albero());
+        Assert.Equal(sessione["access_token"]!.GetValue<string>(), JsonNode.Parse(giàRevocato.GetSessionData())!["access_token"]!.GetValue<string>());
     }
 }

@@ -8,9 +8,9 @@ namespace Backend.Tests;
 [Collection("Posta")]
 public class PostaMicrosoftTests
 {
-    private static CPostalizzatore Outlook(string? pSessione = null)
+    private static CPostalizzatore Outlook(string? pSessione = null, string pAccount = "studio@esempio.it")
     {
-        var postalizzatore = CPostalizzatore.ConfiguraPostalizzatore().WithOutlook(new CIndirizzoEmail("studio@esempio.it"), "id-app-microsoft", 30, 0).Build();
+        var postalizzatore = CPostalizzatore.ConfiguraPostalizzatore().WithOutlook(new CIndirizzoEmail(pAccount), "id-app-microsoft", 30, 0).Build();
         if (pSessione != null) postalizzatore.SetSessionData(pSessione);
         return postalizzatore;
     }
@@ -71,5 +71,23 @@ public class PostaMicrosoftTests
             Environment.SetEnvironmentVariable("BACKEND_BROWSER_STATE", null);
         }
         Assert.True((await postalizzatore.EffettuaConnessioneAsync()).IsOk);
+    }
+
+    [Fact]
+    public async Task L_indirizzo_della_licenza_vale_senza_riguardo_alle_maiuscole()
+    {
+        var postalizzatore = Outlook(pAccount: "Studio@Esempio.it");
+        var connessione = await postalizzatore.EffettuaConnessioneAsync();
+        Assert.True(connessione.IsOk, connessione.Albero());
+
+        Environment.SetEnvironmentVariable("BACKEND_BROWSER_STATE", "non-usare-il-browser");
+        try
+        {
+            await Invia(Outlook(postalizzatore.GetSessionData(), "Studio@Esempio.it"));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("BACKEND_BROWSER_STATE", null);
+        }
     }
 }

@@ -2,6 +2,7 @@ using MimeKit;
 using Postalizzazione;
 using Postalizzazione.Licenze;
 using Postalizzazione.MailSenders;
+using Postalizzazione.OggettiPerFlusso.Documenti;
 using Postalizzazione.OggettiPerFlusso.Entità;
 using Postalizzazione.OggettiPerFlusso.Invii;
 using Postalizzazione.ResponsesUnificate;
@@ -87,9 +88,23 @@ public class PostaSmtpTests
         Assert.True(connessione.IsErrore);
 
         int copie = CopieInviate();
-        var esito = await Smtp(pImap: false).InviaAsync(Flussi.NuovoFlusso().Con(Flussi.InvioEmail("Senza copia", Flussi.DestinatarioEmail("D1", "mario@esempio.it"))));
+        // Un documento costruito in memoria, senza percorso, è valido e parte come allegato.
+        var invio = Flussi.InvioEmail("Senza copia", Flussi.DestinatarioEmail("D1", "mario@esempio.it"));
+        invio.AggiungiDocumento(new CDocumento { NomeFile = "nota.txt", Estensione = ".txt", Contenuto = "nota in memoria"u8.ToArray() });
+        var esito = await Smtp(pImap: false).InviaAsync(Flussi.NuovoFlusso().Con(invio));
         Assert.True(esito.IsOk, esito.Albero());
-        Assert.Single(Ricevuti(esito.identificativo!.Split('\n')));
+        Assert.Contains("nota.txt", Assert.Single(Ricevuti(esito.identificativo!.Split('\n'))).Attachments.Select(a => a.ContentDisposition.FileName));
         Assert.Equal(copie, CopieInviate());
+    }
+
+    [Fact]
+    public async Task Un_invio_annullato_nella_pausa_tra_due_email_chiude_la_connessione()
+    {
+        var postalizzatore = CPostalizzatore.ConfiguraPostalizzatore().WithSmtpBasicAuth(new CLicenzaSmtpBasicAuth(Account, "segreta"), "127.0.0.1", 2525, SecureSocketOptions.None, 30, 5).Build();
+        using var annulla = new CancellationTokenSource(TimeSpan.FromSeconds(1));
+        var esito = await postalizzatore.InviaAsync(FlussoDueEmail(), annulla);
+        Assert.True(esito.IsErrore);
+        var client = (MailKit.Net.Smtp.SmtpClient)typeof(CSmtpSender).GetField("SmtpClient", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(postalizzatore.PostalizationClient)!;
+        Assert.False(client.IsConnected);
     }
 }

@@ -91,6 +91,14 @@ public class PostalizzazioneConfigurazioneTests
         var senzaIndirizzo = Flussi.NuovoFlusso().Con(Flussi.InvioEmail("Avviso", Flussi.DestinatarioEmail("D1", "")));
         Assert.Contains("Indirizzo è un dato obbligatorio per CIndirizzoEmail", Errori(Email().Valida(senzaIndirizzo)));
 
+        var senzaNotifiche = Flussi.DestinatarioEmail("D3", "luca@esempio.it");
+        senzaNotifiche.Notifiche = null!;
+        var conNotifiche = Flussi.InvioEmail("Convocazione", Flussi.DestinatarioEmail("D2", "anna@pec.esempio.it", TipoEmail.Certificata, "anna@esempio.it"), senzaNotifiche);
+        Assert.False(Email().Valida(Flussi.NuovoFlusso().Con(conNotifiche)).IsErrore);
+
+        var pec = new CIndirizzoEmail("anna@posta.pec.esempio.it");
+        Assert.Equal(("it", "esempio"), (pec.DominioPrimoLivello, pec.DominioSecondoLivello));
+
         var conBollettino = Flussi.InvioEmail("Avviso", Flussi.DestinatarioEmail("D1", "mario@esempio.it"));
         conBollettino.AggiungiBollettino(new CBollettino("Condominio", eTipoBollettino.Postale896, "123", DateOnly.MaxValue, 10));
         Assert.True(Email().Valida(Flussi.NuovoFlusso().Con(conBollettino)).IsErrore);
@@ -103,6 +111,9 @@ public class PostalizzazioneConfigurazioneTests
             Flussi.InvioPostale(Flussi.DestinatarioPostale("P1"), Flussi.DestinatarioPostale("P2", Affrancatura.RaccomandataAR, "anna@esempio.it", "3331234567")),
             Flussi.InvioEmail("Avviso", Flussi.DestinatarioEmail("D1", "mario@esempio.it")));
         Assert.False(DocumentiPostali().Valida(buono).IsErrore, Errori(DocumentiPostali().Valida(buono)));
+
+        var sms = Flussi.NuovoFlusso().Con(Flussi.InvioSms("333 123 4567", "33312345678"));
+        Assert.False(DocumentiPostali().Valida(sms).IsErrore, Errori(DocumentiPostali().Valida(sms)));
 
         var affrancatura = Flussi.NuovoFlusso().Con(Flussi.InvioPostale(Flussi.DestinatarioPostale("P1", Affrancatura.StessoGiorno20Km)));
         Assert.Contains("L'affrancatura 'StessoGiorno20Km' non è supportata", Errori(DocumentiPostali().Valida(affrancatura)));

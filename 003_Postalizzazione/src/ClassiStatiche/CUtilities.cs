@@ -128,7 +128,8 @@ namespace Postalizzazione.ClassiStatiche
 
 		/// <summary>
 		/// An exception takes priority; otherwise the status code is appended to the existing
-		/// description.
+		/// description, and a missing result is created as an error with the message and the raw
+		/// response.
 		/// </summary>
 		internal static void ValorizzaEsitoNonDeserializzato<T>(this CApiResponse<T> pResponse, string pMessaggioEccezione)
 		{
@@ -144,7 +145,7 @@ namespace Postalizzazione.ClassiStatiche
 				return;
 			}
 
-			pResponse.EsitoOperazione.descrizione = pMessaggioEccezione + "\n" + pResponse.RawResponse;
+			pResponse.EsitoOperazione = new CEsitoOperazione(EsitoOperazioneEnum.ERRORE, pMessaggioEccezione + "\n" + pResponse.RawResponse);
 		}
 
 		internal static CancellationToken GetCancellationToken(this CancellationTokenSource pCancellationToken)

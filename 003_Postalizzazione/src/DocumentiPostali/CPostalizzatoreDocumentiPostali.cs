@@ -457,15 +457,15 @@ public sealed class CPostalizzatoreDocumentiPostali : CPostalizzatore, IPostaliz
                     //Rinomino l'attuale file con il nuovo nome.
                     var percorsoAttuale = Path.Combine(CartellaLavoro, nomeInizialeFile);
                     var percorsoNuovo = Path.Combine(CartellaLavoro, nuovoNominativo);
-                    // The first document in a group moves the shared copy. Later documents with
+                    // Each print code gets its own copy of the shared file. Later documents with
                     // the same code find the target already present and only update their name.
-                    // For a second code, the source is already gone, so no file is written under
-                    // its name.
                     if (File.Exists(percorsoAttuale) && !File.Exists(percorsoNuovo))
                     {
-                        File.Move(percorsoAttuale, percorsoNuovo);
+                        File.Copy(percorsoAttuale, percorsoNuovo);
                     }
                 }
+                // The shared copy is no longer named by any document.
+                File.Delete(Path.Combine(CartellaLavoro, documentiGruppo.Key));
             }
         }
     }

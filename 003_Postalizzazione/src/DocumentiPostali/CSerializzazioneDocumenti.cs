@@ -256,7 +256,7 @@ namespace Postalizzazione.DocumentiPostali
             b_barcode = pBollettino.CodiceIdentificativo;
             // DateOnly.MinValue stands for "no due date" and becomes an empty string. Any other
             // date is written day/month/four-digit year with slashes.
-            b_scadenza = pBollettino.Scadenza == DateOnly.MinValue ? "" : pBollettino.Scadenza.ToString("dd/MM/yyyy");
+            b_scadenza = pBollettino.Scadenza == DateOnly.MinValue ? "" : pBollettino.Scadenza.ToString("dd/MM/yyyy", CultureInfo.InvariantCulture);
             // Invariant culture always gives a dot as decimal separator, so 12.5 becomes "12.5"
             // whatever the machine's locale is.
             b_importo = pBollettino.Importo.ToString(CultureInfo.InvariantCulture.NumberFormat);

@@ -233,8 +233,8 @@ namespace Postalizzazione.MailSenders
 
                 }
 
-                // Disconnect runs only when the loop finishes normally; an exception earlier goes
-                // straight to the catch with the client still connected.
+                // Disconnect runs when the loop finishes normally; after an exception the catch
+                // disconnects.
                 risultato.AggiungiSottoEsito(await DisconnectAsync(pCancellationToken));
                 // The IDs are joined one per line, in send order, including those of failed
                 // messages.
@@ -245,6 +245,8 @@ namespace Postalizzazione.MailSenders
             catch (Exception ex)
             {
                 risultato.AssegnaEsitoDaEccezione(ex);
+                // Without a token: a cancelled one would stop the disconnect too.
+                risultato.AggiungiSottoEsito(await DisconnectAsync());
             }
 
             return risultato;

@@ -150,7 +150,7 @@ namespace Postalizzazione.MailSenders {
                 AbilitaCache(App.UserTokenCache);
                 // Only a cached account whose username matches the licence address is reused; any
                 // other cached account forces interactive sign-in.
-                IAccount account = (await App.GetAccountsAsync()).FirstOrDefault(x => x.Username == Postalizzatore.Licenza.IndirizzoEmail.Indirizzo);
+                IAccount account = (await App.GetAccountsAsync()).FirstOrDefault(x => string.Equals(x.Username, Postalizzatore.Licenza.IndirizzoEmail.Indirizzo, StringComparison.OrdinalIgnoreCase));
                 if (account == null) {
                     //Necessaria autenticazione interattiva : continuo nel blocco catch dove verrà chiesta la login
                     throw new MsalUiRequiredException("Errore nell'acquisizione silente del Token: ", "L'indirizzo email che si sta provando ad autenticare non è tra gli account presenti nella cache: necessaria autenticazione interattiva.");
@@ -184,7 +184,7 @@ namespace Postalizzazione.MailSenders {
             }
             if (authResult == null || string.IsNullOrEmpty(authResult.AccessToken)) {
                 risultato.AssegnaEsitoDaEccezione(new Exception(CMessaggi.UnexpectedError(), new MsalException()));
-            } else if (authResult.Account.Username != Postalizzatore.Licenza.IndirizzoEmail.Indirizzo) {
+            } else if (!string.Equals(authResult.Account.Username, Postalizzatore.Licenza.IndirizzoEmail.Indirizzo, StringComparison.OrdinalIgnoreCase)) {
                 InvalidateSessionData();
                 risultato.AssegnaEsitoDaEccezione(new Exception(
                     CMessaggi.UnexpectedError(),

@@ -62,10 +62,10 @@ namespace Postalizzazione.MailSenders {
             } catch (SaslException ex) {
                 #region Rimozione Mechanism non supportato
                 //Mechanism non supportato
-                if (ex.Message.Contains("DIGEST-MD5", StringComparison.OrdinalIgnoreCase)) {
+                if (ex.Mechanism.Contains("DIGEST-MD5", StringComparison.OrdinalIgnoreCase)) {
                     GestisciUnsupportedMechanism("DIGEST-MD5");
                 }
-                if (ex.Message.Contains("CRAM-MD5", StringComparison.OrdinalIgnoreCase)) {
+                if (ex.Mechanism.Contains("CRAM-MD5", StringComparison.OrdinalIgnoreCase)) {
                     GestisciUnsupportedMechanism("CRAM-MD5");
                 }
                 // A failed SASL exchange can drop the connection, so it is reopened before the

@@ -67,9 +67,10 @@ namespace Postalizzazione.MailSenders
               RefreshTokenTemporaneo = RefreshTokenSalvato.GetString();
             }
             // il refresh token non sempre viene fornito dal server: se non c'è siamo sicuri che sia stato precedentemente fornito al client
-            if (Radice.TryGetProperty("scope", out var ScopeAttuale))
+            // Tokens that grant fewer scopes than requested are not kept.
+            if (Radice.TryGetProperty("scope", out var ScopeAttuale) && !this.IsScopeRicevutoValido(this.Scope, ScopeAttuale.GetString()!))
             {
-              this.IsScopeRicevutoValido(this.Scope, ScopeAttuale.GetString()!);
+              throw new JsonException("Scope concessi insufficienti.");
             }
           }
 
@@ -502,12 +503,15 @@ namespace Postalizzazione.MailSenders
         else
         {
           // Only the access token is sent as the token parameter.
-          var request = new HttpRequestMessage(HttpMethod.Post, RevokeTokenUrl + "?token=" + AccessToken);
+          var request = new HttpRequestMessage(HttpMethod.Post, RevokeTokenUrl + "?token=" + Uri.EscapeDataString(AccessToken));
           request.Headers.Accept.ParseAdd("application/json");
 
-          // The response of the revoke request passes through the same handler as the token
-          // requests. A 400 or 401 response therefore starts browser authorization.
-          await GestisciTokensRequestAsync(request, pCancellationToken);
+          // A refused revoke (for example a token already expired) is reported as an error; it
+          // starts no new authorization. A revoke that succeeds drops both tokens.
+          var response = await HttpClient.SendAsync(request, CUtilities.GetCancellationToken(pCancellationToken));
+          if (!response.IsSuccessStatusCode)
+            throw new HttpRequestException(CMessaggi.FormatHttpRequestError(await response.Content.ReadAsStringAsync() + $" ({response.StatusCode})."));
+          InvalidateSessionData();
           risultatoInner.descrizione = "Token revocati";
         }
         risultato.AggiungiSottoEsito(risultatoInner, true);

@@ -305,6 +305,8 @@ namespace Postalizzazione.MailSenders
             }
             catch
             {
+                // A rejected login does not leave the new connection open.
+                client.Dispose();
                 throw;
             }
 
@@ -325,8 +327,9 @@ namespace Postalizzazione.MailSenders
             try
             {
                 // GetFolder(SpecialFolder) is synchronous, so it runs on a worker thread; it
-                // throws NotSupportedException when the server has no SPECIAL-USE or XLIST.
-                return await Task.Run(() => pImapClient.GetFolder(SpecialFolder.Sent), pCancellationToken.GetCancellationToken());
+                // throws NotSupportedException when the server has no SPECIAL-USE or XLIST, and
+                // gives null when no folder is flagged as Sent: both go to the named fallback.
+                return await Task.Run(() => pImapClient.GetFolder(SpecialFolder.Sent), pCancellationToken.GetCancellationToken()) ?? throw new NotSupportedException();
             }
             catch (NotSupportedException)  // Special folder not supported
             {

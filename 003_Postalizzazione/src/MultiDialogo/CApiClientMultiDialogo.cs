@@ -547,8 +547,9 @@ namespace Postalizzazione.MultiDialogo
                     }
                     catch
                     {
-                        // Errore da chiamata SMS NON deserializzabile --> Azzerare Esito
+                        // Risposta 423 non deserializzabile: l'esito della chiamata resta l'errore
                         risultato.datoAggiuntivo = callResponseFlussoInviato;
+                        risultato.AggiungiSottoEsito(callResponseFlussoInviato.EsitoOperazione, true);
                     }
                 }
                 else risultato.AggiungiSottoEsito(callResponseFlussoInviato.EsitoOperazione, true);

@@ -75,6 +75,7 @@ namespace Postalizzazione.MultiDialogo
             // Grouping key is the full address joined with spaces, so spelling or spacing
             // differences produce separate boxes.
             IEnumerable<IGrouping<string, CDestinatarioCartaceo>> listaRaggruppatoPerIndirizzo = pDestinatari.GroupBy(d => d.Indirizzo.GetIndirizzoCompleto(" "));
+            int indice = 0;
             foreach (var multibox in listaRaggruppatoPerIndirizzo)
             {
                 // Name, CAP, region and the other address fields come from the first recipient of
@@ -85,7 +86,8 @@ namespace Postalizzazione.MultiDialogo
 
                 data.attributes.options.multibox.multiboxes.Add(new MultiboxItem
                 {
-                    id = pIdentificativo,
+                    // One id per box: the flow's id followed by the box's number.
+                    id = pIdentificativo + "-" + ++indice,
                     address = new Address
                     {
                         name = new Name(nominativo),
@@ -154,9 +156,8 @@ namespace Postalizzazione.MultiDialogo
             {
                 pDestinatarioMD.postalInfo.name = new Name(pDestinatario.Nominativo);
                 pDestinatarioMD.carrier.channel = "multibox";
-                // Must match the id given to the boxes in ElaboraInvioPerMultibox, otherwise the
-                // recipient points at no box.
-                pDestinatarioMD.multiboxId = pDestinatario.Invio.Flusso.CodiceIdentificativoFlusso;
+                // The id of the box that ElaboraInvioPerMultibox made for this recipient's address.
+                pDestinatarioMD.multiboxId = data.attributes.options.multibox.multiboxes.First(m => m.address.streetAddress == pDestinatario.Indirizzo.GetIndirizzoCompleto(" ")).id;
             }
         }
         private void ElaboraDestinatario(DestinatarioEmailPostale pDestinatarioMD, OggettiPerFlusso.Destinatari.CDestinatarioEmail pDestinatario)

@@ -443,24 +443,26 @@ namespace Postalizzazione.MultiDialogo
 
 
             // Email/postal data takes priority. SMS data is prepared only when there is no
-            // email/postal data, and an object with neither throws. The result of each preparation
-            // step is not checked here, so a failed logo, authorisation or upload step still
-            // returns the object.
+            // email/postal data, and an object with neither throws. A failed preparation step
+            // (logo, authorisation, upload, SMS sender) throws too, so nothing is sent.
+            CEsitoOperazione esitoPreparazione;
             switch (oggettoPerInvio.DatiEmailPostale != null)
             {
                 case true:
-                    await PreparaInvioEmailPostale(oggettoPerInvio.DatiEmailPostale, pCancellationToken);
+                    esitoPreparazione = await PreparaInvioEmailPostale(oggettoPerInvio.DatiEmailPostale, pCancellationToken);
                     break;
 
                 default:
                     if (oggettoPerInvio.DatiSms != null)
                     {
-                        await PreparaInvioSms(oggettoPerInvio.DatiSms, pCancellationToken);
+                        esitoPreparazione = await PreparaInvioSms(oggettoPerInvio.DatiSms, pCancellationToken);
                         break;
                     }
                     else
                         throw new InvalidOperationException("Nessun dato da inviare. Oggetto per invio non impostato correttamente.");
             }
+            if (esitoPreparazione.IsErrore)
+                throw new Exception(esitoPreparazione.ElaboraSottoEsiti(true));
             return oggettoPerInvio;
         }
 

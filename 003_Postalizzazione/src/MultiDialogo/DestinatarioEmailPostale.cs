@@ -178,7 +178,7 @@ namespace Postalizzazione.MultiDialogo
 			amount = pBollettino.Importo;
 			// Currency is always sent as euro, whatever the source slip holds.
 			currency = "EUR";
-			customerCode = "0123456789012345";
+			customerCode = pBollettino.CodiceIdentificativo;
 
 			payer.name = pBollettino.DenominazioneEsecutore;
 			// E` necessario passare l'indirizzo concatenato

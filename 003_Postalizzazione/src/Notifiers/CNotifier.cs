@@ -107,16 +107,15 @@ internal abstract class CNotifier
             // email recipient.
             foreach (CDestinatarioEmail lDest in lInvio.Destinatari)
             {
-                if (lDest.Notifiche.Email.Tipo == TipoEmail.Certificata)
+                if (lDest.Notifiche?.Email?.Tipo == TipoEmail.Certificata)
                 {
                     lEsitoOp.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.AVVISO, "Invio Email: l'email di notifica del destinatario è una pec.")
                     {
                         datoAggiuntivo = lDest.Identificativo
                     }, true);
                 }
-                // Notification data is assumed non-null here, unlike the recipient selection,
-                // which skips null notification data.
-                if (lDest.Email.Equals(lDest.Notifiche.Email))
+                // Null notification data is passed over, as in the recipient selection.
+                if (lDest.Email.Equals(lDest.Notifiche?.Email))
                 {
                     lEsitoOp.AggiungiSottoEsito(new CEsitoOperazione(EsitoOperazioneEnum.AVVISO, "Invio Email: l'email di notifica del destinatario è uguale all'email di invio.")
                     {

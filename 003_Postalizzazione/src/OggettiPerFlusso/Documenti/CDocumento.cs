@@ -95,9 +95,9 @@ namespace Postalizzazione.OggettiPerFlusso.Documenti
         public CEsitoOperazione IsValido()
         {
             CEsitoOperazione lResult = new("Validazione Documento", EsitoOperazioneEnum.OK);
-            // Only the file's existence is checked; a null path makes File.Exists false, so a
-            // document built in memory without a path always fails validation.
-            return !File.Exists(Percorso)
+            // Only the file's existence is checked; a document built in memory without a path is
+            // valid when it holds content.
+            return (Percorso != null || _contenuto == null) && !File.Exists(Percorso)
                 ? lResult.AssegnaEsito(EsitoOperazioneEnum.ERRORE, descrizione: $"Il file '{Percorso}' non esiste.")
                 : lResult;
         }

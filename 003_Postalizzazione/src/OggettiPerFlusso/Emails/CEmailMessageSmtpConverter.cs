@@ -120,10 +120,13 @@ namespace Postalizzazione.OggettiPerFlusso.Emails
                 lGeneratoreBody.HtmlBody = MessageToConvert.Body;
             else
                 lGeneratoreBody.TextBody = MessageToConvert.Body;
-            // Each attachment is added from the path ProcessAttachment returns, so a document that
-            // holds only in-memory content and no Percorso has no file to attach.
+            // Each attachment is added from the path ProcessAttachment returns; a document that
+            // holds only in-memory content and no Percorso is added from that content.
             foreach (CDocumento lDaAllegare in MessageToConvert.Allegati)
-                lGeneratoreBody.Attachments.Add(ProcessAttachment(lDaAllegare), CancellationToken.None);
+                if (lDaAllegare.Percorso == null)
+                    lGeneratoreBody.Attachments.Add(lDaAllegare.NomeFile, lDaAllegare.Contenuto);
+                else
+                    lGeneratoreBody.Attachments.Add(ProcessAttachment(lDaAllegare), CancellationToken.None);
             ConvertedMessage.Body = lGeneratoreBody.ToMessageBody();
         }
 

@@ -29,9 +29,8 @@ namespace Postalizzazione.OggettiPerFlusso.Entità
       {
         var dominio = this.Dominio;
         if (string.IsNullOrEmpty(dominio)) return string.Empty;
-        // Splits at the first dot, so "mail.example.it" yields "example.it" here, not only the
-        // last label.
-        var dotIndex = dominio.IndexOf('.');
+        // The last label: "mail.example.it" yields "it".
+        var dotIndex = dominio.LastIndexOf('.');
         return dotIndex < 0 ? dominio : dominio.Substring(dotIndex + 1);
       }
     }
@@ -41,10 +40,12 @@ namespace Postalizzazione.OggettiPerFlusso.Entità
       {
         var dominio = this.Dominio;
         if (string.IsNullOrEmpty(dominio)) return string.Empty;
-        // Also splits at the first dot: "mail.example.it" yields "mail"; a domain with no dot is
-        // returned whole by both properties.
-        var dotIndex = dominio.IndexOf('.');
-        return dotIndex < 0 ? dominio : dominio.Substring(0, dotIndex);
+        // The label before the last one: "mail.example.it" yields "example"; a domain with no dot
+        // is returned whole by both properties.
+        var dotIndex = dominio.LastIndexOf('.');
+        if (dotIndex < 0) return dominio;
+        var resto = dominio.Substring(0, dotIndex);
+        return resto.Substring(resto.LastIndexOf('.') + 1);
       }
     }
 

@@ -32,9 +32,8 @@ namespace Postalizzazione.OggettiPerFlusso.Entità
       // optionally followed by a space, hyphen or slash.
       Match vMatch = Regex.Match(_numero, @"^(?<prefix>(\+39|39)[ ]*)?(?<primi3>\d{3})(?<sep1>[ \-/]?)(?<ultimi7>(\d{1}[ \-/]?){7,8})$");
 
-      // The "ultimi7" group includes separators, so the length check passes only for seven
-      // characters in total, e.g. "3331234567".
-      if (!vMatch.Success || vMatch.Groups["primi3"].Length != 3 || vMatch.Groups["ultimi7"].Length != 7)
+      // The "ultimi7" group includes separators, so its digits are counted: seven or eight.
+      if (!vMatch.Success || vMatch.Groups["primi3"].Length != 3 || vMatch.Groups["ultimi7"].Value.Count(char.IsDigit) is not (7 or 8))
         return vEsito.AssegnaEsito(EsitoOperazioneEnum.ERRORE, $"Numero Telefono non valido.");
 
       return vEsito;
