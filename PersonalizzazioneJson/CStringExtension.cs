@@ -196,7 +196,7 @@ public static class CStringExtension
     {
         if (String.IsNullOrWhiteSpace(pStringa)) return false;
 
-        var temp = false;
+        var vTrovataCifra = false;
 
         // Trim means leading or trailing whitespace is accepted despite the summary; only inner
         // whitespace fails.
@@ -209,10 +209,10 @@ public static class CStringExtension
                 return false;
             }
             // Set once a digit is seen, so the result is true only for a non-empty digit run.
-            temp = true;
+            vTrovataCifra = true;
         }
 
-        return temp;
+        return vTrovataCifra;
     }
     #endregion
 }

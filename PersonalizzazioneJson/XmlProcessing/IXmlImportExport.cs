@@ -126,7 +126,7 @@ public interface IXmlImportExport
         if (vType == typeof(CDataSection))
         {
             // Text goes into an XCData node so it is written inside CDATA rather than escaped.
-            return CreaXElement(pElementName, new XCData((String)(CDataSection?)pObject.ToString()), pParent);
+            return CreaXElement(pElementName, new XCData(pObject.ToString()), pParent);
         }
 
         // Liste/Collezioni
@@ -152,16 +152,16 @@ public interface IXmlImportExport
 
         foreach (var prop in properties)
         {
-            if (System.Reflection.CustomAttributeExtensions.GetCustomAttribute(prop, typeof(XmlIgnoreAttribute)) is not null)
+            if (prop.GetCustomAttribute<XmlIgnoreAttribute>() is not null)
                 continue;
 
             var value = prop.GetValue(pObject);
             if (value == null)
                 continue;
 
-            var propAttr = System.Reflection.CustomAttributeExtensions.GetCustomAttribute(prop, typeof(XmlAttributeAttribute)) as XmlAttributeAttribute;
-            var propText = System.Reflection.CustomAttributeExtensions.GetCustomAttribute(prop, typeof(XmlTextAttribute)) as XmlTextAttribute;
-            var propElem = System.Reflection.CustomAttributeExtensions.GetCustomAttribute(prop, typeof(XmlElementAttribute)) as XmlElementAttribute;
+            var propAttr = prop.GetCustomAttribute<XmlAttributeAttribute>();
+            var propText = prop.GetCustomAttribute<XmlTextAttribute>();
+            var propElem = prop.GetCustomAttribute<XmlElementAttribute>();
 
             if (propAttr != null)
             {
@@ -183,19 +183,18 @@ public interface IXmlImportExport
             }
             else
             {
-                var propElementName = (XmlElementAttribute)System.Reflection.CustomAttributeExtensions.GetCustomAttribute(prop, typeof(XmlElementAttribute));
                 // Proprietà collezioni/liste che vanno nidificate
-                if (value is System.Collections.IEnumerable collection && value is not String && System.Reflection.CustomAttributeExtensions.GetCustomAttribute(prop, typeof(CXmlHideEnumerable)) != null)
+                if (value is System.Collections.IEnumerable collection && value is not String && prop.GetCustomAttribute<CXmlHideEnumerable>() != null)
                 {
                     foreach (var item in collection)
                     {
-                        var child = GeneraXmlRicorsivo(item, !string.IsNullOrEmpty(propElementName?.ElementName) ? propElementName.ElementName : item?.GetType().Name ?? "Item", xElement);
+                        var child = GeneraXmlRicorsivo(item, !string.IsNullOrEmpty(propElem?.ElementName) ? propElem.ElementName : item?.GetType().Name ?? "Item", xElement);
                         if (child != null) xElement.Add(child);
                     }
                     continue;
                 }
                 // Tutti gli altri casi
-                var xProp = GeneraXmlRicorsivo(value, !string.IsNullOrEmpty(propElementName?.ElementName) ? propElementName.ElementName : prop.Name, xElement);
+                var xProp = GeneraXmlRicorsivo(value, !string.IsNullOrEmpty(propElem?.ElementName) ? propElem.ElementName : prop.Name, xElement);
                 if (xProp != null) xElement.Add(xProp);
             }
         }
@@ -294,7 +293,7 @@ public interface IXmlImportExport
 
                 foreach (var prop in targetType.GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.NonPublic))
                 {
-                    if (System.Reflection.CustomAttributeExtensions.GetCustomAttribute(prop, typeof(XmlIgnoreAttribute)) != null)
+                    if (prop.GetCustomAttribute<XmlIgnoreAttribute>() != null)
                         continue;
 
                     Type propType = prop.PropertyType;
