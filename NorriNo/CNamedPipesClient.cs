@@ -351,11 +351,11 @@ namespace NorriNo
             Logga($"Messaggio ricevuto dal server: {message}");
 
             // CASO 1: è una risposta asincrona a una chiamata della pipe
-            Guid idMessaggioRiposta = message.RispondeAId;
+            Guid idMessaggioRisposta = message.RispondeAId;
             // A reply is matched by its RispondeAId against the Id of a pending request. Removing
             // the entry before SetResult means each request completes at most once. A reply that
             // arrives after a timeout finds no entry and falls through to the event below.
-            if (dictMessaggiRichiesteInSospeso.TryRemove(idMessaggioRiposta, out TaskCompletionSource<CMessaggioNamedPipesBase>? tcs))
+            if (dictMessaggiRichiesteInSospeso.TryRemove(idMessaggioRisposta, out TaskCompletionSource<CMessaggioNamedPipesBase>? tcs))
             {
                 tcs.SetResult(message);
                 return;

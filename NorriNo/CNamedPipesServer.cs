@@ -398,28 +398,26 @@ namespace NorriNo
         private void Server_ClientConnected(object? sender, ConnectionEventArgs<CMessaggioNamedPipesBase> args)
         {
             Logga($"Il client '{args.Connection.PipeName}' è connesso !");
-            var tempPipeConnection = args.Connection;
-
             // The pending entry is keyed by the client's process id. If two connections report the
             // same pid, TryAdd fails and the second connection is not tracked: its hello is refused.
-            var tempCDatiClient = new CDatiClient((args.Connection.PipeStream as NamedPipeServerStream).GetClientPid(), tempPipeConnection);
+            var datiClient = new CDatiClient((args.Connection.PipeStream as NamedPipeServerStream).GetClientPid(), args.Connection);
 
-            _clientConnessiNonAutenticati.TryAdd(tempCDatiClient.Pid, tempCDatiClient);
+            _clientConnessiNonAutenticati.TryAdd(datiClient.Pid, datiClient);
         }
 
         private void Server_ClientDisconnected(object? sender, ConnectionEventArgs<CMessaggioNamedPipesBase> args)
         {
             // A connection can sit in only one dictionary at a time, but both are searched so that
             // a client dropping mid-handshake still raises OnClientDisconnesso once.
-            var tempCDatiClient = _clientConnessi.FirstOrDefault(cc => cc.Value.PipeConnection == args.Connection);
-            if (tempCDatiClient.Value != null && _clientConnessi.TryRemove(tempCDatiClient.Key, out var dciConnesso))
+            var datiClient = _clientConnessi.FirstOrDefault(cc => cc.Value.PipeConnection == args.Connection);
+            if (datiClient.Value != null && _clientConnessi.TryRemove(datiClient.Key, out var dciConnesso))
             {
                 Logga($"Client autenticato {args.Connection.PipeName} disconnesso");
                 OnClientDisconnesso?.Invoke(dciConnesso);
             }
 
-            tempCDatiClient = _clientConnessiNonAutenticati.FirstOrDefault(cc => cc.Value.PipeConnection == args.Connection);
-            if (tempCDatiClient.Value != null && _clientConnessiNonAutenticati.TryRemove(tempCDatiClient.Key, out var dciNonConnesso))
+            datiClient = _clientConnessiNonAutenticati.FirstOrDefault(cc => cc.Value.PipeConnection == args.Connection);
+            if (datiClient.Value != null && _clientConnessiNonAutenticati.TryRemove(datiClient.Key, out var dciNonConnesso))
             {
                 Logga($"Client non autenticato {args.Connection.PipeName} disconnesso");
                 OnClientDisconnesso?.Invoke(dciNonConnesso);
@@ -438,37 +436,37 @@ namespace NorriNo
                 var messaggioRisposta = new CMessaggioRispostaHello();
 
                 // Controllo client sia tra quelli da convalidare
-                var clientNonAutyCDC = _clientConnessiNonAutenticati.FirstOrDefault(cc => cc.Value.PipeConnection == args.Connection);
-                if (clientNonAutyCDC.Value == null)
+                var clientNonAutenticato = _clientConnessiNonAutenticati.FirstOrDefault(cc => cc.Value.PipeConnection == args.Connection);
+                if (clientNonAutenticato.Value == null)
                 {
                     Logga($"Anomalia! non trovo il client che si è presentato tra i client non ancora autenticati !! {args.Message}");
                     SendMessageToClient(args.Connection, new CMessaggioRispostaHello()
                     {
                         RispondeAId = args.Message.Id,
-                        Dati = Newtonsoft.Json.JsonConvert.SerializeObject(new CMessaggioRispostaHello() { Errore = true, MessaggioErrore = "Connessione non registrata tra quelle in attesa di autenticazione." })
+                        Dati = JsonConvert.SerializeObject(new CMessaggioRispostaHello() { Errore = true, MessaggioErrore = "Connessione non registrata tra quelle in attesa di autenticazione." })
                     });
                     return;
                 }
 
                 // Aggiungo il client ai client convalidati
-                var id = clientNonAutyCDC.Key;
+                var id = clientNonAutenticato.Key;
                 var pid = (args.Connection.PipeStream as NamedPipeServerStream).GetClientPid();
-                var tempCDatiClient = new CDatiClient(pid, args.Connection);
+                var datiClient = new CDatiClient(pid, args.Connection);
 
                 // Se abbiamo una funzione esterna per validare eventuali nuovi client la facciamo partire prima di prendere in carico la connessione
                 if (OnClientConnecting != null)
                 {
                     // Se il client viene rifiutato gli mandiamo messaggio e lo spostiamo da non autenticati a cancellati
-                    var EsitoOperazione = OnClientConnecting(tempCDatiClient);
-                    if (!EsitoOperazione.IsOk)
+                    var esitoOperazione = OnClientConnecting(datiClient);
+                    if (!esitoOperazione.IsOk)
                     {
                         Logga($"Il server non ha accettato la connessione del client '{id}'" +
                             $" - Messaggio inviato dal client: '{args.Message}'");
-                        _clientConnessiNonAutenticati.TryRemove(id, out var discard);
+                        _clientConnessiNonAutenticati.TryRemove(id, out _);
                         messaggioRisposta = new CMessaggioRispostaHello()
                         {
                             RispondeAId = args.Message.Id,
-                            Dati = Newtonsoft.Json.JsonConvert.SerializeObject(new CMessaggioRispostaHello() { Errore = true, MessaggioErrore = $"Client '{pid}' non accettato {EsitoOperazione.descrizione}" })
+                            Dati = JsonConvert.SerializeObject(new CMessaggioRispostaHello() { Errore = true, MessaggioErrore = $"Client '{pid}' non accettato {esitoOperazione.descrizione}" })
                         };
                         SendMessageToClient(args.Connection, messaggioRisposta);
                         return;
@@ -476,32 +474,32 @@ namespace NorriNo
                 }
 
                 // Se il client è già presente non lo possiamo più andare ad inserire (aggiorna da igmr produrrebbe questo problema)
-                if (_clientConnessi.ContainsKey(tempCDatiClient.Pid))
+                if (_clientConnessi.ContainsKey(datiClient.Pid))
                 {
                     messaggioRisposta = new CMessaggioRispostaHello()
                     {
                         RispondeAId = args.Message.Id,
-                        Dati = Newtonsoft.Json.JsonConvert.SerializeObject(new CMessaggioRispostaHello() { Errore = true, MessaggioErrore = "Impossibile avviare il gestionale in quanto risulta già in esecuzione." })
+                        Dati = JsonConvert.SerializeObject(new CMessaggioRispostaHello() { Errore = true, MessaggioErrore = "Impossibile avviare il gestionale in quanto risulta già in esecuzione." })
                     };
                     SendMessageToClient(args.Connection, messaggioRisposta);
-                    _clientConnessiNonAutenticati.TryRemove(id, out var discard);
+                    _clientConnessiNonAutenticati.TryRemove(id, out _);
                     return;
                 }
                 // The pending entry is moved only if this call still removes it. A concurrent
                 // disconnect that already removed it leaves the client out of both dictionaries
                 // and unanswered.
-                if (_clientConnessiNonAutenticati.TryRemove(id, out var discard2))
+                if (_clientConnessiNonAutenticati.TryRemove(id, out var datiClientNonAutenticato))
                 {
-                    _clientConnessi.TryAdd(tempCDatiClient.Pid, discard2);
+                    _clientConnessi.TryAdd(datiClient.Pid, datiClientNonAutenticato);
 
-                    OnClientConnesso?.Invoke(tempCDatiClient);
+                    OnClientConnesso?.Invoke(datiClient);
 
                     messaggioRisposta = new CMessaggioRispostaHello()
                     {
                         RispondeAId = args.Message.Id,
-                        Dati = Newtonsoft.Json.JsonConvert.SerializeObject(new CMessaggioRispostaHello())
+                        Dati = JsonConvert.SerializeObject(new CMessaggioRispostaHello())
                     };
-                    InviaMessaggioAClient(tempCDatiClient.Pid, messaggioRisposta);
+                    InviaMessaggioAClient(datiClient.Pid, messaggioRisposta);
                     return;
                 }
                 Logga($"Errore interno: non è stato possibile trasferire il client temporaneo {id} nello stato autenticato");
@@ -526,14 +524,14 @@ namespace NorriNo
                 return;
             }
 
-            var tempCDatiClient = _clientConnessi.FirstOrDefault(cc => cc.Value.PipeConnection == args.Connection);
-            if (tempCDatiClient.Value != null)
+            var datiClient = _clientConnessi.FirstOrDefault(cc => cc.Value.PipeConnection == args.Connection);
+            if (datiClient.Value != null)
             {
                 // Costruiamo un oggetto di tipo CDatiClient da mandare alle altre funzioni
-                var tempCDC = new CDatiClient(tempCDatiClient.Key, args.Connection);
+                var datiClientMessaggio = new CDatiClient(datiClient.Key, args.Connection);
 
                 // Se è presente una handler per la ricezione dei messaggi inviamo il messaggio a quella handler
-                OnMessaggioRicevuto?.Invoke(message, tempCDC);
+                OnMessaggioRicevuto?.Invoke(message, datiClientMessaggio);
                 return;
             }
 
