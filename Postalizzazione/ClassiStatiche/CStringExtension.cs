@@ -40,12 +40,12 @@ namespace Postalizzazione.ClassiStatiche
 			if (ContaCifreDecimali(pImporto) > 2)
 				throw new ArgumentOutOfRangeException("pImporto", "Massimo due cifre decimali ammesse");
 
-			int pParteIntera = (int)Math.Truncate(pImporto);
-			decimal pParteDecimale = pImporto - pParteIntera;
+			int parteIntera = (int)Math.Truncate(pImporto);
+			decimal parteDecimale = pImporto - parteIntera;
 
-			string risultato = IntToLettere(pParteIntera);
-			if (pParteDecimale > 0)
-				risultato += "/" + (pParteDecimale * 100).ToString("00");
+			string risultato = IntToLettere(parteIntera);
+			if (parteDecimale > 0)
+				risultato += "/" + (parteDecimale * 100).ToString("00");
 
 			return risultato;
 
@@ -98,10 +98,10 @@ namespace Postalizzazione.ClassiStatiche
 						risultato += decine_intere[pInt / 10];
 						if ((pInt % 10) > 0)
 						{
-							string pCiffraSingola = unita[pInt % 10];
+							string cifraSingola = unita[pInt % 10];
 							// Drops the final vowel of the tens word before a unit starting with a
 							// vowel, e.g. 21 gives "VENTUNO" and 28 gives "VENTOTTO".
-							if (!string.IsNullOrEmpty(risultato) && "AEIOU".Contains(pCiffraSingola[0]))
+							if (!string.IsNullOrEmpty(risultato) && "AEIOU".Contains(cifraSingola[0]))
 								risultato = risultato.Remove(risultato.Length - 1, 1);
 
 							risultato += unita[pInt % 10];

@@ -78,7 +78,7 @@ namespace Postalizzazione.DocumentiPostali
         private async Task<string> GetApiKeyAreaRiservataAsync(CancellationTokenSource pCancellationToken = null)
         {
             CApiRequest vRichiestaGenerazioneKey = PreparaLoginRequest(EndPointGeneraApiKey);
-            CApiResponse<CGeneraApyKeyResponse> vResponse = await SendAsync<CGeneraApyKeyResponse>(vRichiestaGenerazioneKey);
+            CApiResponse<CGeneraApiKeyResponse> vResponse = await SendAsync<CGeneraApiKeyResponse>(vRichiestaGenerazioneKey);
 
             if (CUtilities.IsResponseValida(vResponse))
             {

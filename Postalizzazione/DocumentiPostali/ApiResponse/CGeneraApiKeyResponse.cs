@@ -12,7 +12,7 @@ namespace Postalizzazione.DocumentiPostali.ApiResponse
 	/// Shape of the body returned when an API key is generated; the property name matches the JSON
 	/// field as is.
 	/// </summary>
-	internal class CGeneraApyKeyResponse
+	internal class CGeneraApiKeyResponse
 	{
 		public string apiKey { get; set; }
 	}
