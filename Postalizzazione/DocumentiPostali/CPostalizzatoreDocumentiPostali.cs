@@ -293,7 +293,7 @@ public sealed class CPostalizzatoreDocumentiPostali : CPostalizzatore, IPostaliz
         var licenza = Licenza as CLicenzaServizioPostalizzazione;
 
         //Costruisco l'XML.
-        var o = new CInvioDocumentiPostali(this)
+        var invio = new CInvioDocumentiPostali(this)
                 {
                     fatturazione = pFlusso.FatturareA.Tipo switch
                     {
@@ -305,7 +305,7 @@ public sealed class CPostalizzatoreDocumentiPostali : CPostalizzatore, IPostaliz
                     codiceinvio = pFlusso.CodiceIdentificativoFlusso,
                     descrizioni = { interna = pFlusso.Descrizione },
                     vettore = CodificaStringaVettorePostale(pFlusso.VettorePostaleDefault),
-                    emailNotifiche = licenza.EmailNotifiche?.Indirizzo ?? null
+                    emailNotifiche = licenza.EmailNotifiche?.Indirizzo
                 };
 
         //Amministratore.
@@ -325,7 +325,7 @@ public sealed class CPostalizzatoreDocumentiPostali : CPostalizzatore, IPostaliz
                                  pecAmm = licenza.IndirizzoPec?.Indirizzo,
                                  emailRisposta = licenza.ReplyTo?.Indirizzo,
                              };
-        o.amministratore = amministratore;
+        invio.amministratore = amministratore;
 
         //Condominio.
         var condominio = new Condominio();
@@ -342,9 +342,9 @@ public sealed class CPostalizzatoreDocumentiPostali : CPostalizzatore, IPostaliz
             condominio.iban = pFlusso.FatturareA.InfoContoCorrente.Iban;
         }
 
-        o.condominio = condominio;
+        invio.condominio = condominio;
 
-        return o;
+        return invio;
     }
 
     /// <summary>
@@ -354,16 +354,16 @@ public sealed class CPostalizzatoreDocumentiPostali : CPostalizzatore, IPostaliz
     /// </summary>
     internal override Task<Object> CompletaPreparazioneInvio(COggettoPerInvio pOggettoPerInvio, CancellationTokenSource? pCancellationToken = null)
     {
-        var o = pOggettoPerInvio as CInvioDocumentiPostali;
+        var invio = pOggettoPerInvio as CInvioDocumentiPostali;
 
         //Rinomino i documenti che sono multipli e quelli che hanno opzioni di stampa diverse con stesso nome.
-        RinominaFilesDoppi(o);
+        RinominaFilesDoppi(invio);
 
         //Tutti i documenti con medesimo nome devono avere uguali opzioni di stampa, aggiungo i suffissi se non sono uguali le opzioni di stampa.
-        UniformaFilesEOpzioniStampa(o);
+        UniformaFilesEOpzioniStampa(invio);
 
         //Creo XML.
-        string strDati = ((IXmlImportExport)o).GeneraXml(o, "postalizzazione");
+        string strDati = ((IXmlImportExport)invio).GeneraXml(invio, "postalizzazione");
         File.WriteAllText(Path.Combine(CartellaLavoro, NomeFileDati), strDati, System.Text.Encoding.UTF8);
 
         // The result is the path of the archive, which sits inside the work folder.
