@@ -7,8 +7,6 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Http;
 using Microsoft.Extensions.Logging.Abstractions;
 
-using RalneVel;
-
 namespace RalneVel
 {
     /// <summary>
@@ -263,17 +261,17 @@ namespace RalneVel
             {
                 _config.BaseUrl += "/";
             }
-            Uri uri = new Uri(_config.BaseUrl);
-            Uri uri2;
+            Uri uriBase = new Uri(_config.BaseUrl);
+            Uri uriCompleto;
             if (string.IsNullOrEmpty(_config.ApiVersion))
             {
-                uri2 = new Uri(uri, request.Endpoint.TrimStart('/'));
+                uriCompleto = new Uri(uriBase, request.Endpoint.TrimStart('/'));
             }
             else
             {
-                uri2 = new Uri(uri, _config.ApiVersion + "/" + request.Endpoint.TrimStart('/'));
+                uriCompleto = new Uri(uriBase, _config.ApiVersion + "/" + request.Endpoint.TrimStart('/'));
             }
-            return uri2.ToString();
+            return uriCompleto.ToString();
         }
         #endregion
 
