@@ -10,7 +10,7 @@ public static class CEstensioniType
     /// </summary>
     /// <param name="pTipo">Tipo da analizzare</param>
     /// <param name="pTipi">Tipi delle proprietà da restituire (opzionale)</param>
-    #region GetPropriet
+    #region GetProprietà
 
     public static List<PropertyInfo> GetProprietà(this Type pTipo, List<Type>? pTipi = null)
     {
@@ -49,7 +49,7 @@ public static class CEstensioniType
     }
     #endregion
 
-    #region GetProprietà
+    #region GetProprietà<T>
     public static List<PropertyInfo> GetProprietà<T>(this Type pTipo)
     {
         // Passes a one-element filter, so only properties of type T, its subtypes, or List<> of
