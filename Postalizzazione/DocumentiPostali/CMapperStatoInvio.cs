@@ -50,8 +50,8 @@ namespace Postalizzazione.DocumentiPostali
                     .ToList();
                 
                 // se l'invio è consegnato ma un destinatario ha stato 910, oppure non è consegnato ma un destinatario ha stato 40, allora è consegnato in parziale
-                if (risultato == eStatoInvio.Consegnato && statiDestinatari.Contains(910)
-                    || (risultato != eStatoInvio.Consegnato && statiDestinatari.Contains(40)))
+                if (risultato == eStatoInvio.Consegnato && statiDestinatari.Contains(CApiClientDocumentiPostali.STATO_ERRORE_DESTINATARIO)
+                    || (risultato != eStatoInvio.Consegnato && statiDestinatari.Contains(CApiClientDocumentiPostali.STATO_CONSEGNATO_DESTINATARIO)))
                 {
                     risultato = eStatoInvio.ConsegnatoParzialmente;
                 }
