@@ -410,17 +410,17 @@ namespace NorriNo
             // A connection can sit in only one dictionary at a time, but both are searched so that
             // a client dropping mid-handshake still raises OnClientDisconnesso once.
             var datiClient = _clientConnessi.FirstOrDefault(cc => cc.Value.PipeConnection == args.Connection);
-            if (datiClient.Value != null && _clientConnessi.TryRemove(datiClient.Key, out var dciConnesso))
+            if (datiClient.Value != null && _clientConnessi.TryRemove(datiClient.Key, out var datiClientConnesso))
             {
                 Logga($"Client autenticato {args.Connection.PipeName} disconnesso");
-                OnClientDisconnesso?.Invoke(dciConnesso);
+                OnClientDisconnesso?.Invoke(datiClientConnesso);
             }
 
             datiClient = _clientConnessiNonAutenticati.FirstOrDefault(cc => cc.Value.PipeConnection == args.Connection);
-            if (datiClient.Value != null && _clientConnessiNonAutenticati.TryRemove(datiClient.Key, out var dciNonConnesso))
+            if (datiClient.Value != null && _clientConnessiNonAutenticati.TryRemove(datiClient.Key, out var datiClientNonAutenticato))
             {
                 Logga($"Client non autenticato {args.Connection.PipeName} disconnesso");
-                OnClientDisconnesso?.Invoke(dciNonConnesso);
+                OnClientDisconnesso?.Invoke(datiClientNonAutenticato);
             }
         }
 
