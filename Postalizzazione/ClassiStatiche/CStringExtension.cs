@@ -55,7 +55,7 @@ namespace Postalizzazione.ClassiStatiche
 			string IntToLettere(int pInt)
 			{
 				string[] unita = { "ZERO", "UNO", "DUE", "TRE", "QUATTRO", "CINQUE", "SEI", "SETTE", "OTTO", "NOVE" };
-				string[] decine = { "DIECI", "UNDICI", "DODICI", "TREDICI", "QUATTORDICI", "QUINDICI", "SEDICI", "DICIASETTE", "DICIOTTO", "DICIANNOVE" };
+				string[] decine = { "DIECI", "UNDICI", "DODICI", "TREDICI", "QUATTORDICI", "QUINDICI", "SEDICI", "DICIASSETTE", "DICIOTTO", "DICIANNOVE" };
 				string[] decine_intere = { "", "", "VENTI", "TRENTA", "QUARANTA", "CINQUANTA", "SESSANTA", "SETTANTA", "OTTANTA", "NOVANTA" };
 
 				if (pInt == 0)

@@ -158,6 +158,7 @@ public class PersonalizzazioneJsonTests
         Assert.Equal("DODICI/05", CStringExtension.ImportoToLettere(12.05m));
         Assert.Equal("DODICI/50", Postalizzazione.ClassiStatiche.CStringExtension.ImportoToLettere(12.5m));
         Assert.Equal("DODICI/05", Postalizzazione.ClassiStatiche.CStringExtension.ImportoToLettere(12.05m));
+        Assert.Equal("CENTO DICIASSETTE/50", Postalizzazione.ClassiStatiche.CStringExtension.ImportoToLettere(117.5m));
         Assert.Equal("VENTUNO", CStringExtension.ImportoToLettere(21m));
         Assert.Equal("DUEMILA", CStringExtension.ImportoToLettere(2000m));
         Assert.Equal("ZERO", CStringExtension.ImportoToLettere(0m));
